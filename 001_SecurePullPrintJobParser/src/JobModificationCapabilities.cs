@@ -1,0 +1,15 @@
+using System;
+
+namespace SecurePullPrint.JobParser
+{
+    /// <summary>
+    /// Bit flags that can be combined, for example Copies | Duplex = 3.
+    /// </summary>
+    [Flags]
+    public enum JobModificationCapabilities
+    {
+        Copies = 1,
+        Duplex = 2,
+        Mono = 4,
+    }
+}

@@ -1,0 +1,16 @@
+using ElteLix.SecurePullPrint.SpoolerServiceShared.Impl;
+using System;
+
+namespace ElteLix.SecurePullPrint.JobManager
+{
+    /// <summary>
+    /// Raised before a held job goes to its printer; carries release, job and destination
+    /// identifiers.
+    /// </summary>
+    public class JobReleasePendingEventArgs : JobEventArgs
+    {
+        public Guid JobReleaseId { get; set; }
+        public Guid JobId { get; set; }
+        public String PrinterAddress { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using ElteLix.PrintAgent.Contracts;
+
+namespace ElteLix.PrintAgent
+{
+    public interface IJobPosting
+    {
+        JobPosting.Status PostJob(Job job);
+        void PostJobBatch(IEnumerable<Job> jobs);
+    }
+}

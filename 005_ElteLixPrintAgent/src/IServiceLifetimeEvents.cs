@@ -1,0 +1,10 @@
+using System;
+
+namespace ElteLix.PrintAgent
+{
+    public interface IServiceLifetimeEvents
+    {
+        event EventHandler ServiceStarting;
+        event EventHandler ServiceStopping;
+    }
+}

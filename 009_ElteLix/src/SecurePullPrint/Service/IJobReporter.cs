@@ -1,0 +1,14 @@
+using System.Net.Http;
+using Evritro.Logging;
+using Evritro.Mps.SecurePullPrint.Interfaces;
+using ElteLix.SecurePullPrint.Common;
+using ElteLix.SecurePullPrint.Core;
+using ElteLix.SecurePullPrint.JobManager;
+
+namespace ElteLix.SecurePullPrint.Service
+{
+	public interface IJobReporter
+	{
+		void ReportJob(Job job, FinishingOptions finishingOptions, string printerAddress, bool isReprint, JobReleaseTransactionType transactionType);
+	}
+}
