@@ -8,8 +8,9 @@ namespace SecurePullPrint.JobParser
     [Flags]
     public enum JobModificationCapabilities
     {
+        None = 0,
         Copies = 1,
         Duplex = 2,
-        Mono = 4,
+        MonoSupport = 4,
     }
 }

@@ -12,7 +12,7 @@ namespace SecurePullPrint.JobParser
     /// every message and the trace fallback is skipped, so an override fully replaces tracing
     /// rather than adding to it.
     /// </summary>
-    public class Logger
+    internal class Logger
     {
         public static Action<string, object[]> LogOverride = null;
         public static Action<string, object[]> LogErrorOverride = null;

@@ -47,26 +47,26 @@ namespace SecurePullPrint.JobParser
             {Pcl6Tag.sint16, 2},        //C3
             {Pcl6Tag.sint32, 4},        //C4
             {Pcl6Tag.real32, 4},        //C5
-            {Pcl6Tag.ubyteArray, 1},    //C8 element size
-            {Pcl6Tag.uint16Array, 2},   //C9 element size
-            {Pcl6Tag.uint32Array, 4},   //CA element size
-            {Pcl6Tag.sint16Array, 2},   //CB element size
-            {Pcl6Tag.sint32Array, 4},   //CC element size
-            {Pcl6Tag.real32Array, 4},   //CD element size
-            {Pcl6Tag.ubyteXy, 2},       //D0
-            {Pcl6Tag.uint16Xy, 4},      //D1
-            {Pcl6Tag.uint32Xy, 8},      //D2
-            {Pcl6Tag.sint16Xy, 4},      //D3
-            {Pcl6Tag.sint32Xy, 8},      //D4
-            {Pcl6Tag.real32Xy, 8},      //D5
-            {Pcl6Tag.ubyteBox, 4},      //E0
-            {Pcl6Tag.uint16Box, 8},     //E1
-            {Pcl6Tag.uint32Box, 16},    //E2
-            {Pcl6Tag.sint16Box, 8},     //E3
-            {Pcl6Tag.sint32Box, 16},    //E4
-            {Pcl6Tag.real32Box, 16},    //E5
-            {Pcl6Tag.attrUByte, 1},     //F8
-            {Pcl6Tag.attrUInt16, 2},    //F9
+            {Pcl6Tag.ubyte_array, 1},    //C8 element size
+            {Pcl6Tag.uint16_array, 2},   //C9 element size
+            {Pcl6Tag.uint32_array, 4},   //CA element size
+            {Pcl6Tag.sint16_array, 2},   //CB element size
+            {Pcl6Tag.sint32_array, 4},   //CC element size
+            {Pcl6Tag.real32_array, 4},   //CD element size
+            {Pcl6Tag.ubyte_xy, 2},       //D0
+            {Pcl6Tag.uint16_xy, 4},      //D1
+            {Pcl6Tag.uint32_xy, 8},      //D2
+            {Pcl6Tag.sint16_xy, 4},      //D3
+            {Pcl6Tag.sint32_xy, 8},      //D4
+            {Pcl6Tag.real32_xy, 8},      //D5
+            {Pcl6Tag.ubyte_box, 4},      //E0
+            {Pcl6Tag.uint16_box, 8},     //E1
+            {Pcl6Tag.uint32_box, 16},    //E2
+            {Pcl6Tag.sint16_box, 8},     //E3
+            {Pcl6Tag.sint32_box, 16},    //E4
+            {Pcl6Tag.real32_box, 16},    //E5
+            {Pcl6Tag.attr_ubyte, 1},     //F8
+            {Pcl6Tag.attr_uint16, 2},    //F9
             {Pcl6Tag.dataLength, 4},    //FA
             {Pcl6Tag.dataLengthByte, 1} //FB
         };
@@ -82,7 +82,7 @@ namespace SecurePullPrint.JobParser
             {
                 b = ReadByte(stream);
                 Pcl6Tag tag = (Pcl6Tag)b;
-                if (tag >= Pcl6Tag.ubyteArray && tag <= Pcl6Tag.real32Array)
+                if (tag >= Pcl6Tag.ubyte_array && tag <= Pcl6Tag.real32_array)
                 {
                     //Array attribute: type of the length, element count, elements, then the Attribute ID
                     Pcl6Tag type = (Pcl6Tag)ReadByte(stream);
@@ -99,7 +99,7 @@ namespace SecurePullPrint.JobParser
                     // with the same count width.
                     _attributes.Add(new Pcl6Attribute(id, tag, valueArrayBytes, type == Pcl6Tag.ubyte));
                 }
-                else if (tag >= Pcl6Tag.ubyte && tag <= Pcl6Tag.real32Box)
+                else if (tag >= Pcl6Tag.ubyte && tag <= Pcl6Tag.real32_box)
                 {
                     //Simple standard attribute, value size is referenced from tag, followed by the Attribute ID
                     byte[] valueBytes = ReadBytes(stream, GetDataTypeLength(tag));

@@ -292,7 +292,7 @@ namespace SecurePullPrint.JobParser
             }
             else
             {
-                bytes.Add((byte)Pcl6Tag.embeddedDataLength);
+                bytes.Add((byte)Pcl6Tag.dataLength);
                 bytes.AddRange(BitConverter.GetBytes(this.Data.Length));
             }
             bytes.AddRange(this.Data);
