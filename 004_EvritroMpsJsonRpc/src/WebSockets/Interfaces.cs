@@ -27,7 +27,7 @@ namespace Evritro.Mps.JsonRpc.WebSockets
 
     public enum WebSocketBaseState
     {
-        Created,
+        Idle,
         Connecting,
         Connected,
         Disconnecting,

@@ -178,7 +178,7 @@ namespace Evritro.Mps.JsonRpc.WebSockets
             throw new NotImplementedException("Forward invoke not implemented");
         }
 
-        void IJsonRpcExchange.AddRemoteRequestHandler(IJsonRequestHandler handler)
+        public void AddRemoteRequestHandler(IJsonRequestHandler handler)
         {
             requestHandlers.Add(handler);
         }

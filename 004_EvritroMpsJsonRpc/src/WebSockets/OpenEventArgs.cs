@@ -1,0 +1,8 @@
+using System;
+
+namespace Evritro.Mps.JsonRpc.WebSockets
+{
+    public class OpenEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in for macOS Foundation's NSDictionary: an in-memory key/value map (no plist file reading;
+// the built code reads plist files through the plist-cil package directly).
+using System.Collections.Generic;
+
+namespace Foundation
+{
+	public class NSDictionary : NSObject
+	{
+		readonly Dictionary<NSObject, NSObject> items = new Dictionary<NSObject, NSObject>();
+
+		public NSDictionary() { }
+
+		public static NSDictionary FromObjectAndKey(NSObject obj, NSObject key)
+		{
+			var dict = new NSDictionary();
+			dict.items[key] = obj;
+			return dict;
+		}
+
+		public NSObject ObjectForKey(NSObject key)
+		{
+			NSObject value;
+			return key != null && items.TryGetValue(key, out value) ? value : null;
+		}
+	}
+}

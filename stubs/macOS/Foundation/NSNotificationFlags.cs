@@ -1,0 +1,12 @@
+// Stand-in for macOS Foundation's NSNotificationFlags (options of a distributed notification post).
+using System;
+
+namespace Foundation
+{
+	[Flags]
+	public enum NSNotificationFlags : ulong
+	{
+		DeliverImmediately = 1,
+		PostToAllSessions = 2,
+	}
+}

@@ -1,0 +1,15 @@
+// Stand-in for macOS Foundation's [Register]: the Objective-C class name a managed class is exposed as.
+using System;
+
+namespace Foundation
+{
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class RegisterAttribute : Attribute
+	{
+		public RegisterAttribute() { }
+
+		public RegisterAttribute(string name) { Name = name; }
+
+		public string Name { get; set; }
+	}
+}
