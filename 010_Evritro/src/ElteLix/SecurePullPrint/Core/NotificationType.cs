@@ -1,0 +1,9 @@
+namespace ElteLix.SecurePullPrint.Core
+{
+    public enum NotificationType
+    {
+        ReadyToRelease,
+        ReadyWarning,
+        Error
+    }
+}
