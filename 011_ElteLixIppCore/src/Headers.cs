@@ -189,7 +189,7 @@ namespace ElteLix.IppCore
             {
                 return new Collection{
                           new IppAttribute(IppAttributeTag.Keyword, "media-key", item.MediaKey),
-                          new IppAttribute(IppAttributeTag.BeginCollection, "media-size", new Collection{
+                          new IppAttribute(IppAttributeTag.BegCollection, "media-size", new Collection{
                               new IppAttribute(IppAttributeTag.Integer, "x-dimension", item.MediaSizeX),
                               new IppAttribute(IppAttributeTag.Integer, "y-dimension", item.MediaSizeY)
                           }),
@@ -429,6 +429,13 @@ namespace ElteLix.IppCore.Server
         ILogger logger = new TraceLogger();
         object lockObj = new object();
         Timer purgerTimer;
+        Func<string, IppPrinterObject> printerFactory;
+        readonly Dictionary<string, IppPrinterObject> createdPrinters = new Dictionary<string, IppPrinterObject>(StringComparer.OrdinalIgnoreCase);
+
+        public IppServer(string printerName, string uriPrefix)
+            : this(printerName, uriPrefix, (X509Certificate2)null)
+        {
+        }
 
         public IppServer(string printerName, string uriPrefix, X509Certificate2 serverCertificate)
         {
@@ -575,6 +582,38 @@ namespace ElteLix.IppCore.Server
 
         }
 
+        /// <summary>
+        /// The factory is asked for a printer by the request path relative to UriPrefix's path
+        /// ("SecureDirect/..." under "/ipp/print/"). A printer it returns serves that path from
+        /// then on; null leaves the request to the default Printer and is asked again next time.
+        /// </summary>
+        public void SetPrinterFactory(Func<string, IppPrinterObject> factory)
+        {
+            printerFactory = factory;
+        }
+
+        IppPrinterObject GetPrinter(Uri url)
+        {
+            var factory = printerFactory;
+            var basePath = new UriBuilder(UriPrefix.Replace("//*", "//x").Replace("//+", "//x")).Path;
+            if (factory == null || !url.AbsolutePath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                return Printer;
+
+            var relativePath = Uri.UnescapeDataString(url.AbsolutePath.Substring(basePath.Length).TrimStart('/'));
+            lock (createdPrinters)
+            {
+                IppPrinterObject printer;
+                if (!createdPrinters.TryGetValue(relativePath, out printer))
+                {
+                    printer = factory(relativePath);
+                    if (printer == null)
+                        return Printer;
+                    createdPrinters[relativePath] = printer;
+                }
+                return printer;
+            }
+        }
+
         void ListenerThread(object state)
         {
             var localHttpListener = (Net.HttpListener)state;
@@ -604,9 +643,10 @@ namespace ElteLix.IppCore.Server
         {
             var context = (Net.HttpListenerContext)state;
             var url = context.Request.Url;
+            var printer = GetPrinter(url);
 
-            if (context.Request.HttpMethod == "POST" && (url.AbsolutePath == "/" || Printer.MatchPrinterUri(context.Request.Url)))
-                HandlerIppRequest(context);
+            if (context.Request.HttpMethod == "POST" && (url.AbsolutePath == "/" || printer.MatchPrinterUri(context.Request.Url)))
+                HandlerIppRequest(context, printer);
             else
                 HandleWebRequest(context);
         }
@@ -664,7 +704,7 @@ namespace ElteLix.IppCore.Server
         /// failure, otherwise the status already set. Any other exception is turned into an IPP
         /// bad-request reply.
         /// </summary>
-        void HandlerIppRequest(Net.HttpListenerContext context)
+        void HandlerIppRequest(Net.HttpListenerContext context, IppPrinterObject printer)
         {
             int? requestId = null;
             IppMessage reply = null;
@@ -683,7 +723,7 @@ namespace ElteLix.IppCore.Server
                 // The message parser receives a fresh job data storage from the printer's factory,
                 // if one is set, so document data after the attributes can be stored there. A null
                 // factory passes null storage.
-                IppMessage message = new IppMessage(context.Request.InputStream, Printer.JobDataStorageFactory?.Create());
+                IppMessage message = new IppMessage(context.Request.InputStream, printer.JobDataStorageFactory?.Create());
                 // RequestId is recorded right after parsing. If it is still null when the reply is
                 // sent, parsing failed, and the HTTP status becomes 400 instead of 200.
                 requestId = message.RequestId;
@@ -691,7 +731,7 @@ namespace ElteLix.IppCore.Server
                 Logger.LogInfo(string.Format("Request: {0}, from: {1}", message.OperationId, context.Request.RemoteEndPoint.Address), message);
                 try
                 {
-                    reply = Printer.ReplyTo(message, callContext);
+                    reply = printer.ReplyTo(message, callContext);
                 }
                 catch (UnauthorizedAccessException e)
                 {
@@ -703,7 +743,7 @@ namespace ElteLix.IppCore.Server
                     // so 403 is sent with no challenge.
                     if (e.Message == "Unauthorized")
                     {
-                        var authentication = "Basic realm=\"" + Printer.CompactName + "\"";
+                        var authentication = "Basic realm=\"" + printer.CompactName + "\"";
                         AddHeaderWithoutValidate(context.Response.Headers, "WWW-Authenticate", authentication);
                         context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                     }
@@ -843,6 +883,9 @@ namespace ElteLix.IppCore.Server
         void PurgerThread(object state)
         {
             Printer.Update();
+            lock (createdPrinters)
+                foreach (var printer in createdPrinters.Values)
+                    printer.Update();
         }
 
         #region IDisposable members
@@ -1012,7 +1055,7 @@ namespace ElteLix.IppCore.Net
 {
     static class WebHeaderCollectionExtentions
     {
-        static MethodInfo miSetInternal = typeof(WebHeaderCollection).GetMethod("SetInternal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new[] { typeof(string), typeof(string) }, new ParameterModifier[0]);
+        static MethodInfo miSetInternal = typeof(WebHeaderCollection).GetMethod("SetInternal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new[] { typeof(string), typeof(string) }, new ParameterModifier[0]) ?? typeof(WebHeaderCollection).GetMethod("Set", new[] { typeof(string), typeof(string) });
         public static void SetInternal(this WebHeaderCollection headers, string name, string value)
         {
             try

@@ -139,7 +139,7 @@ namespace ElteLix.IppCore
         [IppAttribute(RequiredBy = RequiredByIpp.V20, Type = IppAttributeTag.RangeOfInteger)]
         public RangeOfIntegers CopiesSupported { get { return GetValue<RangeOfIntegers>(); } set { SetValue(value); } }
         [IppAttribute(RequiredBy = RequiredByIpp.V20, Type = IppAttributeTag.Enum)]
-        public Finishings FinishingsDefault { get { return GetValue<Finishings>(); } set { SetValue(value); } }
+        public Finishings[] FinishingsDefault { get { return GetValue<Finishings[]>(); } set { SetValue(value); } }
         [IppAttribute(RequiredBy = RequiredByIpp.V20, Type = IppAttributeTag.Enum)]
         public Finishings[] FinishingsSupported { get { return GetValue<Finishings[]>(); } set { SetValue(value); } }
         [IppAttribute(RequiredBy = RequiredByIpp.V20, Type = IppAttributeTag.Enum)]
@@ -204,6 +204,18 @@ namespace ElteLix.IppCore
         public string OutputModeDefault { get { return GetValue<string>(); } set { SetValue(value); } }
         [IppAttribute(RequiredBy = RequiredByIpp.AirPrint, Type = IppAttributeTag.Enum)]
         public OrientationRequested LandscapeOrientationRequestedPreferred { get { return GetValue<OrientationRequested>(); } set { SetValue(value); } }
+        [IppAttribute(Type = IppAttributeTag.Keyword, IsOneSetOf = true)]
+        public string[] MediaSourceSupported { get { return GetValue<string[]>(); } set { SetValue(value); } }
+        [IppAttribute(Type = IppAttributeTag.Keyword)]
+        public string MediaSourceDefault { get { return GetValue<string>(); } set { SetValue(value); } }
+        [IppAttribute(Type = IppAttributeTag.Keyword, IsOneSetOf = true)]
+        public string[] MediaTypeSupported { get { return GetValue<string[]>(); } set { SetValue(value); } }
+        [IppAttribute(Type = IppAttributeTag.Keyword)]
+        public string MediaTypeDefault { get { return GetValue<string>(); } set { SetValue(value); } }
+        [IppAttribute(Type = IppAttributeTag.Keyword, EnumType = typeof(MultipleDocumentHandlingKeyword), IsOneSetOf = true)]
+        public MultipleDocumentHandlingKeyword[] MultipleDocumentHandlingSupported { get { return GetValue<MultipleDocumentHandlingKeyword[]>(); } set { SetValue(value); } }
+        [IppAttribute(Type = IppAttributeTag.Keyword, EnumType = typeof(MultipleDocumentHandlingKeyword))]
+        public MultipleDocumentHandlingKeyword MultipleDocumentHandlingDefault { get { return GetValue<MultipleDocumentHandlingKeyword>(); } set { SetValue(value); } }
         #endregion Airprint attributes
 
         #region not serialized properities
@@ -230,8 +242,8 @@ namespace ElteLix.IppCore
             {
                 if (this.paused != value)
                 {
-                    this.PrinterState = new PrinterState[] { value ? PrinterState.Stopped : PrinterState.Idle };
-                    this.PrinterStateReasons = new PrinterStateReasonsKeyword[] { value ? PrinterStateReasonsKeyword.PausedToSuspendJobProcessing : PrinterStateReasonsKeyword.None };
+                    this.PrinterState = new PrinterState[] { value ? ElteLix.IppCore.PrinterState.Stopped : ElteLix.IppCore.PrinterState.Idle };
+                    this.PrinterStateReasons = new PrinterStateReasonsKeyword[] { value ? PrinterStateReasonsKeyword.Paused : PrinterStateReasonsKeyword.None };
                     this.paused = value;
                     this.FirePropertyChanged("Paused");
                 }
@@ -285,6 +297,25 @@ namespace ElteLix.IppCore
             this.UriAuthenticationSupported = new UriAuthenticationSupportedKeyword[] { UriAuthenticationSupportedKeyword.RequestingUserName, UriAuthenticationSupportedKeyword.RequestingUserName };
         }
 
+        /// <summary>
+        /// A printer served under baseUri + relativePath instead of baseUri + its compact name,
+        /// as IppServer's printer factory creates them; a null secureUri gives no ipps address.
+        /// </summary>
+        public IppPrinterObject(string name, string baseUri, string secureUri, string relativePath)
+            : this(name, baseUri)
+        {
+            Func<string, Uri> under = root => new Uri(String.Format("{0}/{1}", ReplaceWildCard(root).TrimEnd('/'), relativePath.TrimStart('/')));
+            this.Uri = under(baseUri);
+            this.PrinterUriSupported = new Uri[] { this.Uri };
+            if (secureUri != null)
+            {
+                this.SecureUri = under(secureUri);
+                this.PrinterUriSupported = new Uri[] { this.Uri, this.SecureUri };
+                this.UriSecuritySupported = new UriSecuritySupportedKeyword[] { UriSecuritySupportedKeyword.None, UriSecuritySupportedKeyword.Tls };
+                this.UriAuthenticationSupported = new UriAuthenticationSupportedKeyword[] { UriAuthenticationSupportedKeyword.RequestingUserName, UriAuthenticationSupportedKeyword.RequestingUserName };
+            }
+        }
+
         public IppPrinterObject(string name, string baseUri) // initialized to defaults
         {
             var compactname = new string(name.Where(c => Char.IsLetterOrDigit(c)).ToArray());
@@ -296,7 +327,7 @@ namespace ElteLix.IppCore
             this.UriAuthenticationSupported = new UriAuthenticationSupportedKeyword[] { UriAuthenticationSupportedKeyword.RequestingUserName };
 
             this.PrinterName = name;
-            this.PrinterState = new PrinterState[] { PrinterState.Idle };
+            this.PrinterState = new PrinterState[] { ElteLix.IppCore.PrinterState.Idle };
             this.PrinterStateReasons = new PrinterStateReasonsKeyword[] { PrinterStateReasonsKeyword.None };
             this.IppVersionsSupported = new string[] { "1.0", "1.1", "2.0" };
             this.CharsetConfigured = "utf-8";
@@ -330,7 +361,7 @@ namespace ElteLix.IppCore
             this.MediaSupported = MediaCollection.GetMediaSupported();
             this.MediaDefault = MediaCollection.GetMediaDefault();
             this.MediaReady = MediaCollection.Database.Select(x => x.MediaKey).ToArray();
-            this.FinishingsDefault = Finishings.None;
+            this.FinishingsDefault = new Finishings[] { Finishings.None };
             this.FinishingsSupported = new Finishings[] { Finishings.None, Finishings.Staple, Finishings.Punch, Finishings.Cover, Finishings.Bind };
             this.OrientationRequestedDefault = OrientationRequested.Portrait;
             this.OrientationRequestedSupported = new OrientationRequested[] { OrientationRequested.Portrait, OrientationRequested.Landscape, OrientationRequested.ReverseLandscape, OrientationRequested.ReversePortrait, OrientationRequested.None };
@@ -375,7 +406,7 @@ namespace ElteLix.IppCore
             {
                 new IppAttribute(IppAttributeTag.NameWithoutLanguage, "printer-firmware-name", new string[] { "IPP" }),
                 new IppAttribute(IppAttributeTag.TextWithoutLanguage, "printer-firmware-string-version", new string[] { "2.0" }),
-                new IppAttribute(IppAttributeTag.OctetStringUnspecified, "printer-firmware-version", Encoding.UTF8.GetBytes("IPP 2.0")),
+                new IppAttribute(IppAttributeTag.OctetString, "printer-firmware-version", Encoding.UTF8.GetBytes("IPP 2.0")),
                 new IppAttribute(IppAttributeTag.Keyword, "jpeg-features-supported", new string[] { "none" }),
                 new IppAttribute(IppAttributeTag.RangeOfInteger, "jpeg-k-octets-supported", new RangeOfIntegers(0, 48494)),
                 new IppAttribute(IppAttributeTag.RangeOfInteger, "jpeg-x-dimension-supported", new RangeOfIntegers(0, 8192)),
@@ -393,7 +424,7 @@ namespace ElteLix.IppCore
                 new IppAttribute(IppAttributeTag.Integer, "media-bottom-margin-supported", new int[] { 330, 0 }),
                 new IppAttribute(IppAttributeTag.Keyword, "media-source-supported", new string[] { "main", "alternate", "large-capacity", "manual", "envelope", "auto" }),
 
-                new IppAttribute(IppAttributeTag.OctetStringUnspecified, "printer-input-tray", new byte[][]
+                new IppAttribute(IppAttributeTag.OctetString, "printer-input-tray", new byte[][]
                 {
                     Encoding.UTF8.GetBytes("type=sheetFeedAutoRemovableTray;" + "mediafeed=33020;" + "mediaxfeed=48260;" + "maxcapacity=100;" + "level=-3;" + "status=5;" + "name=main;" + "mediatype=stationery;" + "medianame=jpn_chou3_120x235mm;"),
                     Encoding.UTF8.GetBytes("type=sheetFeedAutoRemovableTray;" + "mediafeed=33020;" + "mediaxfeed=48260;" + "maxcapacity=100;" + "level=-3;" + "status=5;" + "name=alternate;" + "mediatype=stationery;" + "medianame=na_ledger_11x17in;"),
@@ -405,7 +436,7 @@ namespace ElteLix.IppCore
 
                 new IppAttribute(IppAttributeTag.Keyword, "output-bin-default", new string[] { "auto" }),
                 new IppAttribute(IppAttributeTag.Keyword, "output-bin-supported", new string[] { "top", "auto" }),
-                new IppAttribute(IppAttributeTag.OctetStringUnspecified, "printer-output-tray", new byte[][]
+                new IppAttribute(IppAttributeTag.OctetString, "printer-output-tray", new byte[][]
                 {
                     Encoding.UTF8.GetBytes("type=removableBin;" + "maxcapacity=500;" + "remaining=-3;" + "status=5;" + "name=top;" + "stackingorder=firstToLast;" + "pagedelivery=faceDown;"),
                     Encoding.UTF8.GetBytes("type=removableBin;" + "maxcapacity=500;" + "remaining=-3;" + "status=5;" + "name=auto;" + "stackingorder=firstToLast;" + "pagedelivery=faceDown;")
@@ -443,7 +474,7 @@ namespace ElteLix.IppCore
                 new IppAttribute(IppAttributeTag.TextWithoutLanguage, "printer-organization", "none"),
                 new IppAttribute(IppAttributeTag.TextWithoutLanguage, "printer-organizational-unit", "none"),
                 new IppAttribute(IppAttributeTag.TextWithoutLanguage, "printer-state-message", ""),
-                new IppAttribute(IppAttributeTag.OctetStringUnspecified, "printer-supply", new byte[][]
+                new IppAttribute(IppAttributeTag.OctetString, "printer-supply", new byte[][]
                 {
                     Encoding.UTF8.GetBytes("index=1;class=toner;type=supplyThatIsConsumed;unit=percent;maxcapacity=100;level=80;colorantname=black;"),
                     Encoding.UTF8.GetBytes("index=2;class=toner;type=supplyThatIsConsumed;unit=percent;maxcapacity=100;level=80;colorantname=cyan;"),
@@ -469,12 +500,16 @@ namespace ElteLix.IppCore
             }
         }
 
-        private void SetMediaCols()
+        /// <summary>
+        /// The predicate keeps only the sizes a device has; when it drops the default size, the
+        /// first kept one becomes media-col-default.
+        /// </summary>
+        public void SetMediaCols(Predicate<MediaCollection> predicate = null)
         {
-            var mediaCols = MediaCollection.GetMediaCols();
+            var mediaCols = MediaCollection.GetMediaCols(predicate);
             this.MediaColDatabase = mediaCols;
             this.MediaColReady = mediaCols;
-            this.MediaColDefault = mediaCols.First(x => x.First<IppAttribute>().GetValue<string>() == MediaCollection.GetMediaDefault());
+            this.MediaColDefault = mediaCols.FirstOrDefault(x => x.First<IppAttribute>().GetValue<string>() == MediaCollection.GetMediaDefault()) ?? mediaCols.FirstOrDefault();
             this.MediaColSupported = new string[] { "media-type", "media-size", "media-top-margin", "media-left-margin", "media-right-margin", "media-bottom-margin", "media-source" };
             this.MediaSizeSupported = MediaCollection.Database
                 .Select(item => new Collection { new IppAttribute(IppAttributeTag.Integer, "x-dimension", item.MediaSizeX), new IppAttribute(IppAttributeTag.Integer, "y-dimension", item.MediaSizeY) })

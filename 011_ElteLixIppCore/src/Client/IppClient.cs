@@ -93,7 +93,7 @@ namespace ElteLix.IppCore.Client
         /// over HTTP and parses the reply. It applies no version check and no secure-address
         /// choice.
         /// </summary>
-        public static IppMessage Send(String url, IppMessage message, Action<Stream, IppMessage> jobDataWriter, IWebProxy webProxy = null, Int32 timeoutInMilliseconds = 0)
+        public static IppMessage Send(String url, IppMessage message, Action<Stream, IppMessage> jobDataWriter = null, IWebProxy webProxy = null, Int32 timeoutInMilliseconds = 0)
         {
             if (String.IsNullOrEmpty(url))
                 throw new ArgumentNullException("url");
