@@ -13,6 +13,7 @@ using Evritro.Mps.SecurePullPrint.Interfaces;
 using ElteLix.IppCore;
 using ElteLix.SecurePullPrint.Core;
 using SecurePullPrint.JobParser;
+using Logger = ElteLix.SecurePullPrint.Core.Logger;
 
 namespace ElteLix.SecurePullPrint.JobManager
 {
@@ -26,7 +27,7 @@ namespace ElteLix.SecurePullPrint.JobManager
 
         private Version ProtocolVersion => negotiatedVersion ?? initialVersion;
 
-        public IppJobReleaser(string printerAddress, bool strictIpps, HttpMessageHandler httpMessageHandler = null)
+        public IppJobReleaser(string printerAddress, bool strictIpps = false, HttpMessageHandler httpMessageHandler = null)
         {
             if (string.IsNullOrWhiteSpace(printerAddress))
             {
@@ -84,7 +85,7 @@ namespace ElteLix.SecurePullPrint.JobManager
 
             Logger.Log("[QueryPrinterAttributes] Requesting the supported formats of the printer '" + printerUri + "'.");
             var m2 = DoPost(m, printerUri);
-            if (m2.StatusCode >= IppStatusCode.Fail)
+            if (m2.StatusCode >= IppStatusCode.ClientErrorBadRequest)
             {
                 Logger.Log($"[{nameof(QueryPrinterAttributes)}] Failed to query attributes, statusCode:{m2.StatusCode}.");
                 return null;
@@ -99,8 +100,10 @@ namespace ElteLix.SecurePullPrint.JobManager
         private string GetPrinterIppUrl()
         {
             var hostForUrl = printerAddress.IndexOf(':') >= 0 ? $"[{printerAddress}]" : printerAddress;
+            // An address given as an ipp/ipps URI (e.g. a CUPS queue) is queried as it is.
             var ippAddress =
-                new[] { $"ipp://{hostForUrl}/", $"ipps://{hostForUrl}/", $"ipps://{hostForUrl}:443/", $"ipp://{hostForUrl}/ipp/print" }
+                (Uri.TryCreate(printerAddress, UriKind.Absolute, out var uri) && uri.Scheme.StartsWith("ipp") ? new[] { printerAddress } :
+                new[] { $"ipp://{hostForUrl}/", $"ipps://{hostForUrl}/", $"ipps://{hostForUrl}:443/", $"ipp://{hostForUrl}/ipp/print" })
                 .Select(GetIppEndpointNoThrow)
                 .FirstOrDefault(x => x != null);
             if (ippAddress == null)
@@ -123,12 +126,12 @@ namespace ElteLix.SecurePullPrint.JobManager
             if (negotiatedVersion == null)
             {
                 negotiatedVersion = r.Version < initialVersion ? r.Version : initialVersion;
-                if (r.StatusCode == IppStatusCode.ClientErrorVersionNotSupported)
+                if (r.StatusCode == IppStatusCode.ServerErrorVersionNotSupported)
                 {
                     return GetIppEndpoint(printerIppUrl);
                 }
             }
-            if (r.StatusCode >= IppStatusCode.Fail)
+            if (r.StatusCode >= IppStatusCode.ClientErrorBadRequest)
             {
                 Logger.Log($"[{nameof(GetIppEndpoint)}] Failed to query attributes, statusCode:{r.StatusCode}.");
                 return null;
@@ -144,7 +147,7 @@ namespace ElteLix.SecurePullPrint.JobManager
                 return null;
             }
 
-            return SelectPrinterUri(printerUriSupported.Select((uri, index) => new UriCandidate(uri, uriSecuritySupported[index] == UriSecuritySupportedKeyword.TransportLayerSecurity)), strictIpps, new Uri(printerIppUrl).DnsSafeHost);
+            return SelectPrinterUri(printerUriSupported.Select((uri, index) => new UriCandidate(uri, uriSecuritySupported[index] == UriSecuritySupportedKeyword.Tls)), strictIpps, new Uri(printerIppUrl).DnsSafeHost);
         }
         public static string SelectPrinterUri(IEnumerable<UriCandidate> uriCandidates, bool strictIpps, string hostInRequest)
         {
@@ -237,7 +240,7 @@ namespace ElteLix.SecurePullPrint.JobManager
             for (int i = 0; i < retryCount; i++)
             {
                 var response = action();
-                if (response.StatusCode < IppStatusCode.Fail)
+                if (response.StatusCode < IppStatusCode.ClientErrorBadRequest)
                 {
                     return response;
                 }
@@ -340,7 +343,7 @@ namespace ElteLix.SecurePullPrint.JobManager
                         }
 
                         Logger.Log("[IppJobReleaser.ApplyAdditionalOptions] Apply media-source: " + item.Value);
-                        AddOrUpdateAttribute(request.JobAttributes, new IppAttribute(IppAttributeTag.BeginCollection, "media-col", mediaCol));
+                        AddOrUpdateAttribute(request.JobAttributes, new IppAttribute(IppAttributeTag.BegCollection, "media-col", mediaCol));
                         break;
                     case "output-bin":  // OutputTray
                         Logger.Log("[IppJobReleaser.ApplyAdditionalOptions] Apply output-bin: " + item.Value);
@@ -389,8 +392,8 @@ namespace ElteLix.SecurePullPrint.JobManager
 
                         int? modifiedDuplexMode =
                             jobFinishing.DuplexMode == null ? null :
-                            jobFinishing.DuplexMode == DuplexMode.None ? 0 :
-                            jobFinishing.DuplexMode == DuplexMode.SideToSide ? 2 : 1;
+                            jobFinishing.DuplexMode == DuplexMode.Simplex ? 0 :
+                            jobFinishing.DuplexMode == DuplexMode.ShortEdge ? 2 : 1;
 
                         postDataStream = new JobModifierStream(jobFinishing.Copies, modifiedDuplexMode, jobFinishing.Mono, jobDataStream, false);
                     }
@@ -542,9 +545,9 @@ namespace ElteLix.SecurePullPrint.JobManager
 
         private static SidesKeyword SidesFrom(DuplexMode duplexMode) => duplexMode switch
         {
-            DuplexMode.None => SidesKeyword.OneSided,
-            DuplexMode.TopToTop => SidesKeyword.TwoSidedShortEdge,
-            DuplexMode.SideToSide => SidesKeyword.TwoSidedLongEdge,
+            DuplexMode.Simplex => SidesKeyword.OneSided,
+            DuplexMode.ShortEdge => SidesKeyword.TwoSidedShortEdge,
+            DuplexMode.LongEdge => SidesKeyword.TwoSidedLongEdge,
             _ => SidesKeyword.OneSided
         };
 
@@ -552,7 +555,7 @@ namespace ElteLix.SecurePullPrint.JobManager
         private static JobPdl GetJobPdl(Job job)
         {
             var match = _metaDataPdlPattern.Match(job.MetaData ?? "");
-            var typeStr = match.Success ? match.Groups["PDL"].Value.ToLowerInvariant() : "";
+            var typeStr = match.Success ? match.Groups["PDL"].Value.ToLowerInvariant() : (job.JobPdl ?? "").ToLowerInvariant();
 
             if (typeStr.Contains("pcl")) { return JobPdl.Pcl; }
             if (typeStr.Contains("pdf")) { return JobPdl.Pdf; }

@@ -1,4 +1,4 @@
-using ElteLix.SecurePullPrint.SpoolerServiceShared.Impl;
+using Evritro.Mps.SecurePullPrint.Interfaces;
 using System;
 
 namespace ElteLix.SecurePullPrint.JobManager
@@ -9,6 +9,8 @@ namespace ElteLix.SecurePullPrint.JobManager
     /// </summary>
     public class JobReleasePendingEventArgs : JobEventArgs
     {
+        public JobReleasePendingEventArgs(Job job) : base(job) { }
+
         public Guid JobReleaseId { get; set; }
         public Guid JobId { get; set; }
         public String PrinterAddress { get; set; }

@@ -14,6 +14,8 @@ namespace ElteLix.SecurePullPrint.JobManager
 		Direct = 1,
 		SecureReleased = 2,
 		FailoverReleased = 8,
-		SecureDirect = 10
+		SecureDirect = 10,
+		Normal = 11,
+		DirectReleaseComplete = 12
 	}
 }

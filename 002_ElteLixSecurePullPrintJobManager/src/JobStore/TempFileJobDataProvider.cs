@@ -8,7 +8,7 @@ namespace ElteLix.SecurePullPrint.JobManager.JobStore
 	/// <summary>
 	/// Implementing class for IJobDataProvider that uses a file to store job data
 	/// </summary>
-	public class TempFileJobDataProvider : IJobDataProvider
+	public class TempFileJobDataProvider : IJobDataProvider, IDisposable
 	{
         /// <summary>
 		/// Full path of the temp file in use
