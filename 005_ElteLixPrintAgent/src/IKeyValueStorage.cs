@@ -3,6 +3,10 @@ namespace ElteLix.PrintAgent
     public enum StorageType {
         Main,
         Volatile,
+        // Names other callers use for the main store
+        Roamed = Main,
+        Default = Main,
+        SettingsStore = Main,
     }
 
     public interface IKeyValueStorage

@@ -5,6 +5,7 @@ namespace ElteLix.Library
         Error = 1,
         Warning = 2,
         Info = 3,
-        Debug = 4
+        Debug = 4,
+        Trace = 5
     }
 }

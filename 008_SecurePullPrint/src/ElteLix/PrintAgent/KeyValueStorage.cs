@@ -46,7 +46,7 @@ namespace ElteLix.PrintAgent
 			}
 		}
 
-		public string ReadString(string key, string defaultValue)
+		public string ReadString(string key, string defaultValue = null)
 		{
 			if (key == null)
 			{

@@ -5,6 +5,9 @@ namespace ElteLix.PrintAgent
 {
 	public static class MacHelper
 	{
+		public const string LpAdminPath = "/usr/sbin/lpadmin";
+		public const string LpStatPath = "/usr/bin/lpstat";
+
 		private static string osPlatformString;
 
 		public static string GetOSPlatformString()

@@ -319,9 +319,9 @@ namespace ElteLix.SecurePullPrint.Service
 			// 21590x27940, is then used.
 			if (ms.Names == null)
 				ms = MediaSizes.First();
-			return new IppAttribute(IppAttributeTag.Collection, "media-col", new Collection
+			return new IppAttribute(IppAttributeTag.BegCollection, "media-col", new Collection
 			{
-				new IppAttribute(IppAttributeTag.Collection, "media-size", new Collection
+				new IppAttribute(IppAttributeTag.BegCollection, "media-size", new Collection
 				{
 					new IppAttribute(IppAttributeTag.Integer, "x-dimension", ms.Dimensions.Width),
 					new IppAttribute(IppAttributeTag.Integer, "y-dimension", ms.Dimensions.Height)

@@ -1,4 +1,3 @@
-using ElteLix.SecurePullPrint.Common;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.JobManager;
 using ElteLix.SecurePullPrint.Service.WebHostSlim;

@@ -21,13 +21,13 @@ namespace ElteLix.SecurePullPrint.Service
 		OperationStatus UploadPrintDriver(string username, string domain, string driverId, string configurationId, string profileName);
 
 		[WebInvoke(Method = "GET", UriTemplate = "Service/{domain}/{username}/Refresh")]
-		void RefreshService(string username, string domain);
+		void RefreshService(string domain, string username);
 
 		[WebInvoke(Method = "GET", UriTemplate = "Location/{domain}/{username}/All", AllowAnonymous = true)]
-		LocationForLocalUi[] ListLocations(string username, string domain);
+		LocationForLocalUi[] ListLocations(string domain, string username);
 
 		[WebInvoke(Method = "GET", UriTemplate = "Location/{domain}/{username}", AllowAnonymous = true)]
-		LocationInfoForLocalUi CurrentLocation(string username, string domain);
+		LocationInfoForLocalUi CurrentLocation(string domain, string username);
 
 		/// <summary>
 		/// This route and RefreshService carry no AllowAnonymous flag, unlike every other route

@@ -1,7 +1,6 @@
 using System.Net.Http;
-using Evritro.Logging;
 using Evritro.Mps.SecurePullPrint.Interfaces;
-using ElteLix.SecurePullPrint.Common;
+using ElteLix.SecurePullPrint.Core.Common;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.JobManager;
 

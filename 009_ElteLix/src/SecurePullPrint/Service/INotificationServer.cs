@@ -1,4 +1,3 @@
-using Evritro.Logging;
 using System;
 using System.Collections.Concurrent;
 using Evritro.Mps.SecurePullPrint.Interfaces;

@@ -1,5 +1,5 @@
 using Evritro.Mps.SecurePullPrint.Interfaces;
-using ElteLix.SecurePullPrint.Common;
+using ElteLix.SecurePullPrint.Core.Common;
 using ElteLix.SecurePullPrint.Core;
 
 namespace ElteLix.SecurePullPrint.Service

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using Evritro.Logging;
 using Evritro.Mps.PpdParser;
 using Evritro.Mps.SecurePullPrint.Interfaces;
 using ElteLix.SecurePullPrint.Core;

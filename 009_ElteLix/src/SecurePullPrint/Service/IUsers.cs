@@ -1,6 +1,6 @@
 using System;
 
-namespace SecurePullPrint.Service
+namespace ElteLix.SecurePullPrint.Service.OsSpecific
 {
     /// <summary>
     /// Encapsulates details specific to a particular user

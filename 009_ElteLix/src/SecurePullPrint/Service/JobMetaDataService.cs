@@ -24,9 +24,11 @@ using ElteLix.SecurePullPrint.Service.DeviceDiscovery;
 using ElteLix.SecurePullPrint.Service.Extensions;
 using ElteLix.SecurePullPrint.Service.OpenId;
 using ElteLix.SecurePullPrint.Service.PushPrint;
+using Common = ElteLix.SecurePullPrint.Core.Common;
+using JobReleaseRequest = ElteLix.SecurePullPrint.JobManager.JobReleaseRequest;
 using ElteLix.SecurePullPrint.Service.Utils;
 using ElteLix.SecurePullPrint.Service.WebHostSlim;
-using ElteLix.SecurePullPrint.Service.WebHostSlim.WebServiceHostSlim;
+using static ElteLix.SecurePullPrint.Service.WebHostSlim.WebServiceHostSlim;
 
 namespace ElteLix.SecurePullPrint.Service
 {

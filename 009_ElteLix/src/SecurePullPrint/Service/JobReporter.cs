@@ -5,8 +5,6 @@ using Evritro.Mps.SecurePullPrint.Interfaces;
 using ElteLix.AssetManagement;
 using ElteLix.IppCore;
 using ElteLix.SecurePullPrint.Core;
-using ElteLix.SecurePullPrint.Service.Platform;
-using ElteLix.Localization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -4,8 +4,9 @@ using ElteLix.SecurePullPrint.JobManager;
 using ElteLix.SecurePullPrint.JobManager.JobStore;
 using System;
 using System.Threading;
+using JobReleaseRequest = ElteLix.SecurePullPrint.JobManager.JobReleaseRequest;
 
-namespace ElteLix.SecurePullPrint.Service
+namespace ElteLix.SecurePullPrint.Service.PushPrint
 {
     internal class PushPrint
     {

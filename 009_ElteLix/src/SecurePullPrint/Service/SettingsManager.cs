@@ -206,7 +206,7 @@ namespace ElteLix.SecurePullPrint.Service
                 var encrypted = SecurityUtil.Protect(Encoding.UTF8.GetBytes(jsonSettings));
                 lock (_lockObj)
                 {
-                    Utilities.EnsureFolderExists(_settingsCacheFolder, throwIfFolderExists: false);
+                    Utilities.EnsureFolderExists(_settingsCacheFolder, dontThrow: false);
                     File.WriteAllBytes(GetCacheFilePath(), encrypted);
                 }
                 Logger.LogVerbose("[SettingsManager.SaveToCacheNoThrow] Secure Release Settings saved to cache.");

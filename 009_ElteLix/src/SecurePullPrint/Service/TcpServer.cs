@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ElteLix.SecurePullPrint.Core;
-using ElteLix.SecurePullPrint.Service.JobReceiver.TcpParser;
 
 namespace ElteLix.SecurePullPrint.Service
 {

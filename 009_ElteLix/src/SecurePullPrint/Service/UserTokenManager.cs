@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using ElteLix.AssetManagement;
-using ElteLix.SecurePullPrint.Cloud.Service;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Core.Common;
 using Evritro.Mps.SecurePullPrint.Interfaces;

@@ -1,7 +1,6 @@
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.JobManager;
 using ElteLix.SecurePullPrint.Localization;
-using ElteLix.SecurePullPrint.Pjl;
 using System;
 using System.Collections.Generic;
 

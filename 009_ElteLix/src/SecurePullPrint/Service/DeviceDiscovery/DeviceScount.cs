@@ -8,7 +8,6 @@ using ElteLix.AssetManagement.Asset;
 using ElteLix.AssetManagement.Configuration;
 using ElteLix.AssetManagement.Library;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.DeviceInformation;
-using ElteLix.ManagedPrintServices.Client.Agent.Http.Models;
 using ElteLix.AssetManagement.Library.Networking;
 using ElteLix.AssetManagement.Library.Snmp;
 using ElteLix.AssetManagement.Snmp;

@@ -1,5 +1,4 @@
 using Evritro.Mps.SecurePullPrint.Interfaces;
-using Evritro.Mps.SecurePullPrint.Print;
 using ElteLix.IppCore;
 using ElteLix.IppCore.Client;
 using ElteLix.SecurePullPrint.Core;

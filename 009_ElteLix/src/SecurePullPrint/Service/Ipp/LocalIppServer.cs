@@ -175,7 +175,7 @@ namespace ElteLix.SecurePullPrint.Service.Ipp
             printerObj.PrinterLocation = "Local Ipp Emulator";
 
             printerObj.PrintQualityDefault = PrintQuality.Normal;
-            printerObj.MultipleDocumentHandlingDefault = MultipleDocumentHandlingKeyword.SepateDocumentsCollatedCopies;
+            printerObj.MultipleDocumentHandlingDefault = MultipleDocumentHandlingKeyword.SeparateDocumentsCollatedCopies;
             // "auto" and "by-pass-tray" are always offered, ahead of whatever sources were already
             // set, without duplicates.
             printerObj.MediaSourceSupported = new[] { "auto", "by-pass-tray" }.Union(printerObj.MediaSourceSupported).ToArray();

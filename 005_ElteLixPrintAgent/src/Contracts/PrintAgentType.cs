@@ -1,0 +1,10 @@
+namespace ElteLix.PrintAgent.Contracts
+{
+    public enum PrintAgentType
+    {
+        Core,
+        Windows,
+        Mac,
+        Jalvitor
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Specialized;
+
+namespace ElteLix.SecurePullPrint.Service.WebHostSlim {
+    /// <summary>
+    /// The result of UriTemplateSlim.Match: the variables of the template bound to the unescaped
+    /// values of the request path and query. A query variable missing from the request is not bound.
+    /// </summary>
+    public class UriTemplateMatchSlim {
+        public UriTemplateMatchSlim(UriTemplateSlim template, Uri baseUri, Uri requestUri, NameValueCollection boundVariables) {
+            Template = template;
+            BaseUri = baseUri;
+            RequestUri = requestUri;
+            BoundVariables = boundVariables;
+        }
+
+        public UriTemplateSlim Template { get; }
+        public Uri BaseUri { get; }
+        public Uri RequestUri { get; }
+        public NameValueCollection BoundVariables { get; }
+    }
+}
