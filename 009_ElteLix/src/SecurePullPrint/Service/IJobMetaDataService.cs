@@ -1,4 +1,3 @@
-using ElteLix.ManagedPrintServices.Client.Agent.Contracts;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.JobManager;
 using ElteLix.SecurePullPrint.Service.WebHostSlim;

@@ -756,7 +756,7 @@ namespace ElteLix.SecurePullPrint.Service
                 return userInfo;
             }
 
-            var accessToken = _userTokenManager.GetExistingUserAccessTokenAsync(user, getAnyAccessToken: true).Result;
+            var accessToken = _userTokenManager.GetExistingUserAccessTokenAsync(user, force: true).Result;
             if (accessToken == null)
             {
                 // Handled as not signed in
@@ -1203,7 +1203,7 @@ namespace ElteLix.SecurePullPrint.Service
         public LocationInfoForLocalUi CurrentLocation(string domain, string username)
         {
             Logger.LogVerbose($"[{nameof(JobMetaDataService)}.{nameof(CurrentLocation)}] {username}@{domain}");
-            var currentLocation = _locationManager.GetLocation() ?? new LocationInfo { AutoDetect = true };
+            var currentLocation = _locationManager.GetLocation(LocationManager.LocationDataCacheTimeoutForServices) ?? new LocationInfo { AutoDetect = true };
             var result = new LocationInfoForLocalUi
             {
                 AutoDetect = currentLocation.AutoDetect,

@@ -40,7 +40,7 @@ namespace ElteLix.SecurePullPrint.Service
             return str.ToLowerInvariant();
         }
 
-        public static string TryGetUserReferenceIdFromToken(string jwtTokenString)
+        public static string TryGetUserReferenceIdFromToken(this string jwtTokenString)
         {
             try
             {

@@ -212,11 +212,11 @@ namespace SecurePullPrint.Service.Mac
 			var notifier = _service.NotificationServer;
 			if (string.Equals(status, "Success", StringComparison.Ordinal))
 			{
-				notifier.NotifyJobReadyToRelease(user: user, domain: domain, jobName: jobName);
+				notifier.NotifyJobReadyToRelease(userName: user, domainName: domain, documentName: jobName);
 			}
 			else
 			{
-				notifier.NotifyJobUploadFailed(user: user, domain: domain, jobName: jobName);
+				notifier.NotifyJobUploadFailed(userName: user, domainName: domain, documentName: jobName);
 			}
 			return "accepted\n";
 		}

@@ -47,7 +47,7 @@ namespace SecurePullPrint.Service.Mac
 			}
 			else
 			{
-				bool tty = Syscall.isatty(Syscall.STDIN_FILENO);
+				bool tty = Syscall.isatty(UnixStream.StandardInputFileDescriptor);
 				if (tty)
 				{
 					// Interactive: Log to console (only when started from terminal)

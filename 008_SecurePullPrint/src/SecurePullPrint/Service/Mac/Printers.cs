@@ -11,7 +11,6 @@ using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Service;
 using ElteLix.SecurePullPrint.Service.OsSpecific;
 using ElteLix.SecurePullPrint.Service.Utils;
-using ElteLix.SecurePullPrint.Service.Utils.Hashing;
 
 namespace SecurePullPrint.Service.Mac
 {
@@ -101,6 +100,21 @@ namespace SecurePullPrint.Service.Mac
 			return true;
 		}
 
+		public void InstallPdfDriver()
+		{
+			// The Mac prints PDF through the ippeve description file; installing it is the driver script.
+			InstallDriver();
+		}
+
+		public void ShareQueue()
+		{
+			var queueName = GetInstalledSecurePrintQueueInfo()?.Name;
+			if (queueName != null)
+			{
+				ExecuteLpAdmin($"-p \"{queueName}\" -o printer-is-shared=true");
+			}
+		}
+
 		public bool IsPrintQueueInstalled => GetInstalledSecurePrintQueueInfo() != null;
 
 		public void CreateQueue()
@@ -149,7 +163,7 @@ namespace SecurePullPrint.Service.Mac
 			// deletion does not stop the others.
 			var errors = GetSdpSecurePrinters()
 				.Concat(GetIppSecurePrinters())
-				.Count(printer => NoThrow.Run(() => DeletePrinter(printer.Name), $"Remove Queue {printer.Name}"));
+				.Count(printer => !NoThrow.Run(() => DeletePrinter(printer.Name), $"Remove Queue {printer.Name}"));
 
 			if (errors > 0)
 			{
@@ -329,6 +343,21 @@ namespace SecurePullPrint.Service.Mac
 			CreateOsQueue(printer.OsQueueName, printer.DisplayName, deviceUri, IppEvePpdPath());
 
 			ApplyIppQueueConfiguration(printer);
+		}
+
+		/// <summary>
+		/// A work-from-home printer gets a direct-print queue on the ippeve description file; the
+		/// formats are the printer's own, so nothing is converted for it here.
+		/// </summary>
+		public bool CreateWfhDirectPrintQueue(DirectPrinter printer, string[] supportedFormats)
+		{
+			(printer.OsQueueName, printer.DisplayName) = SanitizeQueueName(printer.QueueName);
+			if (OsQueueExists(printer.OsQueueName))
+			{
+				return false;
+			}
+
+			return CreateOsQueue(printer.OsQueueName, printer.DisplayName, GetDirectPrintDeviceUri(printer), IppEvePpdPath());
 		}
 
 		public void ApplyIppQueueConfiguration(DirectPrinter printer)

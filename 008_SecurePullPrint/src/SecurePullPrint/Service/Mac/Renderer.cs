@@ -27,7 +27,7 @@ namespace SecurePullPrint.Service.Mac
 
 		public Renderer()
 		{
-			this.branding = new Lazy<string>(() => BrandingHelper.ProductBrand);
+			this.branding = new Lazy<string>(() => ElteLix.SecurePullPrint.Service.BrandingHelper.ProductBrand);
 			this.templateManager = new Lazy<TemplateManager>(() => new TemplateManager(Path.Combine(KeyValueStorage.ApplicationDataPath, "SpoolerService", "PrintTemplates")));
 		}
 

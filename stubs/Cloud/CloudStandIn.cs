@@ -1,0 +1,134 @@
+// Stand-in for the print cloud the service talks to, which cannot be had here. On 127.0.0.1 at one
+// port it serves:
+//   /api/      the print cloud REST API (ISecurePrintCloudService; PublicApis "PrintScoutSrApi"),
+//              hosted with the service's own WebServiceHostSlim; /api/locations answers
+//              If-Modified-Since with 304 as the cloud does;
+//   /health/   cloud health (state/useSecurePrintFailover?customerId=);
+//   /identity/ the identity server's token endpoint (PublicApis "identity-sts").
+// It keeps what it is sent in memory and answers from it.
+using System;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using ElteLix.SecurePullPrint.Service.WebHostSlim;
+using Newtonsoft.Json;
+
+namespace SecurePullPrint.Stubs.Cloud
+{
+    public sealed class CloudStandIn : IDisposable
+    {
+        private readonly WebServiceHostSlim _apiHost;
+        private readonly WebServiceHostSlim _healthHost;
+        private HttpListener _rawListener;
+
+        public CloudStandIn(int port, string customerId = null)
+        {
+            Port = port;
+            Identity = new IdentityStandIn();
+            Cloud = new SecurePrintCloud(Identity, customerId);
+            Health = new CloudHealth();
+            _apiHost = new WebServiceHostSlim(Cloud, ApiUri);
+            _healthHost = new WebServiceHostSlim(Health, HealthUri);
+        }
+
+        public int Port { get; }
+        public Uri ApiUri => new Uri($"http://127.0.0.1:{Port}/api/");
+        public Uri HealthUri => new Uri($"http://127.0.0.1:{Port}/health/");
+        public Uri IdentityUri => new Uri($"http://127.0.0.1:{Port}/identity/");
+
+        public SecurePrintCloud Cloud { get; }
+        public CloudHealth Health { get; }
+        public IdentityStandIn Identity { get; }
+
+        public void Start()
+        {
+            _apiHost.Open();
+            _healthHost.Open();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(IdentityUri.ToString());
+            listener.Prefixes.Add(new Uri(ApiUri, "locations/").ToString());
+            listener.Start();
+            _rawListener = listener;
+            Task.Run(() => Serve(listener));
+        }
+
+        public void Stop()
+        {
+            _apiHost.Close();
+            _healthHost.Close();
+            var listener = _rawListener;
+            _rawListener = null;
+            try
+            {
+                listener?.Stop();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        public void Dispose() => Stop();
+
+        private void Serve(HttpListener listener)
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        var path = context.Request.Url.AbsolutePath;
+                        if (path.StartsWith(IdentityUri.AbsolutePath))
+                            Identity.Handle(context, path.Substring(IdentityUri.AbsolutePath.Length));
+                        else
+                            ServeLocations(context, path.Substring(ApiUri.AbsolutePath.Length).TrimEnd('/'));
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.Abort();
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// locations and locations/configurations: 304 when If-Modified-Since is not older than the
+        /// resource's DateUpdated, else the resource.
+        /// </summary>
+        private void ServeLocations(HttpListenerContext context, string path)
+        {
+            var response = context.Response;
+            object resource = path == "locations" ? Cloud.Locations : path == "locations/configurations" ? (object)Cloud.LocationConfigurations : null;
+            var dateUpdated = (resource as Evritro.Mps.SecurePullPrint.Interfaces.IDateUpdated)?.DateUpdated;
+            if (resource == null || context.Request.HttpMethod != "GET" || Cloud.Authenticate(context.Request.Url, context.Request.Headers) == null)
+            {
+                response.StatusCode = resource == null ? 404 : 401;
+            }
+            else if (DateTime.TryParse(context.Request.Headers["If-Modified-Since"], null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var since)
+                     && DateTime.TryParse(dateUpdated, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var updated)
+                     && updated <= since.AddSeconds(1))
+            {
+                response.StatusCode = 304;
+            }
+            else
+            {
+                var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(resource));
+                response.ContentType = "application/json; charset=utf-8";
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+
+            response.Close();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in for the print cloud: starts CloudStandIn on 127.0.0.1 at the port given on the command line.
+using System;
+using System.Threading;
+
+namespace SecurePullPrint.Stubs.Cloud
+{
+    public static class Program
+    {
+        /// <summary>
+        /// CloudStandIn [port] [customerId] — serves until Enter (or end of input, then until killed).
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            var port = args.Length > 0 ? int.Parse(args[0]) : 8780;
+            using (var cloud = new CloudStandIn(port, args.Length > 1 ? args[1] : null))
+            {
+                cloud.Start();
+                Console.WriteLine("PublicApis PrintScoutSrApi = " + cloud.ApiUri);
+                Console.WriteLine("Cloud health              = " + cloud.HealthUri);
+                Console.WriteLine("PublicApis identity-sts   = " + cloud.IdentityUri);
+                if (Console.ReadLine() == null)
+                {
+                    Thread.Sleep(Timeout.Infinite);
+                }
+            }
+
+            return 0;
+        }
+    }
+}
