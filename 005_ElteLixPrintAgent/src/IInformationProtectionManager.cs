@@ -1,4 +1,5 @@
 using ElteLix.PrintAgent.Contracts;
+using AgentSettings = ElteLix.PrintAgent.Contracts.AgentSettings;
 
 namespace ElteLix.PrintAgent
 {

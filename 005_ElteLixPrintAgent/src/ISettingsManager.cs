@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using ElteLix.PrintAgent.Contracts;
+using AgentSettings = ElteLix.PrintAgent.Contracts.AgentSettings;
 using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.PrintAgent

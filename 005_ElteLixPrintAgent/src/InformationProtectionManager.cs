@@ -187,7 +187,7 @@ namespace ElteLix.PrintAgent
                 {
                     // A failed fetch logs and returns null without caching, so the next call tries
                     // again; a successful one is cached for an hour.
-                    regionsResult = _securePrintServiceClient.GetDataPrivacyRegions(suppressExceptions: false);
+                    regionsResult = _securePrintServiceClient.GetDataPrivacyRegions(refresh: false);
                     _memCache.Add(cacheKey, regionsResult, MemCache.PolicyOneHour);
                 }
                 catch (Exception exception)

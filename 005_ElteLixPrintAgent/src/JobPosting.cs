@@ -8,6 +8,9 @@ using static ElteLix.PrintAgent.Communication.Channels;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 using ElteLix.PrintAgent.Logging;
+using ElteLix.PrintAgent.Offline;
+using ElteLix.SecurePullPrint.Service.Communication;
+using LocalUserAssociation = ElteLix.SecurePullPrint.Service.LocalUserAssociation;
 
 namespace ElteLix.PrintAgent
 {
@@ -81,7 +84,7 @@ namespace ElteLix.PrintAgent
 		{
 			// Posting is skipped only when settings are loaded and ask for a state other than
 			// Started. Before settings load, jobs are still posted.
-			if (SettingsManager.Instance.SettingsLoaded && SettingsManager.Instance.Settings.DesiredAgentState != AgentState.Started)
+			if (SettingsManager.Instance.SettingsLoaded && SettingsManager.Instance.Settings.DesiredAgentState != DesiredAgentState.Enabled)
 				return;
 			if (LocalConfig.Current.IsBlueprintServerlessOperatingMode())
 				PostJobBatchToBlueprint(jobs);

@@ -154,7 +154,7 @@ namespace ElteLix.PrintAgent
 				}
 				else
 				{
-					if (p.PropertyType.Namespace.StartsWith("Evritro"))
+					if (p.PropertyType.Namespace.StartsWith("ElteLix"))
 					{
 						Trim(v, pname, recursionTtl - 1);
 					}

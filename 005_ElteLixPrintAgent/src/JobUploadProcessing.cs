@@ -13,6 +13,7 @@ using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 using Timer = System.Timers.Timer;
 using Newtonsoft.Json;
+using static ElteLix.SecurePullPrint.Core.DateTimeExtension;
 
 namespace ElteLix.PrintAgent
 {

@@ -7,7 +7,8 @@ using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using ElteLix.PrintAgent.Communication;
-using ElteLix.PrintAgent.Communication.Channels;
+using static ElteLix.PrintAgent.Communication.Channels;
+using ElteLix.SecurePullPrint.Service.Communication;
 using ElteLix.PrintAgent.Contracts;
 using AgentSettings = ElteLix.PrintAgent.Contracts.AgentSettings;
 using ElteLix.PrintAgent.Logging;
@@ -22,6 +23,10 @@ namespace ElteLix.PrintAgent
             PrintTrackerSettings = 2,
             NormalizerSettings = 3,
             PolicySettings = 10,
+            // The sections JobSender writes to settings.xml
+            PrinterSettings = PrintTrackerSettings,
+            CatalogSettings = BaseSettings,
+            InformationProtection = 20,
         }
 
         public event EventHandler SettingsChanged;
@@ -36,6 +41,7 @@ namespace ElteLix.PrintAgent
                 case SettingType.PrintTrackerSettings: return cache.PrintTrackerSettings;
                 case SettingType.NormalizerSettings: return cache.NormalizerSettings;
                 case SettingType.PolicySettings: return cache.PolicySettings;
+                case SettingType.InformationProtection: return new XElement("InformationProtection", (cache.SettingsFromBeacon.InformationProtection?.Fields ?? new AgentSettings.ProtectionField[0]).Select(f => new XElement("Field", new XAttribute("Name", f.Field ?? ""), new XAttribute("Type", f.Type)))).ToString();
                 default: throw new InvalidOperationException("Unknown Setting type:" + settingType.ToString());
             }
         }

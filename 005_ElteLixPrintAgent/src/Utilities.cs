@@ -15,6 +15,20 @@ namespace ElteLix.PrintAgent
         /// </summary>
         public static bool MacOS => ElteLix.SecurePullPrint.Core.Utilities.MacOS;
 
+        /// <summary>
+        /// JobSender runs once and exits, so work it starts is done before it returns rather than
+        /// left on the thread pool.
+        /// </summary>
+        public static bool JobProcessorLongRunning => false;
+
+        /// <summary>
+        /// The machine's DNS domain (empty when it has none), since dsquery is not available.
+        /// </summary>
+        public static string GetMacOsDomainName()
+        {
+            return System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+        }
+
         public static string PathCombine(params string[] paths)
         {
             return Path.Combine(paths);

@@ -18,6 +18,8 @@ namespace SecurePullPrint.Stubs.Cloud
                 Console.WriteLine("PublicApis PrintScoutSrApi = " + cloud.ApiUri);
                 Console.WriteLine("Cloud health              = " + cloud.HealthUri);
                 Console.WriteLine("PublicApis identity-sts   = " + cloud.IdentityUri);
+                using var connector = new CloudConnectorEndpoint($"ws://127.0.0.1:{port + 1}/connector");
+                connector.Start(); Console.WriteLine("PublicApis CloudConnector = ws://127.0.0.1:" + (port + 1) + "/connector");
                 if (Console.ReadLine() == null)
                 {
                     Thread.Sleep(Timeout.Infinite);

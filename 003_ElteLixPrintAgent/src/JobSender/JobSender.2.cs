@@ -3,11 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using AppKit;
 using Foundation;
-using ElteLix.Core;
 using ElteLix.Library;
 using ElteLix.PrintAgent.Registration;
 using System.Runtime.CompilerServices;
 using ElteLix.PrintAgent.AgentStatus;
+using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
 
 namespace ElteLix.PrintAgent.JobSender
@@ -107,7 +107,7 @@ namespace ElteLix.PrintAgent.JobSender
                 // always before the job itself.
                 if (!job.FromSystemUser)
                 {
-                    JobPosting.PostUserAssociationToSecurePrintService(job, infoProtection);
+                    JobPosting.PostUserAssociationToSecurePrintService(job);
                 }
                 JobPosting.PostJobToSecurePrintService(job);
                 return;

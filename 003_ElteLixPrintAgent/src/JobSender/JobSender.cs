@@ -8,13 +8,9 @@ using CoreGraphics;
 using Foundation;
 using AppKit;
 using ObjCRuntime;
-using ElteLix.Beacon.Methods;
 using System.Xml.Serialization;
-using Mono.Posix;
 using Mono.Unix.Native;
 using ElteLix.Library;
-using ElteLix.LibraryCore;
-using ElteLix.PrintAgent.Interop;
 
 namespace ElteLix.PrintAgent.JobSender
 {
@@ -98,13 +94,13 @@ namespace ElteLix.PrintAgent.JobSender
             SettingsManager.Instance.SettingsChanged += (sender, e) => 
             {
                 Log.ReportInfo("[MainClass] SettingsChanged detected");
-                JobSender.UpdateLoggingLevel(asynchronous: true);
+                JobSender.UpdateLoggingLevel(postNotification: true);
                 JobSender.ConfigurateSpoolerService();
 			};
 
             // Register actions
             SettingsManager.Instance.RegisterAction(new UninstallAction());
-            SettingsManager.Instance.RegisterAction(new AgentStatus.RemoteLogTransferAction(eventGenerator:null));
+            SettingsManager.Instance.RegisterAction(new AgentStatus.RemoteLogTransferAction(lifetimeEvents:null));
         }
     }
 

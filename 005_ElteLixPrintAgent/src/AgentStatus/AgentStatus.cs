@@ -49,8 +49,8 @@ namespace ElteLix.PrintAgent.AgentStatus
                 // True only when the "Keys" component is present, settings are loaded and Secure
                 // Pull Print is enabled in them.
                 agent.SecurePullPrint = agent.Components.Any(x => x.Name == "Keys")
-                && PrintAgent.AgentSettings.SettingsManager.Instance.SettingsLoaded
-                && PrintAgent.AgentSettings.SettingsManager.Instance.Settings?.SecurePullPrint?.Enabled == true;
+                && SettingsManager.Instance.SettingsLoaded
+                && SettingsManager.Instance.Settings?.SecurePullPrint?.Enabled == true;
             }
 
             var identity = AgentIdentity.Current;
@@ -175,8 +175,8 @@ namespace ElteLix.PrintAgent.AgentStatus
             var faulted = 0;
             string status = null;
 
-            if (PrintAgent.AgentSettings.SettingsManager.Instance.SettingsLoaded &&
-                PrintAgent.AgentSettings.SettingsManager.Instance.Settings.DesiredAgentState == Contracts.AgentSettings.DesiredAgentState.Disabled)
+            if (SettingsManager.Instance.SettingsLoaded &&
+                SettingsManager.Instance.Settings.DesiredAgentState == Contracts.AgentSettings.DesiredAgentState.Disabled)
             {
                 return "Disabled";
             }

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using ElteLix.PrintAgent.Contracts;
+using LocalUserAssociation = ElteLix.SecurePullPrint.Service.LocalUserAssociation;
 
 namespace ElteLix.PrintAgent.Communication
 {

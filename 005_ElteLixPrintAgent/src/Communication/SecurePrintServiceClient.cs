@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Logging;
-using ElteLix.PrintAgent.AgentSettings;
+using LocalUserAssociation = ElteLix.SecurePullPrint.Service.LocalUserAssociation;
 using Newtonsoft.Json;
 using System.Threading;
 using System.Text;

@@ -5,7 +5,7 @@ using ElteLix.PrintAgent.Logging;
 
 namespace ElteLix.PrintAgent.Communication
 {
-    public class WebProxyProvider : IWebProxyProvider
+    public class WebProxyProvider : IWebProxyProvider, ElteLix.SecurePullPrint.Service.Communication.IWebProxyProvider
     {
         private readonly WebProxy _webProxy;
         private readonly bool _proxyBypassEnabled;

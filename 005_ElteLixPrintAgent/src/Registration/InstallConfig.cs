@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using ElteLix.PrintAgent.Communication;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Logging;
+using CustomerKey = ElteLix.SecurePullPrint.Service.CustomerKey;
 
 namespace ElteLix.PrintAgent.Registration
 {

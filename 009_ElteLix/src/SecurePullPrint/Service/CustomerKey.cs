@@ -24,6 +24,11 @@ namespace ElteLix.SecurePullPrint.Service
 		public bool IsRegistered = false;
 		[DataMember(IsRequired = false)]
 		public string SitePassword = null;
+		/// <summary>
+		/// "SitePassword" when the install config values are encrypted with the site password.
+		/// </summary>
+		[DataMember(IsRequired = false)]
+		public string CustomerSecretsEncryptionMethod = null;
 	}
 
 	/// <summary>

@@ -1,8 +1,6 @@
-using ElteLix.SecurePullPrint.Common;
 using Evritro.Mps.SecurePullPrint.Interfaces;
 using System;
 using System.Collections.Generic;
-using System.DirectoryServices;
 
 namespace ElteLix.SecurePullPrint.Service
 {

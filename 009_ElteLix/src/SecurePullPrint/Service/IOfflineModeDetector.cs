@@ -1,4 +1,4 @@
-using ElteLix.SecurePullPrint.Common;
+using ElteLix.SecurePullPrint.Core.Common;
 
 namespace ElteLix.SecurePullPrint.Service
 {

@@ -662,7 +662,7 @@ namespace ElteLix.SecurePullPrint.Service
                 }
 
                 // a driver queue with a vendor print driver is skipped where such drivers are not supported
-                if (directPrinter.DriverId is not null and not Guid.Empty && 
+                if ((directPrinter.DriverId ?? Guid.Empty) != Guid.Empty && 
                     directPrinter.QueueType == DirectPrinterQueueType.SpoolWin)
                 {
                     var skipReason = !Utilities.IsWindowsOnArm64 ? 
@@ -711,7 +711,7 @@ namespace ElteLix.SecurePullPrint.Service
             if (configuration == null)
             {
                 Logger.Log("[QueueManager.PrepareDriverAndQueueConfig] Refreshing Driver Cache");
-                driver = DriverManager.GetCloudDriverInfo(directPrinter.DriverId, refreshCache: true);
+                driver = DriverManager.GetCloudDriverInfo(directPrinter.DriverId, refresh: true);
                 configuration = driver?.Configurations?.FirstOrDefault(x => x.Id == directPrinter.ConfigurationId);
             }
 

@@ -5,15 +5,9 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using ElteLix.SecurePullPrint.Service.Communication;
-using ElteLix.SecurePullPrint.Service.CloudConnector;
-using ElteLix.SecurePullPrint.Service.Card;
 using ElteLix.SecurePullPrint.Service.LocalNetworkInfoProvider;
 using ElteLix.SecurePullPrint.Service.OpenId;
 using ElteLix.SecurePullPrint.Service.OsSpecific;
-using ElteLix.SecurePullPrint.Service.PrintScout;
-using ElteLix.SecurePullPrint.Service.PrintScout.Notification;
-using ElteLix.SecurePullPrint.Service.PrintScout.UserLockScreen;
-using ElteLix.SecurePullPrint.Service.QueueManager;
 using ElteLix.SecurePullPrint.Service.Utils;
 using Evritro.Mps.SecurePullPrint.Interfaces;
 using ElteLix.AssetManagement;
@@ -21,8 +15,6 @@ using ElteLix.PrintScout.Common;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Localization;
 using ElteLix.SecurePullPrint.Localization.PrintScout;
-using ElteLix.SecurePullPrint.Service.LocalDatabase;
-using ElteLix.SecurePullPrint.Service.Renderer;
 
 namespace ElteLix.SecurePullPrint.Service
 {
@@ -684,7 +676,7 @@ namespace ElteLix.SecurePullPrint.Service
 			
 			// Queues are rebuilt in order: users first without keeping existing queues, then the
 			// driver cache, then queue sync.
-			_desktopUserManager.Refresh(retainExistingQueues: false);
+			_desktopUserManager.Refresh(dontThrow: false);
 
 			_queueManager.DriverManager.RefreshDriverInfoCache();
 

@@ -1,0 +1,7 @@
+namespace ElteLix.PrintAgent.Contracts
+{
+    public class AgentAction
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public class ApplicationTracking
+    {
+        public ApplicationInjection Injection { get; set; }
+
+        public DocumentNameMappings DocumentNameMappings { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public enum DesiredAgentState
+    {
+        Enabled = 0,
+        Disabled,
+        Uninstalled,
+    }
+}

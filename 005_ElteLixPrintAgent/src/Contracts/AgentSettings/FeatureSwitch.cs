@@ -1,0 +1,12 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public class FeatureSwitch
+    {
+        public bool Enabled { get; set; }
+
+        public override string ToString()
+        {
+            return "Enabled=" + Enabled;
+        }
+    }
+}

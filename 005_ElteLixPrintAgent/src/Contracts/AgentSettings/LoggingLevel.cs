@@ -1,0 +1,9 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public enum LoggingLevel
+    {
+        Error = 0,
+        Debug,
+        Trace,
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public class PageCounting
+    {
+        public PageCountSourceGlobal PageCountSourceGlobal { get; set; }
+
+        public DriverOverrides DriverOverrides { get; set; } = new DriverOverrides();
+    }
+}

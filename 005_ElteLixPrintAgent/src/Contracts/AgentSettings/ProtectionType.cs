@@ -1,0 +1,9 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public enum ProtectionType
+    {
+        None = 0,
+        Hashed,
+        Omitted,
+    }
+}

@@ -1,0 +1,10 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public class RemoteDiagnosticsControl
+    {
+        /// <summary>
+        /// Null leaves the logging level unchanged.
+        /// </summary>
+        public LoggingLevel? ServiceLoggingLevel { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElteLix.PrintAgent.Contracts.AgentSettings
+{
+    public class Workstation
+    {
+        public Injection Injection { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElteLix.PrintAgent.Contracts
+{
+    public class Application
+    {
+        public string Name { get; set; }
+    }
+}
