@@ -20,6 +20,8 @@ namespace SecurePullPrint.Stubs.Cloud
                 Console.WriteLine("PublicApis identity-sts   = " + cloud.IdentityUri);
                 using var connector = new CloudConnectorEndpoint($"ws://127.0.0.1:{port + 1}/connector");
                 connector.Start(); Console.WriteLine("PublicApis CloudConnector = ws://127.0.0.1:" + (port + 1) + "/connector");
+                using var beacon = new BeaconStandIn(port);
+                beacon.Start(); Console.WriteLine("Beacon ServerUrl          = " + beacon.ServerUri + " (InstallConfig.ini: GET installconfig)");
                 if (Console.ReadLine() == null)
                 {
                     Thread.Sleep(Timeout.Infinite);

@@ -74,6 +74,8 @@ namespace ElteLix.PrintAgent
 			var settingsPath = storageType == StorageType.Roamed ? MainSettingsFile : VolatileSettingsFile;
 			lock (settings)
 			{
+				// plist-cil's Add throws on an existing key, so a changed value replaces the old one.
+				settings.Remove(key);
 				settings.Add(key, value);
 				Save(settings, settingsPath);
 			}

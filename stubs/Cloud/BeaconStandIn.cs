@@ -1,0 +1,250 @@
+// Stand-in for the Beacon server the print agent (JobSender) talks to, which cannot be had here.
+// On 127.0.0.1 under /beacon/ it serves the routes of the agent's IBeaconService (settings with
+// If-Modified-Since, agent reports with the action to take, job posts, enrolment, public APIs)
+// and installconfig, which issues a customer key and answers the InstallConfig.ini an installer
+// would write for it. It keeps what it is sent in memory and answers from it.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using ElteLix.PrintAgent;
+using ElteLix.PrintAgent.Contracts;
+using ElteLix.PrintAgent.Contracts.AgentSettings;
+using Newtonsoft.Json;
+using CustomerKey = ElteLix.SecurePullPrint.Service.CustomerKey;
+
+namespace SecurePullPrint.Stubs.Cloud
+{
+    public sealed class BeaconStandIn : IDisposable
+    {
+        private readonly ConcurrentDictionary<string, CustomerKey> _issued = new ConcurrentDictionary<string, CustomerKey>();
+        private HttpListener _listener;
+
+        public BeaconStandIn(int port)
+        {
+            Port = port;
+            Settings = new Settings
+            {
+                SchemaVersion = "1.0",
+                DateSettingsUpdated = DateTime.UtcNow.AddSeconds(-1),
+                JobTracking = new JobTracking(),
+                SNMP = new Snmp { Enabled = false, Port = 161, Communities = new[] { "public" } },
+            };
+            PublicApis = new[]
+            {
+                new PublicApi { Name = "PrintScoutSrApi", Endpoint = $"http://127.0.0.1:{port}/api/" },
+                new PublicApi { Name = "identity-sts", Endpoint = $"http://127.0.0.1:{port}/identity/" },
+            };
+        }
+
+        public int Port { get; }
+
+        /// <summary>
+        /// The agents' ServerUrl.
+        /// </summary>
+        public Uri ServerUri => new Uri($"http://127.0.0.1:{Port}/beacon/");
+
+        /// <summary>
+        /// What GET printagent/settings answers; change DateSettingsUpdated along with it.
+        /// </summary>
+        public Settings Settings { get; set; }
+
+        public int PreferredProtocolVersion { get; set; } = 1;
+
+        /// <summary>
+        /// The action name the next agent reports are answered with (null for none).
+        /// </summary>
+        public string ReportAction { get; set; }
+
+        public AgentDownload[] Downloads { get; set; }
+
+        /// <summary>
+        /// When set, job posts are refused with 400.
+        /// </summary>
+        public bool RejectJobs { get; set; }
+
+        public PublicApi[] PublicApis { get; set; }
+
+        public ConcurrentQueue<Agent> Agents { get; } = new ConcurrentQueue<Agent>();
+
+        public ConcurrentQueue<Job> Jobs { get; } = new ConcurrentQueue<Job>();
+
+        public ConcurrentQueue<string> Registered { get; } = new ConcurrentQueue<string>();
+
+        public void Start()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(ServerUri.ToString());
+            listener.Start();
+            _listener = listener;
+            Task.Run(() => Serve(listener));
+        }
+
+        public void Dispose()
+        {
+            var listener = _listener;
+            _listener = null;
+            try
+            {
+                listener?.Stop();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Issues a new customer key and returns the InstallConfig.ini that installs an agent with
+        /// it (values encrypted the installer's way, with no site password).
+        /// </summary>
+        public string IssueInstallConfig(string displayName = "Stand-in Customer")
+        {
+            var key = new CustomerKey
+            {
+                Customer = Guid.NewGuid().ToString(),
+                DisplayName = displayName,
+                ConsumerCredentialsKey = Guid.NewGuid().ToString("N"),
+                ConsumerCredentialsSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)),
+            };
+            _issued[key.Customer] = key;
+            string rsaKey;
+            using (var rsa = RSA.Create(2048))
+            {
+                rsaKey = rsa.ToXmlString(true);
+            }
+
+            var ini = new StringBuilder();
+            ini.AppendLine("[InstallConfig]");
+            ini.AppendLine("ConsumerCredentialsKey=" + key.ConsumerCredentialsKey);
+            ini.AppendLine("ConsumerCredentialsSecret=" + key.ConsumerCredentialsSecret);
+            ini.AppendLine("SecurePullPrintSiteKey=" + SecurityUtil.Encrypt(Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), null));
+            ini.AppendLine("SecurePullPrintRsaKey=" + SecurityUtil.Encrypt(rsaKey, null));
+            ini.AppendLine("CustomerDisplayName=" + key.DisplayName);
+            ini.AppendLine("CustomerId=" + key.Customer);
+            ini.AppendLine("ProxyPassword=");
+            ini.AppendLine("ProxyUrl=");
+            ini.AppendLine("ProxyBypassEnabled=false");
+            ini.AppendLine("ProxyUsername=");
+            ini.AppendLine("SecurePrinterName=");
+            ini.AppendLine("ServerUrl=" + ServerUri);
+            ini.AppendLine("EnforceCertificateValidation=false");
+            ini.AppendLine("ServerProtocolVersion=V1");
+            ini.AppendLine("DefaultDataPrivacyRegion=");
+            return ini.ToString();
+        }
+
+        private void Serve(HttpListener listener)
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        Handle(context, context.Request.Url.AbsolutePath.Substring(ServerUri.AbsolutePath.Length).TrimEnd('/'));
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.Abort();
+                    }
+                });
+            }
+        }
+
+        private void Handle(HttpListenerContext context, string path)
+        {
+            var request = context.Request;
+            var response = context.Response;
+            var route = request.HttpMethod + " " + path;
+            var body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
+            switch (route)
+            {
+                case "GET installconfig":
+                    Write(response, IssueInstallConfig(), "text/plain");
+                    return;
+                case "POST printagent/registrations":
+                    var key = JsonConvert.DeserializeObject<CustomerKey>(body);
+                    if (key == null || !_issued.TryGetValue(key.Customer ?? "", out var issued)
+                        || issued.ConsumerCredentialsKey != key.ConsumerCredentialsKey || issued.ConsumerCredentialsSecret != key.ConsumerCredentialsSecret)
+                    {
+                        Close(response, 403);
+                        return;
+                    }
+                    Registered.Enqueue(issued.Customer);
+                    key.IsRegistered = true;
+                    key.DisplayName = issued.DisplayName;
+                    Write(response, JsonConvert.SerializeObject(key));
+                    return;
+                case "GET printagent/settings":
+                    var settings = Settings;
+                    response.Headers["X-EVRITRO-PREFERRED-PROTOCOL-VERSION"] = PreferredProtocolVersion.ToString(CultureInfo.InvariantCulture);
+                    if (DateTime.TryParse(request.Headers["If-Modified-Since"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var since)
+                        && settings.DateSettingsUpdated.ToUniversalTime() < since.AddSeconds(1))
+                    {
+                        Close(response, 304);
+                        return;
+                    }
+                    Write(response, JsonConvert.SerializeObject(settings));
+                    return;
+                case "POST printagent/agents":
+                    Agents.Enqueue(JsonConvert.DeserializeObject<Agent>(body));
+                    Write(response, JsonConvert.SerializeObject(new ReportAgentResponse
+                    {
+                        Action = ReportAction == null ? null : new AgentAction { Name = ReportAction },
+                        Downloads = Downloads,
+                    }));
+                    return;
+                case "POST printagent/jobs":
+                case "POST printagent/jobs/batch":
+                    if (RejectJobs)
+                    {
+                        Close(response, 400);
+                        return;
+                    }
+                    foreach (var job in path.EndsWith("batch") ? JsonConvert.DeserializeObject<Job[]>(body) : new[] { JsonConvert.DeserializeObject<Job>(body) })
+                    {
+                        Jobs.Enqueue(job);
+                    }
+                    response.Headers["X-EVRITRO-SETTINGS-LAST-MODIFIED"] = Settings.DateSettingsUpdated.ToUniversalTime().ToString("R", CultureInfo.InvariantCulture);
+                    Close(response, 200);
+                    return;
+                case "GET printagent/publicapis":
+                    Write(response, JsonConvert.SerializeObject(PublicApis));
+                    return;
+                default:
+                    Close(response, 404);
+                    return;
+            }
+        }
+
+        private static void Write(HttpListenerResponse response, string text, string contentType = "application/json")
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            response.ContentType = contentType + "; charset=utf-8";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+
+        private static void Close(HttpListenerResponse response, int statusCode)
+        {
+            response.StatusCode = statusCode;
+            response.Close();
+        }
+    }
+}
