@@ -35,6 +35,7 @@ namespace SecurePullPrint.Tests.JobSender
             Beacon.Settings.SecurePullPrint = new FeatureSwitch { Enabled = true };
             Beacon.Settings.SNMP.Communities = new[] { "community-" + Guid.NewGuid().ToString("N") };
             Beacon.Start();
+            LocalConfigImpl.KeyValueStorageFactory ??= () => new KeyValueStorage();
             ServiceSecurity.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreatePrintScoutMachinePassword;
             File.Delete(Path.Combine(AppData, "SettingsCache", "Settings.cache"));
             InstallConfig = Beacon.IssueInstallConfig();
@@ -111,10 +112,11 @@ namespace SecurePullPrint.Tests.JobSender
         {
             // A customer the server never issued: the enrolment is refused.
             _f.Install(_f.InstallConfig.Replace(_f.CustomerId, Guid.NewGuid().ToString()));
+            var reports = _f.Beacon.Agents.Count;
             try
             {
                 Assert.Equal(2, JobSenderFixture.Run("-sendHealthReport").ExitCode);
-                Assert.Empty(_f.Beacon.Agents);
+                Assert.Equal(reports, _f.Beacon.Agents.Count);
             }
             finally
             {

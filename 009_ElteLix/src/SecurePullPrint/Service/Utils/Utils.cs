@@ -1,4 +1,8 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using ElteLix.SecurePullPrint.Core;
+using Newtonsoft.Json;
 
 namespace ElteLix.SecurePullPrint.Service.Utils
 {
@@ -23,6 +27,58 @@ namespace ElteLix.SecurePullPrint.Service.Utils
             }
 
             return candidate;
+        }
+
+        /// <summary>
+        /// Reads an object kept as JSON in a file; default (null) when the file is missing. With
+        /// dontThrow a file that cannot be read is logged and also gives default.
+        /// </summary>
+        public static T LoadFromFile<T>(string path, bool dontThrow = false)
+        {
+            try
+            {
+                if (!File.Exists(path))
+                {
+                    return default;
+                }
+                return JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
+            }
+            catch (Exception ex) when (dontThrow)
+            {
+                Logger.LogError("[Utils.LoadFromFile] '{0}' not loaded: {1}", path, ex.Message);
+                return default;
+            }
+        }
+
+        /// <summary>
+        /// Writes an object as JSON to a file, creating its folder. With dontThrow a failure is
+        /// only logged.
+        /// </summary>
+        public static void SaveToFile<T>(string path, T value, bool dontThrow = false)
+        {
+            try
+            {
+                var folder = Path.GetDirectoryName(path);
+                if (!string.IsNullOrEmpty(folder))
+                {
+                    Directory.CreateDirectory(folder);
+                }
+                File.WriteAllText(path, JsonConvert.SerializeObject(value));
+            }
+            catch (Exception ex) when (dontThrow)
+            {
+                Logger.LogError("[Utils.SaveToFile] '{0}' not saved: {1}", path, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// The platform name sent with telemetry: "macOS", "Windows" or "Linux".
+        /// </summary>
+        public static string GetOSPlatform()
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return "macOS";
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return "Windows";
+            return "Linux";
         }
     }
 }
