@@ -19,6 +19,8 @@ using System;
 // The AssemblyPoweredByLabelAttribute is needed to specify branding text for 'Powered by ...' labels
 [assembly: AssemblyPoweredByLabel("Scout License Technology")]
 
+// The attribute classes below repeat 010's, which is the one built copy.
+#if !CORE_ASSEMBLY_ATTRIBUTES
 /// <summary>Base class for custom assembly attributes.</summary>
 [AttributeUsage(AttributeTargets.Assembly)]
 abstract class AssemblyAttribute : Attribute
@@ -125,3 +127,4 @@ sealed class AssemblyPoweredByLabelAttribute : AssemblyAttribute
     {
     }
 }
+#endif
