@@ -18,7 +18,7 @@ namespace ElteLix.SecurePullPrint.Service
 
     internal static class DicionaryExtensions
     {
-        public static T TryGetValue<T>(this IDictionary<string, string> map, string key, T defaultValue = default(T), bool logMissingKey = false)
+        public static T TryGetValue<T>(IDictionary<string, string> map, string key, T defaultValue = default(T), bool logMissingKey = false)
         {
             try
             {

@@ -8,11 +8,8 @@ namespace ElteLix.SecurePullPrint.Service
     /// <summary>
     /// Keeps the identities of users and tells when one is added, removed or validated.
     /// </summary>
-    public interface IUserIdentityManager
+    public interface IUserIdentityManager : IUserIdentityReader
     {
-        AuthenticationType CurrentAuthenticationType { get; }
-
-        UserInfo GetUserInfo(IUser user);
         void SetUserInfo(IUser user, UserInfo userInfo);
         void SetUserPinCreated(IUser user);
         void SetRefreshToken(IUser user, string refreshToken);

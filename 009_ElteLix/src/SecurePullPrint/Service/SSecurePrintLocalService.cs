@@ -261,7 +261,9 @@ namespace ElteLix.SecurePullPrint.Service
         NotReady,
         Installing,
         Configuring,
-        Uninstalling
+        Uninstalling,
+        // the tray status StatusUpdater writes while the cloud cannot be reached
+        Offline
     }
 
     /// <summary>

@@ -169,7 +169,8 @@ namespace Evritro.Mps.SecurePullPrint.Interfaces
             iMFP,
             SR25,
             ETHERNET241,
-            PrintScout
+            PrintScout,
+            PusherLandscape
         }
 
         public enum JobReleaseOutcome

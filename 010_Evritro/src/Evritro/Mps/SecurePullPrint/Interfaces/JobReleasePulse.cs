@@ -28,7 +28,10 @@ namespace Evritro.Mps.SecurePullPrint.Interfaces
             Queued,
             InProgress,
             Success,
-            Error
+            Error,
+            // added after the first four so their numeric values stay as they were
+            Awaiting,
+            Ok
         }
     }
 }

@@ -1,0 +1,192 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
+using ElteLix.SecurePullPrint;
+using ElteLix.SecurePullPrint.Core;
+using ElteLix.SecurePullPrint.JobManager;
+using ElteLix.SecurePullPrint.JobManager.JobStore;
+using ElteLix.SecurePullPrint.Service;
+using ElteLix.SecurePullPrint.Service.BillingAccount;
+using ElteLix.SecurePullPrint.Service.Communication;
+using ElteLix.SecurePullPrint.Service.DeviceDiscovery;
+using ElteLix.SecurePullPrint.Service.OpenId;
+using ElteLix.SecurePullPrint.Service.OsSpecific;
+using ElteLix.SecurePullPrint.Service.Utils;
+using ElteLix.SecurePullPrint.Service.WebHostSlim;
+using Evritro.Mps.SecurePullPrint.Interfaces;
+using Newtonsoft.Json;
+using SecurePullPrint.Tests.Cloud;
+using Xunit;
+using JM = ElteLix.SecurePullPrint.JobManager.JobManager;
+
+namespace SecurePullPrint.Tests.WebApi
+{
+    /// <summary>
+    /// JobMetaDataService with its collaborators behind JobMetaDataServiceHost on a loopback port,
+    /// against the stand-in cloud; the job store events go through JobStoreEventDispatcher.
+    /// </summary>
+    [Collection("Service")]
+    public sealed class JobMetaDataServiceTests : IDisposable
+    {
+        const string Name = "alice", Domain = "CORP";
+        readonly CloudFixture cloud = new CloudFixture();
+        readonly JM jobs;
+        readonly UserIdentityManager identities;
+        readonly JobMetaDataServiceHost host;
+        readonly HttpClient http = new HttpClient();
+        readonly string baseUri;
+
+        public JobMetaDataServiceTests()
+        {
+            ServiceLocator.Register(Fake<IRegistry>.Of((name, args) => name == "get_PrintScoutAppDataPath" ? cloud.Folder : null),
+                Fake<IServices>.Of(), Fake<IUsers>.Of(), Fake<IPrinters>.Of(), Fake<IRenderer>.Of(), Fake<IUserScopeStorage>.Of());
+            Directory.CreateDirectory(Path.Combine(cloud.Folder, "Registration"));
+            using (var customerKey = new MemoryStream())
+            {
+                new DataContractSerializer(typeof(CustomerKey)).WriteObject(customerKey, new CustomerKey { DisplayName = "Contoso Test" });
+                File.WriteAllBytes(Path.Combine(cloud.Folder, "Registration", "CustomerKey.bin"), SecurityUtil.Protect(customerKey.ToArray()));
+            }
+            var key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+            var customer = Guid.Parse(CloudFixture.CustomerId);
+            var coder = new JobCoder(customer, key, null, null);
+            var channel = new ChannelManager<ISecurePrintCloudService>(cloud.StandIn.ApiUri, cloud.Identity, null, false, TimeSpan.FromSeconds(10)).GetChannel();
+            var gateway = new CloudApiGateway(channel, channel, cloud.Identity, Fake<IRegistry>.Of(), coder, () => { });
+            var settings = cloud.NewSettingsManager(gateway);
+            Assert.NotNull(settings.Settings); // fetched once, as the service's start does
+            var offline = Fake<IOfflineModeDetector>.Of();
+            identities = new UserIdentityManager(cloud.Folder, settings, gateway, CloudFixture.NewUserScopeStorage(), cloud.Identity);
+            var oauth = new OAuth2Client(cloud.StandIn.IdentityUri.ToString(), CloudFixture.CustomerId, new ShortLivedHttpClientFactory());
+            var tokens = new UserTokenManager(identities, settings, oauth, gateway, offline, u => { });
+            jobs = new JM(new LocalJobStore(Path.Combine(cloud.Folder, "jobs"), null, customer, key), coder,
+                (id, data, user) => { }, id => throw new NotSupportedException(), url => throw new NotSupportedException());
+            var userFactory = new SppUserFactory();
+            var associations = new UserAssociationManager(gateway, identities, settings, tokens, Fake<IRegistry>.Of(), Fake<IUsers>.Of(), userFactory, Path.Combine(cloud.Folder, "Users.bin"));
+            var releaseActivity = new ReleaseActivityManager(gateway);
+            var policyPrint = new PolicyPrint(gateway);
+            var delegates = new DelegatePrintManager(settings, gateway, tokens, identities, u => null, false);
+            var billing = new BillingAccountManager(settings, gateway, tokens);
+            var notifications = new NotificationServer();
+            new JobStoreEventDispatcher(jobs, gateway, notifications, JobReporter.Instance, settings, offline, releaseActivity, associations, tokens, policyPrint, delegates, billing);
+            var service = new JobMetaDataService(jobs, gateway, notifications,
+                new DeviceManager(CancellationToken.None, gateway, new SnmpV3ConfigurationsProvider(false, Path.Combine(cloud.Folder, "snmp"))), settings, userFactory,
+                associations, identities, tokens, coder, oauth, releaseActivity, offline, cloud.Identity, new RemoteUserValidator(), policyPrint,
+                Fake<IDataPrivacyManager>.Of(), delegates, Fake<IQueueManager>.Of(), Fake<ILocationManager>.Of(), Fake<IOperationManager>.Of(),
+                billing, Fake<ITelemetry>.Of(), Fake<ISsoHelperClient>.Of());
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            baseUri = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/SecurePrintService/";
+            probe.Stop();
+            host = new JobMetaDataServiceHost(service, new Uri(baseUri));
+            host.Start();
+        }
+
+        public void Dispose()
+        {
+            host.Dispose();
+            cloud.Dispose();
+        }
+
+        HttpResponseMessage Send(HttpMethod method, string path, string body = null, bool session = false)
+        {
+            var request = new HttpRequestMessage(method, baseUri + path);
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            if (session) request.Headers.TryAddWithoutValidation("Authorization", SppSessionPrincipal.CachePrincipal(Name, Domain).ToAuthorization());
+            return http.Send(request);
+        }
+
+        string Get(string path, bool session = false) => Call(HttpMethod.Get, path, null, session);
+
+        string Call(HttpMethod method, string path, string body = null, bool session = false)
+        {
+            var response = Send(method, path, body, session);
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
+            return text;
+        }
+
+        /// <summary>
+        /// The agent's association (POST AssociateUser) registers the directory user with the cloud.
+        /// </summary>
+        string AssociateUser()
+        {
+            var association = new LocalUserAssociation { UserName = Name, DomainName = Domain, ReportedUserName = Name, ReportedDomainName = Domain };
+            Call(HttpMethod.Post, "AssociateUser", JsonConvert.SerializeObject(association));
+            return identities.GetUserInfo(new User { Name = Name, Domain = Domain })?.Id;
+        }
+
+        Guid PostJob(string userId)
+        {
+            var id = Guid.NewGuid();
+            var meta = JsonConvert.SerializeObject(new { Identifier = id, DocumentName = "Budget.xlsx", SubmittedTime = DateTime.UtcNow, User = new { Id = userId, Name, Domain } });
+            Call(HttpMethod.Post, $"JobMetaData/{id}", meta);
+            var raw = Path.Combine(cloud.Folder, id + ".raw");
+            File.WriteAllText(raw, "\x1B%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "E" + id + "\f\x1B" + "E\x1B%-12345X", Encoding.Latin1);
+            var added = new ManualResetEventSlim();
+            jobs.JobAdded += (s, e) => { if (e.Job.Identifier == id) added.Set(); };
+            Call(HttpMethod.Post, $"JobRawData/{id}", JsonConvert.SerializeObject(new { Owner = Name, DocumentName = "Budget.xlsx", RawDataFilename = raw }));
+            Assert.True(added.Wait(TimeSpan.FromSeconds(30)));
+            return id;
+        }
+
+        [Fact]
+        public void AnonymousRoutesAnswer()
+        {
+            Assert.Equal("OK", JsonConvert.DeserializeObject<string>(Get("Ping")));
+            Assert.Equal("Contoso Test", JsonConvert.DeserializeObject<LocalServiceState>(Get("LocalServiceState")).Customer);
+            Assert.NotNull(JsonConvert.DeserializeObject<FeatureFlagsForLocalUi>(Get("FeatureFlags")));
+            Assert.Equal(AuthenticationProvider.Internal, JsonConvert.DeserializeObject<CustomerSettings>(Get("CustomerSettings")).SecureReleaseSettings.AuthenticationProvider);
+            Assert.Equal(0, JsonConvert.DeserializeObject<int>(Get("JobCount")));
+        }
+
+        [Fact]
+        public void AssociatedUserGetsJobsListedCountedDeletedAndLoginEmail()
+        {
+            var userId = AssociateUser();
+            Assert.NotNull(userId);
+            Assert.True(cloud.StandIn.Cloud.Users.ContainsKey(userId));
+            // What the print agent's SecurePrintServiceClient.GetOpenIdLoginEmail asks: a JSON string (AD users have none).
+            Assert.Null(JsonConvert.DeserializeObject<string>(Get($"Users/{Domain}/{Name}/OpenIdLoginEmail")));
+
+            var id = PostJob(userId);
+            Assert.Equal(1, JsonConvert.DeserializeObject<int>(Get("JobCount")));
+            Assert.NotEqual("Budget.xlsx", cloud.StandIn.Cloud.Jobs[id].DocumentName);
+
+            Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Get, $"Jobs/{Domain}/{Name}").StatusCode);
+            var listed = Assert.Single(JsonConvert.DeserializeObject<JobForLocalUi[]>(Get($"Jobs/{Domain}/{Name}", session: true)));
+            Assert.Equal((id, "Budget.xlsx"), (listed.Identifier, listed.DocumentName));
+
+            Call(HttpMethod.Delete, $"Jobs/{Domain}/{Name}/{id}", session: true);
+            Assert.Equal(0, JsonConvert.DeserializeObject<int>(Get("JobCount")));
+            Assert.Empty(JsonConvert.DeserializeObject<JobForLocalUi[]>(Get($"Jobs/{Domain}/{Name}", session: true)));
+        }
+
+        [Fact]
+        public void ReleasedJobIsReportedInAnEncryptedJobUploadFile()
+        {
+            var id = PostJob(AssociateUser());
+            var released = new ManualResetEventSlim();
+            jobs.JobReleased += (s, e) => released.Set();
+            jobs.ReleaseJob(Guid.NewGuid(), new ElteLix.SecurePullPrint.JobManager.JobReleaseRequest.Job { JobId = id }, "ipp://127.0.0.1:631/printers/TestPrinter", true);
+            Assert.True(released.Wait(TimeSpan.FromSeconds(60)));
+
+            var file = Path.Combine(Settings.AppDataFolder, "JobUpload", id.ToString());
+            for (var i = 0; i < 50 && !File.Exists(file); i++) Thread.Sleep(100);
+            var content = File.ReadAllBytes(file);
+            File.Delete(file);
+            Assert.DoesNotContain("TestPrinter", Encoding.Latin1.GetString(content));
+            string json = null;
+            SecurityUtil.MachineDecrypt(new MemoryStream(content), plain => json = new StreamReader(plain).ReadToEnd());
+            var report = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(json);
+            Assert.Equal(("ipp://127.0.0.1:631/printers/TestPrinter", "Normal"), ((string)report["PrinterAddress"], (string)report["TransactionType"]));
+            Assert.Contains("Budget.xlsx", (string)report["JobMetaData"]);
+            Assert.Contains(cloud.StandIn.Cloud.ReleaseStatusUpdates, u => u != null);
+        }
+    }
+}
