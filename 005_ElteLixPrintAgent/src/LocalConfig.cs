@@ -246,7 +246,9 @@ namespace ElteLix.PrintAgent
 
         private string Read(string key)
         {
-            return Storage.ReadString(StorageType.Main, key);
+            // The installer writes settings it leaves unset as empty strings; they read as null.
+            var value = Storage.ReadString(StorageType.Main, key);
+            return string.IsNullOrEmpty(value) ? null : value;
         }
 
         private void Write(string key, string value)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using ElteLix.Library;
 using Newtonsoft.Json;
 
@@ -62,14 +63,19 @@ namespace ElteLix.PrintAgent
             return JsonConvert.DeserializeObject<T>(json);
         }
 
+        /// <summary>
+        /// Reads a file JsonWriteToFile wrote protected (the settings cache, which the service reads too).
+        /// </summary>
         public static T JsonReadFromFile<T>(string fileName)
         {
-            return JsonDeserialize<T>(File.ReadAllText(fileName));
+            return JsonDeserialize<T>(Encoding.UTF8.GetString(SecurityUtil.Unprotect(File.ReadAllBytes(fileName))));
         }
 
-        public static void JsonWriteToFile<T>(string fileName, T value, bool indented)
+        public static void JsonWriteToFile<T>(string fileName, T value, bool protect)
         {
-            File.WriteAllText(fileName, JsonConvert.SerializeObject(value, indented ? Formatting.Indented : Formatting.None));
+            var json = JsonConvert.SerializeObject(value, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            if (protect) File.WriteAllBytes(fileName, SecurityUtil.Protect(Encoding.UTF8.GetBytes(json)));
+            else File.WriteAllText(fileName, json);
         }
 
         /// <summary>

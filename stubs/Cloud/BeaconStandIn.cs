@@ -33,6 +33,7 @@ namespace SecurePullPrint.Stubs.Cloud
                 SchemaVersion = "1.0",
                 DateSettingsUpdated = DateTime.UtcNow.AddSeconds(-1),
                 JobTracking = new JobTracking(),
+                SecurePullPrint = new FeatureSwitch { Enabled = true },
                 SNMP = new Snmp { Enabled = false, Port = 161, Communities = new[] { "public" } },
             };
             PublicApis = new[]

@@ -130,7 +130,7 @@ namespace SecurePullPrint.Tests.JobSender
             Assert.Equal(0, JobSenderFixture.Run("-fetchSettings").ExitCode);
 
             Assert.Contains(_f.CustomerId, _f.Beacon.Registered);
-            var cached = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(Path.Combine(JobSenderFixture.AppData, "SettingsCache", "Settings.cache")));
+            var cached = JsonConvert.DeserializeObject<Settings>(ServiceSecurity.Unprotect(Convert.ToBase64String(File.ReadAllBytes(Path.Combine(JobSenderFixture.AppData, "SettingsCache", "Settings.cache")))));
             Assert.Equal(_f.Beacon.Settings.SNMP.Communities, cached.SNMP.Communities);
             var xml = System.Xml.Linq.XElement.Load(Path.Combine(JobSenderFixture.AppData, "settings.xml"));
             Assert.Equal(new[] { "PrinterSettings", "CatalogSettings", "InformationProtection" }, xml.Elements().Select(e => e.Name.LocalName));

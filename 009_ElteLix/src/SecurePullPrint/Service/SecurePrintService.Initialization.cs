@@ -61,6 +61,8 @@ namespace ElteLix.SecurePullPrint.Service
 				var featureFlagsProvider = new FeatureFlagsProvider(LocalConfig.Current.SettingsCachePath, registry);
 				SettingsManager = new SettingsManager(_cloudApiGateway, featureFlagsProvider, CoreConfiguration.SettingsCacheFolder);
 				SettingsManager.SettingsChanged += SettingsManager_SettingsChanged;
+				// The first read fetches the customer settings when none are cached yet; the job store needs them.
+				_ = SettingsManager.Settings;
 
 				_localNetworkInfoProvider = new NetworkInterfaceInfoProvider();
 				var cloudHealthUri = registry.PublicApis.TryGetValue("CloudHealthApi", out var cloudHealthApi) ? new Uri(cloudHealthApi) : cloudUri;
@@ -75,7 +77,7 @@ namespace ElteLix.SecurePullPrint.Service
 				UserTokenManager = new UserTokenManager(userIdentityManager, SettingsManager, oAuth2Client, _cloudApiGateway, _offlineModeDetector);
 
 				var localJobStore = new LocalJobStore(Path.Combine(dataFolder, "JobStore"), SettingsManager, customerId, jobKey);
-				var jobManager = new JobManager.JobManager(localJobStore, jobCoder, UploadJobData, DownloadJobData, DownloadData);
+				var jobManager = new JobManager.JobManager(localJobStore, jobCoder, UploadJobData, DownloadJobData, DownloadData, new JobReleaseMonitor(SettingsManager) { Enabled = true });
 				OfflinePrintSupport = new OfflinePrintSupport(SettingsManager, _offlineModeDetector, jobManager, identity, UserFactory.Default);
 
 				_themeManager = new ThemeManager(SettingsManager, _cloudApiGateway);
