@@ -127,6 +127,8 @@ namespace ElteLix.SecurePullPrint.JobManager
 			if (stored?.MetaData != null && job.MetaData == null)
 			{
 				stored.JobDataProvider = job.JobDataProvider;
+				stored.IppAttributes = job.IppAttributes ?? stored.IppAttributes;
+				stored.IppJobOptions = job.IppJobOptions ?? stored.IppJobOptions;
 				job = stored;
 			}
 

@@ -14,6 +14,8 @@ namespace SecurePullPrint.Stubs.Cloud
             var port = args.Length > 0 ? int.Parse(args[0]) : 8780;
             using (var cloud = new CloudStandIn(port, args.Length > 1 ? args[1] : null))
             {
+                // The customer this process serves allows direct release of the jobs its machines keep (failover).
+                cloud.Cloud.Settings.SecureReleaseSettings.SecurePrintFailoverAllowed = true;
                 cloud.Start();
                 Console.WriteLine("PublicApis PrintScoutSrApi = " + cloud.ApiUri);
                 Console.WriteLine("Cloud health              = " + cloud.HealthUri);

@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using ElteLix.PrintAgent;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SecurePullPrint.Tests.Program.Machine;
+
+namespace SecurePullPrint.Tests.EndToEnd
+{
+    /// <summary>
+    /// A job printed to the secure queue, as a user prints it with lp, through the running service and
+    /// the stand-in cloud to its release on TestPrinter.
+    /// </summary>
+    [Collection("Service")]
+    public class SecurePrintTests
+    {
+        static readonly string User = Environment.UserName, Domain = Environment.MachineName.Split('.')[0];
+
+        /// <summary>
+        /// A small PCL job with PJL around it, unique to this run; printed with lp as the user does, and
+        /// handed on by the queue's backend.
+        /// </summary>
+        static byte[] Print(string name)
+        {
+            var data = Encoding.Latin1.GetBytes($"\x1B%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1B" + $"E{Guid.NewGuid()}\f\x1B" + "E\x1B%-12345X");
+            var file = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllBytes(file, data);
+            var job = Regex.Match(Run("lp", $"-d EvritroSecurePrinter -U {User} \"{file}\""), @"EvritroSecurePrinter-\d+").Value;
+            Assert.Contains(job + " ", WaitFor(() => Run("lpstat", "-W completed -o EvritroSecurePrinter"), done => done.Contains(job + " "), 30));
+            return data;
+        }
+
+        static string Call(HttpClient http, HttpMethod method, string route, string body = null)
+        {
+            var request = new HttpRequestMessage(method, route);
+            request.Headers.TryAddWithoutValidation("Authorization", Ticket());
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            var response = http.SendAsync(request).Result;
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, $"{route}: {(int)response.StatusCode} {text}");
+            return text;
+        }
+
+        [Fact]
+        public void PrintedJobIsStoredInTheCloudListedAndReleasedToThePrinter()
+        {
+            using var cloud = StartCloud(out var cloudPort);
+            Process service = null;
+            try
+            {
+                using var http = InstallAndStartService(cloudPort, out service);
+                WaitFor(() => Run("lpstat", "-v"), v => v.Contains("EvritroSecurePrinter"));
+                var data = Print("Quarterly.pcl");
+
+                var listed = WaitFor(() => JArray.Parse(Call(http, HttpMethod.Get, $"Jobs/{Domain}/{User}")), jobs => jobs.Count > 0);
+                Assert.Equal("Quarterly.pcl", (string)Assert.Single(listed)["DocumentName"]);
+                var id = (string)listed[0]["Identifier"];
+
+                var done = Run("lpstat", "-W completed -o TestPrinter");
+                Call(http, HttpMethod.Post, $"Users/{Domain}/{User}/DirectReleaseJobs",
+                    JsonConvert.SerializeObject(new { JobIdList = new[] { id }, PrinterAddress = "ipp://127.0.0.1:631/printers/TestPrinter" }));
+                // TestPrinter's new completed job holds what the user printed.
+                var released = WaitFor(() => Regex.Matches(Run("lpstat", "-W completed -o TestPrinter"), @"TestPrinter-(\d+)").Select(m => m.Groups[1].Value)
+                    .Except(Regex.Matches(done, @"TestPrinter-(\d+)").Select(m => m.Groups[1].Value)).ToArray(), jobs => jobs.Length > 0);
+                Assert.Equal(data, File.ReadAllBytes($"/var/spool/cups/d{int.Parse(Assert.Single(released)):D5}-001"));
+
+                var report = Path.Combine(KeyValueStorage.ApplicationDataPath, "SpoolerService", "JobUpload", id);
+                Assert.True(WaitFor(() => File.Exists(report), exists => exists, 30));
+                File.Delete(report);
+            }
+            finally
+            {
+                Stop(service, cloud);
+            }
+        }
+
+        [Fact]
+        public void JobPrintedWhileTheCloudIsDownIsKeptAsAnOfflineJob()
+        {
+            using var cloud = StartCloud(out var cloudPort);
+            Process service = null;
+            try
+            {
+                using var http = InstallAndStartService(cloudPort, out service);
+                WaitFor(() => Run("lpstat", "-v"), v => v.Contains("EvritroSecurePrinter"));
+                var count = JsonConvert.DeserializeObject<int>(http.GetStringAsync("JobCount").Result);
+                cloud.Kill();
+                cloud.WaitForExit();
+
+                Print("Offline.pcl");
+
+                Assert.Equal(count + 1, WaitFor(() => JsonConvert.DeserializeObject<int>(http.GetStringAsync("JobCount").Result), n => n > count, 60));
+            }
+            finally
+            {
+                Stop(service, cloud);
+            }
+        }
+    }
+}
