@@ -30,8 +30,7 @@ namespace SecurePullPrint.Tests.Service
         }
 
         [Theory]
-        [InlineData(StorageType.Main, true)]
-        [InlineData(StorageType.Roamed, true)]
+        // Main, Roamed, Default and SettingsStore are one storage type under the names its callers use.
         [InlineData(StorageType.Default, true)]
         [InlineData(StorageType.Volatile, false)]
         public void KeyValueStorage_ValueWrittenIsReadBackFromItsPlistFile(StorageType storageType, bool inMainFile)
