@@ -1,6 +1,7 @@
 // Stand-in for the Beacon server the print agent (JobSender) talks to, which cannot be had here.
 // On 127.0.0.1 under /beacon/ it serves the routes of the agent's IBeaconService (settings with
-// If-Modified-Since, agent reports with the action to take, job posts, enrolment, public APIs)
+// If-Modified-Since, agent reports with the action to take, job posts, enrolment, public APIs),
+// GET printagent/jobs, which answers the jobs posted so far,
 // and installconfig, which issues a customer key and answers the InstallConfig.ini an installer
 // would write for it. It keeps what it is sent in memory and answers from it.
 using System;
@@ -225,6 +226,9 @@ namespace SecurePullPrint.Stubs.Cloud
                     }
                     response.Headers["X-EVRITRO-SETTINGS-LAST-MODIFIED"] = Settings.DateSettingsUpdated.ToUniversalTime().ToString("R", CultureInfo.InvariantCulture);
                     Close(response, 200);
+                    return;
+                case "GET printagent/jobs":
+                    Write(response, JsonConvert.SerializeObject(Jobs));
                     return;
                 case "GET printagent/publicapis":
                     Write(response, JsonConvert.SerializeObject(PublicApis));

@@ -27,9 +27,10 @@ namespace AppKit
 			{
 				IsVisible = false;
 				NSApplication.OpenWindows.Remove(this);
+				// Said before the loop wakes, or the program may end before it is said.
+				Console.WriteLine("[NSWindow] {0} closed", RegisteredName);
 				Monitor.PulseAll(NSApplication.Gate);
 			}
-			Console.WriteLine("[NSWindow] {0} closed", RegisteredName);
 		}
 
 		string RegisteredName

@@ -6,16 +6,19 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using ElteLix.PrintAgent;
+using ElteLix.PrintAgent.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static SecurePullPrint.Tests.Program.Machine;
+using JobSenderProgram = SecurePullPrint.Tests.JobSender.JobSenderFixture;
 
 namespace SecurePullPrint.Tests.EndToEnd
 {
     /// <summary>
     /// A job printed to the secure queue, as a user prints it with lp, through the running service and
-    /// the stand-in cloud to its release on TestPrinter.
+    /// the stand-in cloud to its release on TestPrinter and its report to the Beacon server; and a job
+    /// JobSender hands the running service.
     /// </summary>
     [Collection("Service")]
     public class SecurePrintTests
@@ -72,7 +75,13 @@ namespace SecurePullPrint.Tests.EndToEnd
 
                 var report = Path.Combine(KeyValueStorage.ApplicationDataPath, "SpoolerService", "JobUpload", id);
                 Assert.True(WaitFor(() => File.Exists(report), exists => exists, 30));
-                File.Delete(report);
+                // JobSender -sendSavedJobs, as the service runs it after a reported job: the report goes to the Beacon server.
+                Assert.Equal(0, JobSenderProgram.Run("-sendSavedJobs").ExitCode);
+                Assert.False(File.Exists(report));
+                var beaconJobs = JArray.Parse(http.GetStringAsync($"http://127.0.0.1:{cloudPort}/beacon/printagent/jobs").Result);
+                var posted = Assert.Single(beaconJobs, j => (Guid)j["Identifier"] == Guid.Parse(id));
+                Assert.Equal("Quarterly.pcl", (string)posted["DocumentName"]);
+                Assert.Equal(TransactionType.DirectReleaseComplete, posted["Transaction"]["Type"].ToObject<TransactionType>());
             }
             finally
             {
@@ -81,7 +90,7 @@ namespace SecurePullPrint.Tests.EndToEnd
         }
 
         [Fact]
-        public void JobPrintedWhileTheCloudIsDownIsKeptAsAnOfflineJob()
+        public void JobFromJobSenderAndOnePrintedWhileTheCloudIsDownAreKeptByTheService()
         {
             using var cloud = StartCloud(out var cloudPort);
             Process service = null;
@@ -90,6 +99,13 @@ namespace SecurePullPrint.Tests.EndToEnd
                 using var http = InstallAndStartService(cloudPort, out service);
                 WaitFor(() => Run("lpstat", "-v"), v => v.Contains("EvritroSecurePrinter"));
                 var count = JsonConvert.DeserializeObject<int>(http.GetStringAsync("JobCount").Result);
+                // JobSender on a job XML for the secure queue (a paagent:// port): the service keeps the job's metadata.
+                var jobXml = Path.GetTempFileName();
+                File.WriteAllText(jobXml, "<Job><DocumentName>Report.pdf</DocumentName><UserName>alice</UserName><Domain>CORP</Domain><Pages>3</Pages></Job>");
+                var printerXml = Path.GetTempFileName();
+                File.WriteAllText(printerXml, "<Printer><Name>Secure</Name><Port>paagent://SecureDeliveryPort</Port></Printer>");
+                Assert.Equal(0, JobSenderProgram.Run("-jobXmlFile:" + jobXml, "-printerXmlFile:" + printerXml).ExitCode);
+                Assert.Equal(++count, JsonConvert.DeserializeObject<int>(http.GetStringAsync("JobCount").Result));
                 cloud.Kill();
                 cloud.WaitForExit();
 

@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using ElteLix.PrintAgent;
 using ElteLix.PrintAgent.Contracts;
 using ElteLix.PrintAgent.Contracts.AgentSettings;
@@ -150,7 +148,7 @@ namespace SecurePullPrint.Tests.JobSender
         }
 
         [Fact]
-        public void JobXml_IsPostedToTheBeacon_AndASecurePrintOneToTheLocalService()
+        public void JobXml_IsPostedToTheBeacon()
         {
             var jobXml = WriteTemp("<Job><DocumentName>Report.pdf</DocumentName><UserName>alice</UserName><Domain>CORP</Domain><Pages>3</Pages></Job>");
             var printerXml = WriteTemp("<Printer><Name>TestPrinter</Name><Port>ipp://127.0.0.1:631/printers/TestPrinter</Port></Printer>");
@@ -160,36 +158,10 @@ namespace SecurePullPrint.Tests.JobSender
             Assert.Equal("Report.pdf", job.DocumentName);
             Assert.Equal("alice", job.User.Name);
             Assert.Equal("127.0.0.1", job.Printer.Destination.Network.IPAddress);
-
-            // The secure queue's backend: the job goes to the local service, not to the Beacon.
-            var securePrinterXml = WriteTemp("<Printer><Name>Secure</Name><Port>paagent://SecureDeliveryPort</Port></Printer>");
-            var posted = new ConcurrentQueue<string>();
-            Assert.Equal(0, JobSenderFixture.Run("-fetchSettings").ExitCode);
-            using (var service = new HttpListener())
-            {
-                service.Prefixes.Add(ElteLix.SecurePullPrint.Service.ServiceConfigurationHelper.GetServiceEndpoint().ToString());
-                service.Start();
-                Task.Run(() =>
-                {
-                    while (service.IsListening)
-                    {
-                        var context = service.GetContext();
-                        posted.Enqueue(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath);
-                        context.Response.Close();
-                    }
-                });
-                var jobs = _f.Beacon.Jobs.Count;
-
-                Assert.Equal(0, JobSenderFixture.Run("-jobXmlFile:" + jobXml, "-printerXmlFile:" + securePrinterXml).ExitCode);
-
-                Assert.Equal(jobs, _f.Beacon.Jobs.Count);
-            }
-            Assert.Contains(posted, p => p.StartsWith("POST ") && p.EndsWith("/AssociateUser"));
-            Assert.Contains(posted, p => p.StartsWith("POST ") && p.Contains("/JobMetaData/"));
         }
 
         [Fact]
-        public void SavedJobs_ArePostedAndDeleted_ButOneThatCannotBeProcessedIsKept()
+        public void SavedJobs_OneThatCannotBeProcessedIsKept()
         {
             var folder = Path.Combine(JobSenderFixture.AppData, "SpoolerService", "JobUpload");
             var id = Guid.NewGuid();
@@ -200,9 +172,6 @@ namespace SecurePullPrint.Tests.JobSender
             {
                 Assert.Equal(0, JobSenderFixture.Run("-sendSavedJobs").ExitCode);
 
-                var job = _f.Beacon.Jobs.Single(j => j.Identifier == id);
-                Assert.Equal(TransactionType.SecureReleased, job.Transaction.Type);
-                Assert.Equal("127.0.0.1", job.Printer.Destination.Network.IPAddress);
                 Assert.False(File.Exists(saved));
                 Assert.True(File.Exists(kept));
             }
