@@ -35,7 +35,8 @@ namespace SecurePullPrint.Tests.JobSender
             Beacon.Start();
             LocalConfigImpl.KeyValueStorageFactory ??= () => new KeyValueStorage();
             ServiceSecurity.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreatePrintScoutMachinePassword;
-            File.Delete(Path.Combine(AppData, "SettingsCache", "Settings.cache"));
+            var cache = Path.Combine(AppData, "SettingsCache", "Settings.cache");
+            if (File.Exists(cache)) File.Delete(cache);
             InstallConfig = Beacon.IssueInstallConfig();
             Install(InstallConfig);
         }
@@ -55,7 +56,8 @@ namespace SecurePullPrint.Tests.JobSender
             Directory.CreateDirectory(deployment);
             File.WriteAllText(Path.Combine(deployment, "InstallConfig.ini"), installConfig);
             new KeyValueStorage().WriteString(StorageType.Main, "ServerUrl", Beacon.ServerUri.ToString());
-            File.Delete(Path.Combine(AppData, "Registration", "CustomerKey.bin"));
+            var customerKey = Path.Combine(AppData, "Registration", "CustomerKey.bin");
+            if (File.Exists(customerKey)) File.Delete(customerKey);
         }
 
         public static (int ExitCode, string Output) Run(params string[] args)
@@ -74,9 +76,7 @@ namespace SecurePullPrint.Tests.JobSender
 
         private static string FindJobSender()
         {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "SecurePullPrint.sln"))) dir = dir.Parent;
-            return new DirectoryInfo(Path.Combine(dir.FullName, "003_ElteLixPrintAgent", "bin")).GetFiles("JobSender.dll", SearchOption.AllDirectories)
+            return new DirectoryInfo(Path.Combine(SecurePullPrint.Tests.Program.Machine.Root, "003_ElteLixPrintAgent", "bin")).GetFiles("JobSender.dll", SearchOption.AllDirectories)
                 .OrderByDescending(f => f.LastWriteTimeUtc).First().FullName;
         }
 

@@ -78,7 +78,8 @@ namespace SecurePullPrint.Tests.Program
         /// </summary>
         public static HttpClient InstallAndStartService(int cloudPort, out Process service)
         {
-            File.Delete(Path.Combine(KeyValueStorage.ApplicationDataPath, "Registration", "CustomerKey.bin"));
+            var customerKey = Path.Combine(KeyValueStorage.ApplicationDataPath, "Registration", "CustomerKey.bin");
+            if (File.Exists(customerKey)) File.Delete(customerKey);
             Run("lpadmin", "-x EvritroSecurePrinter");
             new KeyValueStorage().WriteString(StorageType.Main, "ListeningPortForClients", "");
             Run("bash", $"stubs/installer/install.sh http://127.0.0.1:{cloudPort}");
