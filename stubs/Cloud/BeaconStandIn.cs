@@ -142,33 +142,8 @@ namespace SecurePullPrint.Stubs.Cloud
             return ini.ToString();
         }
 
-        private void Serve(HttpListener listener)
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                Task.Run(() =>
-                {
-                    try
-                    {
-                        Handle(context, context.Request.Url.AbsolutePath.Substring(ServerUri.AbsolutePath.Length).TrimEnd('/'));
-                    }
-                    catch (Exception)
-                    {
-                        context.Response.Abort();
-                    }
-                });
-            }
-        }
+        private void Serve(HttpListener listener) =>
+            CloudStandIn.Serve(listener, context => Handle(context, context.Request.Url.AbsolutePath.Substring(ServerUri.AbsolutePath.Length).TrimEnd('/')));
 
         private void Handle(HttpListenerContext context, string path)
         {

@@ -69,7 +69,20 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public void Dispose() => Stop();
 
-        private void Serve(HttpListener listener)
+        private void Serve(HttpListener listener) => Serve(listener, context =>
+        {
+            var path = context.Request.Url.AbsolutePath;
+            if (path.StartsWith(IdentityUri.AbsolutePath))
+                Identity.Handle(context, path.Substring(IdentityUri.AbsolutePath.Length));
+            else
+                ServeLocations(context, path.Substring(ApiUri.AbsolutePath.Length).TrimEnd('/'));
+        });
+
+        /// <summary>
+        /// Hands each request to handle on its own task until the listener stops; a request whose
+        /// handling throws is aborted.
+        /// </summary>
+        internal static void Serve(HttpListener listener, Action<HttpListenerContext> handle)
         {
             while (listener.IsListening)
             {
@@ -87,11 +100,7 @@ namespace SecurePullPrint.Stubs.Cloud
                 {
                     try
                     {
-                        var path = context.Request.Url.AbsolutePath;
-                        if (path.StartsWith(IdentityUri.AbsolutePath))
-                            Identity.Handle(context, path.Substring(IdentityUri.AbsolutePath.Length));
-                        else
-                            ServeLocations(context, path.Substring(ApiUri.AbsolutePath.Length).TrimEnd('/'));
+                        handle(context);
                     }
                     catch (Exception)
                     {
