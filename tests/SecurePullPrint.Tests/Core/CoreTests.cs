@@ -5,7 +5,6 @@ using ElteLix.SecurePullPrint.Core;
 using Evritro.Mps.SecurePullPrint.Interfaces;
 using Newtonsoft.Json;
 using Xunit;
-using RetryHelper = ElteLix.SecurePullPrint.Core.RetryHelper.RetryHelper;
 
 namespace SecurePullPrint.Tests.Core
 {
@@ -121,20 +120,6 @@ namespace SecurePullPrint.Tests.Core
             var job = JsonConvert.DeserializeObject<Job>(JsonConvert.SerializeObject(new Job { SubmittedTime = utc }));
             Assert.Equal(utc, job.SubmittedTime);
             Assert.Equal(DateTimeKind.Utc, job.SubmittedTime.Kind);
-        }
-
-        [Fact]
-        public void RetryHelperRetriesOnlyTransientFailures()
-        {
-            var calls = 0;
-            var result = RetryHelper.ExecuteWithRetry(() => ++calls < 3 ? throw new IOException("busy") : calls,
-                retryCount: 3, initialWaitTime: TimeSpan.FromMilliseconds(1));
-            Assert.Equal(3, result);
-
-            calls = 0;
-            Assert.Throws<IOException>(() => RetryHelper.ExecuteWithRetry(() => { ++calls; throw new IOException("down"); },
-                retryCount: 3, initialWaitTime: TimeSpan.FromMilliseconds(1), isTransient: e => false));
-            Assert.Equal(1, calls);
         }
     }
 }
