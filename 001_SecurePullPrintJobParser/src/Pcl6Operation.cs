@@ -284,7 +284,7 @@ namespace SecurePullPrint.JobParser
             }
 
             // The one-byte length form is used only for dataLengthByte with fewer than 256 bytes;
-            // otherwise a 4-byte length follows the embeddedDataLength tag.
+            // otherwise a 4-byte length follows the dataLength tag.
             if (this.DataType == Pcl6Tag.dataLengthByte && this.Data.Length < 256)
             {
                 bytes.Add((byte)this.DataType);

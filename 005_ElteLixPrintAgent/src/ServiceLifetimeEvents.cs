@@ -4,21 +4,11 @@ namespace ElteLix.PrintAgent
 {
     /// <summary>
     /// Lifetime events of a program that is no service: it never starts or stops as one, so the
-    /// events are raised only when the program says so.
+    /// events are never raised and their handlers are not kept.
     /// </summary>
     public class ServiceLifetimeEvents : IServiceLifetimeEvents
     {
-        public event EventHandler ServiceStarting;
-        public event EventHandler ServiceStopping;
-
-        public void OnServiceStarting()
-        {
-            ServiceStarting?.Invoke(this, EventArgs.Empty);
-        }
-
-        public void OnServiceStopping()
-        {
-            ServiceStopping?.Invoke(this, EventArgs.Empty);
-        }
+        public event EventHandler ServiceStarting { add { } remove { } }
+        public event EventHandler ServiceStopping { add { } remove { } }
     }
 }

@@ -37,10 +37,7 @@ namespace ElteLix.PrintAgent
 
         public static void EnsureFolderCreated(string folder)
         {
-            if (!Directory.Exists(folder))
-            {
-                Directory.CreateDirectory(folder);
-            }
+            ElteLix.SecurePullPrint.Core.Utilities.EnsureFolderExists(folder);
         }
 
         public static bool DeleteFileNoThrow(string fileName)

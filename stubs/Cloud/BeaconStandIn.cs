@@ -1,7 +1,8 @@
 // Stand-in for the Beacon server the print agent (JobSender) talks to, which cannot be had here.
 // On 127.0.0.1 under /beacon/ it serves the routes of the agent's IBeaconService (settings with
-// If-Modified-Since, agent reports with the action to take, job posts, enrolment, public APIs),
-// GET printagent/jobs, which answers the jobs posted so far,
+// If-Modified-Since, agent reports, job posts, enrolment, public APIs),
+// GET printagent/jobs, a plain read of the jobs it was sent, for a person or a test to see what the
+// Beacon server received,
 // and installconfig, which issues a customer key and answers the InstallConfig.ini an installer
 // would write for it. It keeps what it is sent in memory and answers from it.
 using System;
@@ -59,18 +60,6 @@ namespace SecurePullPrint.Stubs.Cloud
         public Settings Settings { get; set; }
 
         public int PreferredProtocolVersion { get; set; } = 1;
-
-        /// <summary>
-        /// The action name the next agent reports are answered with (null for none).
-        /// </summary>
-        public string ReportAction { get; set; }
-
-        public AgentDownload[] Downloads { get; set; }
-
-        /// <summary>
-        /// When set, job posts are refused with 400.
-        /// </summary>
-        public bool RejectJobs { get; set; }
 
         public PublicApi[] PublicApis { get; set; }
 
@@ -182,19 +171,10 @@ namespace SecurePullPrint.Stubs.Cloud
                     return;
                 case "POST printagent/agents":
                     Agents.Enqueue(JsonConvert.DeserializeObject<Agent>(body));
-                    Write(response, JsonConvert.SerializeObject(new ReportAgentResponse
-                    {
-                        Action = ReportAction == null ? null : new AgentAction { Name = ReportAction },
-                        Downloads = Downloads,
-                    }));
+                    Write(response, JsonConvert.SerializeObject(new ReportAgentResponse()));
                     return;
                 case "POST printagent/jobs":
                 case "POST printagent/jobs/batch":
-                    if (RejectJobs)
-                    {
-                        Close(response, 400);
-                        return;
-                    }
                     foreach (var job in path.EndsWith("batch") ? JsonConvert.DeserializeObject<Job[]>(body) : new[] { JsonConvert.DeserializeObject<Job>(body) })
                     {
                         Jobs.Enqueue(job);

@@ -174,7 +174,8 @@ namespace SecurePullPrint.Stubs.Cloud
         public void UsersUpdate(Evritro.Mps.PrintScoutSrApi.UserUpdateRequest request) => UserValues["claims:" + RequireUser(request.AccessToken)] = request.Claims;
 
         public EmailStatusEnum EmailStatus(string email) =>
-            UserValues.Values.OfType<string>().Contains(email) ? Enum.GetValues(typeof(EmailStatusEnum)).Cast<EmailStatusEnum>().Last() : default;
+            UserValues.ContainsKey("login:" + email) ? EmailStatusEnum.HasPin
+            : UserValues.Any(x => x.Key.StartsWith("email:") && (string)x.Value == email) ? EmailStatusEnum.NoPin : EmailStatusEnum.UserNotFound;
 
         public Theme DownloadTheme(string themeName, string lastModified) => null;
 
@@ -213,9 +214,18 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public void SetUserEmail(string email, string accessToken) => UserValues["useremail:" + RequireUser(accessToken)] = email;
 
-        public void BatchSetJobDelegates(SetJobDelegatesRequest request, string userId, string accessToken) => UserValues["jobdelegates:" + userId] = request;
+        public void BatchSetJobDelegates(SetJobDelegatesRequest request, string userId, string accessToken) =>
+            UserValues.AddOrUpdate("jobdelegates:" + userId, request, (_, stored) => new SetJobDelegatesRequest
+            {
+                Delegates = ((SetJobDelegatesRequest)stored).Delegates.Where(x => request.Delegates.All(y => y.JobId != x.JobId)).Concat(request.Delegates).ToArray()
+            });
 
-        public GetJobDelegatesResponse BatchGetJobDelegates(GetJobDelegatesRequest request, string userId, string accessToken) => new GetJobDelegatesResponse();
+        public GetJobDelegatesResponse BatchGetJobDelegates(GetJobDelegatesRequest request, string userId, string accessToken) => new GetJobDelegatesResponse
+        {
+            Delegates = UserValues.TryGetValue("jobdelegates:" + userId, out var stored)
+                ? ((SetJobDelegatesRequest)stored).Delegates.Where(x => request.JobIds.Contains(x.JobId)).ToArray()
+                : new JobDelegate[0]
+        };
 
         public DriverInfo[] ListDriverInfo(bool includeV4Drivers) => new DriverInfo[0];
 
@@ -223,15 +233,23 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public Stream DownloadDriverConfiguration(Guid driverId, Guid configurationId) => Download("configuration:" + configurationId);
 
-        public void UploadDriver(Guid driverId, string name, string version, string manufacturer, string description, string checksum, string cloudPrintDriversToken, string type, Stream stream) =>
-            Upload("driver:" + driverId, stream);
-
-        public void UploadDriverConfiguration(Guid driverId, Guid configurationId, string name, string description, string checksum, string cloudPrintDriversToken, Stream stream) =>
-            Upload("configuration:" + configurationId, stream);
-
-        public void ValidateCloudPrintDriversToken(string cloudPrintDriversToken)
+        public void UploadDriver(Guid driverId, string name, string version, string manufacturer, string description, string checksum, string cloudPrintDriversToken, string type, Stream stream)
         {
+            ValidateCloudPrintDriversToken(cloudPrintDriversToken);
+            Upload("driver:" + driverId, stream);
         }
+
+        public void UploadDriverConfiguration(Guid driverId, Guid configurationId, string name, string description, string checksum, string cloudPrintDriversToken, Stream stream)
+        {
+            ValidateCloudPrintDriversToken(cloudPrintDriversToken);
+            Upload("configuration:" + configurationId, stream);
+        }
+
+        /// <summary>
+        /// This cloud issues no driver tokens, so it refuses every one as the cloud refuses a bad token.
+        /// </summary>
+        public void ValidateCloudPrintDriversToken(string cloudPrintDriversToken) =>
+            throw new MpsWebException(new MpsError { ErrorCode = "InvalidCloudPrintDriversToken", DeveloperMessage = "Invalid cloud print drivers token" });
 
         public QueryDirectPrinterQueuesResponse QueryDirectPrintQueues(QueryDirectPrinterQueuesRequest request, string accessToken) =>
             new QueryDirectPrinterQueuesResponse { Queues = new DirectPrinterQueueDto[0] };

@@ -13,10 +13,8 @@ namespace ElteLix.IppCore.Net
             IPEndPoint localEndPoint, IPEndPoint remoteEndPoint, bool secure)
         {
             HttpMethod = httpMethod;
-            RawUrl = rawUrl;
             Headers = headers;
             InputStream = inputStream;
-            LocalEndPoint = localEndPoint;
             RemoteEndPoint = remoteEndPoint;
 
             // The host comes from the Host header, or the local address when the client sent none.
@@ -29,11 +27,9 @@ namespace ElteLix.IppCore.Net
         }
 
         public string HttpMethod { get; private set; }
-        public string RawUrl { get; private set; }
         public Uri Url { get; private set; }
         public WebHeaderCollection Headers { get; private set; }
         public Stream InputStream { get; private set; }
-        public IPEndPoint LocalEndPoint { get; private set; }
         public IPEndPoint RemoteEndPoint { get; private set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for macOS AppKit's NSApplication: Init makes the shared application; Run is the event loop,
-// which here only waits: it returns when Stop is called or when no window is left on screen. With no
+// which here only waits: it returns when no window is left on screen. With no
 // screen here, a line on standard input (or its end) stands in for the user closing the windows.
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,6 @@ namespace AppKit
 		static Thread inputWatch;
 		internal static readonly object Gate = new object();
 		internal static readonly List<NSWindow> OpenWindows = new List<NSWindow>();
-		bool stopRequested;
 
 		public static void Init()
 		{
@@ -45,18 +44,8 @@ namespace AppKit
 			WatchInput();
 			lock (Gate)
 			{
-				stopRequested = false;
-				while (!stopRequested && OpenWindows.Exists(w => w.IsVisible))
+				while (OpenWindows.Exists(w => w.IsVisible))
 					Monitor.Wait(Gate);
-			}
-		}
-
-		public void Stop(NSObject sender)
-		{
-			lock (Gate)
-			{
-				stopRequested = true;
-				Monitor.PulseAll(Gate);
 			}
 		}
 

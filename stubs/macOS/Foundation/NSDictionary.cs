@@ -1,6 +1,7 @@
 // Stand-in for macOS Foundation's NSDictionary: an in-memory key/value map (no plist file reading;
 // the built code reads plist files through the plist-cil package directly).
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Foundation
 {
@@ -22,5 +23,7 @@ namespace Foundation
 			NSObject value;
 			return key != null && items.TryGetValue(key, out value) ? value : null;
 		}
+
+		public override string ToString() { return "{" + string.Join(", ", items.Select(x => x.Key + " = " + x.Value)) + "}"; }
 	}
 }

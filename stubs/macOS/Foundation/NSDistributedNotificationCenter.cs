@@ -1,6 +1,6 @@
 // Stand-in for macOS Foundation's NSDistributedNotificationCenter: no inter-process delivery; a posted
-// notification is kept in an in-process list (Posted) that an observer in the same process can read.
-using System.Collections.Generic;
+// notification is written to standard error as "NSDistributedNotificationCenter: name object {userInfo}".
+using System;
 
 namespace Foundation
 {
@@ -8,19 +8,11 @@ namespace Foundation
 	{
 		static readonly NSDistributedNotificationCenter defaultCenter = new NSDistributedNotificationCenter();
 
-		readonly List<NSNotification> posted = new List<NSNotification>();
-
 		public static NSDistributedNotificationCenter DefaultCenter { get { return defaultCenter; } }
 
 		public void PostNotificationName(string str, string anObject, NSDictionary userInfo, NSNotificationFlags options)
 		{
-			lock (posted)
-				posted.Add(new NSNotification(str, anObject, userInfo));
-		}
-
-		public IReadOnlyList<NSNotification> Posted
-		{
-			get { lock (posted) return posted.ToArray(); }
+			Console.Error.WriteLine("NSDistributedNotificationCenter: {0} '{1}' {2}", str, anObject, userInfo);
 		}
 	}
 }

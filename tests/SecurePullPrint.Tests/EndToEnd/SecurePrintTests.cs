@@ -23,7 +23,11 @@ namespace SecurePullPrint.Tests.EndToEnd
     [Collection("Service")]
     public class SecurePrintTests
     {
-        static readonly string User = Environment.UserName, Domain = Environment.MachineName.Split('.')[0];
+        // A local user of this machine who is not a system user (root's jobs get no user association).
+        static readonly string User = "nobody", Domain = Environment.MachineName.Split('.')[0];
+
+        // The ticket the socket server hands the user, asked for by a process running as the user.
+        static string UserTicket() => Run("runuser", $"-u {User} -- python3 -c \"import socket;s=socket.socket(socket.AF_UNIX);s.connect('{Socket}');s.sendall(b'GetSessionTicket:\\n');print(s.makefile().readline().strip())\"").Trim();
 
         /// <summary>
         /// A small PCL job with PJL around it, unique to this run; printed with lp as the user does, and
@@ -42,7 +46,7 @@ namespace SecurePullPrint.Tests.EndToEnd
         static string Call(HttpClient http, HttpMethod method, string route, string body = null)
         {
             var request = new HttpRequestMessage(method, route);
-            request.Headers.TryAddWithoutValidation("Authorization", Ticket());
+            request.Headers.TryAddWithoutValidation("Authorization", UserTicket());
             if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             var response = http.SendAsync(request).Result;
             var text = response.Content.ReadAsStringAsync().Result;
@@ -73,12 +77,10 @@ namespace SecurePullPrint.Tests.EndToEnd
                     .Except(Regex.Matches(done, @"TestPrinter-(\d+)").Select(m => m.Groups[1].Value)).ToArray(), jobs => jobs.Length > 0);
                 Assert.Equal(data, File.ReadAllBytes($"/var/spool/cups/d{int.Parse(Assert.Single(released)):D5}-001"));
 
-                var report = Path.Combine(KeyValueStorage.ApplicationDataPath, "SpoolerService", "JobUpload", id);
-                Assert.True(WaitFor(() => File.Exists(report), exists => exists, 30));
-                // JobSender -sendSavedJobs, as the service runs it after a reported job: the report goes to the Beacon server.
-                Assert.Equal(0, JobSenderProgram.Run("-sendSavedJobs").ExitCode);
-                Assert.False(File.Exists(report));
-                var beaconJobs = JArray.Parse(http.GetStringAsync($"http://127.0.0.1:{cloudPort}/beacon/printagent/jobs").Result);
+                // The service runs JobSender -sendSavedJobs after the reported release: the report goes to the Beacon server.
+                var beaconJobs = WaitFor(() => JArray.Parse(http.GetStringAsync($"http://127.0.0.1:{cloudPort}/beacon/printagent/jobs").Result),
+                    jobs => jobs.Any(j => (Guid)j["Identifier"] == Guid.Parse(id)));
+                Assert.False(WaitFor(() => File.Exists(Path.Combine(KeyValueStorage.ApplicationDataPath, "SpoolerService", "JobUpload", id)), exists => !exists, 30));
                 var posted = Assert.Single(beaconJobs, j => (Guid)j["Identifier"] == Guid.Parse(id));
                 Assert.Equal("Quarterly.pcl", (string)posted["DocumentName"]);
                 Assert.Equal(TransactionType.DirectReleaseComplete, posted["Transaction"]["Type"].ToObject<TransactionType>());

@@ -129,7 +129,7 @@ namespace SecurePullPrint.Tests.Service
             }
             finally
             {
-                ElteLix.Library.Log.RemoveAppender(appender);
+                Logger.RemoveLogger(Array.Find(Logger.GetLoggers(), x => (x as ElteLix.Library.LogAppenderLogger)?.Appender == appender));
             }
 
             Assert.Contains(appender.Lines, l => l.level == ElteLix.Library.LogLevel.Info && l.message.EndsWith("[Test] agent 1"));

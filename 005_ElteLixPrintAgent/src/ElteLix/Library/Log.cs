@@ -31,14 +31,6 @@ namespace ElteLix.Library
             Logger.AddLogger(new LogAppenderLogger(appender, Logger.SourceName) { IncludeVerbose = _loggingLevel >= LogLevel.Debug });
         }
 
-        public static void RemoveAppender(ILogAppender appender)
-        {
-            foreach (var logger in Logger.GetLoggers().OfType<LogAppenderLogger>().Where(x => x.Appender == appender))
-            {
-                Logger.RemoveLogger(logger);
-            }
-        }
-
         public static void ReportError(string format, params object[] args)
         {
             Logger.LogError(format, args);

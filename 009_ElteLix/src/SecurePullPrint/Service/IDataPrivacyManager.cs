@@ -13,8 +13,6 @@ namespace ElteLix.SecurePullPrint.Service
 
         string GetDeploymentDefaultRegion();
 
-        string GetCustomerDefaultRegion();
-
         UserDataPrivacyRegion GetUserDataPrivacyRegion(IUser user);
 
         void SetUserDataPrivacyRegion(IUser user, UserDataPrivacyRegion region);

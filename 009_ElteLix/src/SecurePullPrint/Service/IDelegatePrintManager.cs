@@ -8,8 +8,6 @@ namespace ElteLix.SecurePullPrint.Service
     /// </summary>
     public interface IDelegatePrintManager
     {
-        bool DelegatePrintFeatureEnabled { get; }
-
         DelegatePrintUser FindUser(string term, IUser requestingUser);
 
         AutoDelegate GetUserAutoDelegate(IUser user);

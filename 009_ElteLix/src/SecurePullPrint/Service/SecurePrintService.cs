@@ -674,8 +674,8 @@ namespace ElteLix.SecurePullPrint.Service
 				return;
 			}
 			
-			// Queues are rebuilt in order: users first without keeping existing queues, then the
-			// driver cache, then queue sync.
+			// Queues are rebuilt in order: the desktop users first (a failure stops the rebuild), then
+			// the driver cache, then queue sync.
 			_desktopUserManager.Refresh(dontThrow: false);
 
 			_queueManager.DriverManager.RefreshDriverInfoCache();

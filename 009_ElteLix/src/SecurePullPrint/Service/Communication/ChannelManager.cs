@@ -42,8 +42,6 @@ namespace ElteLix.SecurePullPrint.Service.Communication
             });
         }
 
-        public Uri ServiceUri => _serviceUri;
-
         public T GetChannel()
         {
             var channel = DispatchProxy.Create<T, ChannelProxy>();

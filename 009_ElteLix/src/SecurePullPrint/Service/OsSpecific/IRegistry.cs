@@ -9,17 +9,12 @@ namespace ElteLix.SecurePullPrint.Service.OsSpecific
 	public interface IRegistry
 	{
 		bool PrintServerHostSecureQueue { get; }
-		string BlueprintMachineGuid { get; }
-		string OperatingMode { get; }
 		string BpServerlessUrl { get; }
-		int BpWebSocketPort { get; }
 		bool IsBlueprintMode { get; }
 		bool IsBlueprintServerlessMode { get; }
 		bool IsBlueprintServerlessCopyMode { get; }
-		bool IsBlueprintAuthenticateUsersEnabled { get; }
 		string CustomizedDomain { get; }
 		bool IsPrintServer { get; }
-		bool PrintServerAsConnector { get; }
 		bool WfhModeEnabled { get; }
 		Dictionary<string, string> PublicApis { get; }
 		bool EnforceCertificateValidation { get; }
@@ -44,8 +39,6 @@ namespace ElteLix.SecurePullPrint.Service.OsSpecific
 		bool UseLocalIppServer { get; }
 
 		void Reload();
-		bool IsPrintingOverHttpDisabled(string userSid = "S-1-5-21-230075819-566424420-3959479574-1495");
-		bool IsIppClientDisabled();
 		void WriteJobTcpPortForPortMonitor(int port);
 		void WriteListeningPortForClients(int port);
 		string GetCurrentUsersLocale();

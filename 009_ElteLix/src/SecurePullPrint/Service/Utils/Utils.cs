@@ -58,11 +58,7 @@ namespace ElteLix.SecurePullPrint.Service.Utils
         {
             try
             {
-                var folder = Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(folder))
-                {
-                    Directory.CreateDirectory(folder);
-                }
+                Utilities.EnsureParentFolderExists(path);
                 File.WriteAllText(path, JsonConvert.SerializeObject(value));
             }
             catch (Exception ex) when (dontThrow)

@@ -7,16 +7,12 @@ namespace ElteLix.SecurePullPrint.Service.WebHostSlim {
     /// values of the request path and query. A query variable missing from the request is not bound.
     /// </summary>
     public class UriTemplateMatchSlim {
-        public UriTemplateMatchSlim(UriTemplateSlim template, Uri baseUri, Uri requestUri, NameValueCollection boundVariables) {
+        public UriTemplateMatchSlim(UriTemplateSlim template, NameValueCollection boundVariables) {
             Template = template;
-            BaseUri = baseUri;
-            RequestUri = requestUri;
             BoundVariables = boundVariables;
         }
 
         public UriTemplateSlim Template { get; }
-        public Uri BaseUri { get; }
-        public Uri RequestUri { get; }
         public NameValueCollection BoundVariables { get; }
     }
 }

@@ -67,7 +67,7 @@ namespace ElteLix.SecurePullPrint.Service.WebHostSlim {
                 }
             }
 
-            return new UriTemplateMatchSlim(this, baseUri, candidate, bound);
+            return new UriTemplateMatchSlim(this, bound);
         }
 
         /// <summary>

@@ -95,6 +95,11 @@ namespace ElteLix.SecurePullPrint.Core
             }
         }
 
+        /// <summary>
+        /// Writes a line already formatted by another logger (a library appender's), as it is.
+        /// </summary>
+        internal void WriteLine(string line) => Log(MessageType.Info, line);
+
         protected override void Log(MessageType messageType, string message)
         {
             // This unlocked check is only a fast path. The same check is repeated under the lock.
