@@ -9,7 +9,7 @@ namespace ElteLix.AssetManagement
     /// </summary>
     public class OperationEventArgs : EventArgs
     {
-        public OperationEventArgs(object operation)
+        internal OperationEventArgs(object operation)
         {
             Operation = operation;
         }

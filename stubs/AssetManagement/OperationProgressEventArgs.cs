@@ -4,7 +4,7 @@ namespace ElteLix.AssetManagement
 {
     public class OperationProgressEventArgs : OperationEventArgs
     {
-        public OperationProgressEventArgs(object operation, int current, int total)
+        internal OperationProgressEventArgs(object operation, int current, int total)
             : base(operation)
         {
             Current = current;

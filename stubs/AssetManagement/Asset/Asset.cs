@@ -11,6 +11,6 @@ namespace ElteLix.AssetManagement.Asset
             Address = address;
         }
 
-        public SnmpAssetAddress Address { get; private set; }
+        internal SnmpAssetAddress Address { get; private set; }
     }
 }

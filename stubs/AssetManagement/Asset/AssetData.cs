@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace ElteLix.AssetManagement.Asset
 {
-    public class AssetData : IAssetData
+    internal class AssetData : IAssetData
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
@@ -19,7 +19,6 @@ namespace ElteLix.AssetManagement.Asset
         public object this[string key]
         {
             get { return values[key]; }
-            set { values[key] = value; }
         }
 
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator()

@@ -6,7 +6,7 @@ namespace ElteLix.AssetManagement.Asset
 {
     public class AssetDataCollectedEventArgs : EventArgs
     {
-        public AssetDataCollectedEventArgs(IAssetData assetData)
+        internal AssetDataCollectedEventArgs(IAssetData assetData)
         {
             AssetData = assetData;
         }

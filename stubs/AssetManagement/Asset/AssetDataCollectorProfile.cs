@@ -8,12 +8,12 @@ namespace ElteLix.AssetManagement.Asset
 {
     public class AssetDataCollectorProfile
     {
-        public AssetDataCollectorProfile(string name)
+        internal AssetDataCollectorProfile(string name)
         {
             Name = name;
         }
 
-        public string Name { get; private set; }
+        internal string Name { get; private set; }
 
         /// <summary>
         /// Collects the asset's data: always empty here (nothing found), without network traffic.

@@ -17,6 +17,10 @@ namespace ElteLix.AssetManagement.Asset
         private string loadedFrom;
         private Version loadedVersion;
 
+        private AssetDataCollectorProfileFactory()
+        {
+        }
+
         public static AssetDataCollectorProfileFactory Factory { get; } = new AssetDataCollectorProfileFactory();
 
         /// <summary>

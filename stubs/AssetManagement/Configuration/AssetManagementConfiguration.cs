@@ -4,6 +4,10 @@ namespace ElteLix.AssetManagement.Configuration
 {
     public class AssetManagementConfiguration
     {
+        private AssetManagementConfiguration()
+        {
+        }
+
         /// <summary>
         /// Folder for the library's own data (collection profiles); null until the host sets it.
         /// </summary>
@@ -11,7 +15,7 @@ namespace ElteLix.AssetManagement.Configuration
 
         public static AssetManagementConfiguration Default { get; } = new AssetManagementConfiguration();
 
-        public SnmpConfiguration SnmpConfiguration { get; set; } = new SnmpConfiguration();
+        public SnmpConfiguration SnmpConfiguration { get; private set; } = new SnmpConfiguration();
 
         /// <summary>
         /// A deep copy: changing the clone leaves this configuration as it is.

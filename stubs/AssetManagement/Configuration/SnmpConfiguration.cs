@@ -5,12 +5,16 @@ namespace ElteLix.AssetManagement.Configuration
 {
     public class SnmpConfiguration
     {
+        internal SnmpConfiguration()
+        {
+        }
+
         /// <summary>
         /// The protocol configurations (communities / v3 credentials) a collection may use; none by default.
         /// </summary>
         public SnmpProtocolConfigurations ProtocolConfigurations { get; set; } = new SnmpProtocolConfigurations();
 
-        public SnmpConfiguration Clone()
+        internal SnmpConfiguration Clone()
         {
             return new SnmpConfiguration
             {

@@ -1,5 +1,5 @@
-// Stand-in for the maker's ElteLix.AssetManagement library: the SNMP address of a device: host,
-// port and the protocol configuration to talk to it with.
+// Stand-in for the maker's ElteLix.AssetManagement library: the SNMP address of a device; the
+// stand-in sends no SNMP, so it keeps only the host (for its log), not the port or protocol configuration.
 using ElteLix.AssetManagement.Library.Snmp;
 
 namespace ElteLix.AssetManagement.Snmp
@@ -9,14 +9,8 @@ namespace ElteLix.AssetManagement.Snmp
         public SnmpAssetAddress(string address, int port, ISnmpProtocolConfiguration protocolConfiguration)
         {
             Address = address;
-            Port = port;
-            ProtocolConfiguration = protocolConfiguration;
         }
 
-        public string Address { get; private set; }
-
-        public int Port { get; private set; }
-
-        public ISnmpProtocolConfiguration ProtocolConfiguration { get; private set; }
+        internal string Address { get; private set; }
     }
 }

@@ -12,6 +12,6 @@ namespace ElteLix.AssetManagement.Snmp
             Ranges = (ranges ?? Enumerable.Empty<string>()).ToList();
         }
 
-        public IReadOnlyList<string> Ranges { get; private set; }
+        internal IReadOnlyList<string> Ranges { get; private set; }
     }
 }

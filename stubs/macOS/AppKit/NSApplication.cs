@@ -15,6 +15,8 @@ namespace AppKit
 		internal static readonly object Gate = new object();
 		internal static readonly List<NSWindow> OpenWindows = new List<NSWindow>();
 
+		NSApplication() { }
+
 		public static void Init()
 		{
 			lock (Gate)
@@ -34,7 +36,7 @@ namespace AppKit
 			}
 		}
 
-		public NSWindow[] Windows
+		internal NSWindow[] Windows
 		{
 			get { lock (Gate) return OpenWindows.ToArray(); }
 		}

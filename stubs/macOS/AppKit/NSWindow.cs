@@ -8,11 +8,11 @@ namespace AppKit
 {
 	public class NSWindow : NSObject
 	{
-		protected NSWindow(IntPtr handle) : base(handle) { Open(); }
+		protected NSWindow(IntPtr handle) { Open(); }
 
 		public NSWindow(NSCoder coder) { Open(); }
 
-		public bool IsVisible { get; private set; }
+		internal bool IsVisible { get; private set; }
 
 		public void MakeKeyAndOrderFront(NSObject sender)
 		{
@@ -21,7 +21,7 @@ namespace AppKit
 			Console.WriteLine("[NSWindow] {0} is on screen", RegisteredName);
 		}
 
-		public void Close()
+		internal void Close()
 		{
 			lock (NSApplication.Gate)
 			{

@@ -8,7 +8,6 @@ namespace Darwin
 		public enum Kind
 		{
 			Message,
-			Query,
 		}
 
 		public Message(Kind kind) { }

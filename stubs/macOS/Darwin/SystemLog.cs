@@ -9,9 +9,6 @@ namespace Darwin
 		[Flags]
 		public enum Option
 		{
-			Stderr = 1,
-			NoDelay = 2,
-			NoRemote = 4,
 		}
 
 		int filter = 255;
@@ -22,9 +19,9 @@ namespace Darwin
 			Facility = facility;
 		}
 
-		public string Ident { get; private set; }
+		internal string Ident { get; private set; }
 
-		public string Facility { get; private set; }
+		internal string Facility { get; private set; }
 
 		public int SetFilter(int level)
 		{

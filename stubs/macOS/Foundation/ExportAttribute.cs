@@ -6,10 +6,6 @@ namespace Foundation
 	[AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property)]
 	public sealed class ExportAttribute : Attribute
 	{
-		public ExportAttribute() { }
-
-		public ExportAttribute(string selector) { Selector = selector; }
-
-		public string Selector { get; set; }
+		public ExportAttribute(string selector) { }
 	}
 }

@@ -4,5 +4,6 @@ namespace Foundation
 {
 	public class NSCoder : NSObject
 	{
+		NSCoder() { }
 	}
 }

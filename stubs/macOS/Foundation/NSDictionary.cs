@@ -9,19 +9,13 @@ namespace Foundation
 	{
 		readonly Dictionary<NSObject, NSObject> items = new Dictionary<NSObject, NSObject>();
 
-		public NSDictionary() { }
+		NSDictionary() { }
 
 		public static NSDictionary FromObjectAndKey(NSObject obj, NSObject key)
 		{
 			var dict = new NSDictionary();
 			dict.items[key] = obj;
 			return dict;
-		}
-
-		public NSObject ObjectForKey(NSObject key)
-		{
-			NSObject value;
-			return key != null && items.TryGetValue(key, out value) ? value : null;
 		}
 
 		public override string ToString() { return "{" + string.Join(", ", items.Select(x => x.Key + " = " + x.Value)) + "}"; }

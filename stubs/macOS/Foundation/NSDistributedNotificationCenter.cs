@@ -8,6 +8,8 @@ namespace Foundation
 	{
 		static readonly NSDistributedNotificationCenter defaultCenter = new NSDistributedNotificationCenter();
 
+		NSDistributedNotificationCenter() { }
+
 		public static NSDistributedNotificationCenter DefaultCenter { get { return defaultCenter; } }
 
 		public void PostNotificationName(string str, string anObject, NSDictionary userInfo, NSNotificationFlags options)

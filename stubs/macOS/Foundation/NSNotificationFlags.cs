@@ -6,7 +6,6 @@ namespace Foundation
 	[Flags]
 	public enum NSNotificationFlags : ulong
 	{
-		DeliverImmediately = 1,
 		PostToAllSessions = 2,
 	}
 }

@@ -7,7 +7,7 @@ namespace Foundation
 
 		public static NSNumber FromInt32(int value) { return new NSNumber(value); }
 
-		public int Int32Value { get; private set; }
+		internal int Int32Value { get; private set; }
 
 		public override string ToString() { return Int32Value.ToString(); }
 	}

@@ -6,11 +6,9 @@ namespace Foundation
 	{
 		readonly string value;
 
-		public NSString(string str) { value = str ?? ""; }
+		NSString(string str) { value = str ?? ""; }
 
 		public static explicit operator NSString(string str) { return str == null ? null : new NSString(str); }
-
-		public static explicit operator string(NSString str) { return str?.value; }
 
 		public override string ToString() { return value; }
 

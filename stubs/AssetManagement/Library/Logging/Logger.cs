@@ -1,7 +1,5 @@
 // Stand-in for the maker's ElteLix.AssetManagement library: the library's logging hook. Every
 // call is forwarded to the ILogger set with SetLogger; without one, nothing is written.
-using System;
-
 namespace ElteLix.AssetManagement.Library.Logging
 {
     public static class Logger
@@ -16,24 +14,14 @@ namespace ElteLix.AssetManagement.Library.Logging
             current = logger;
         }
 
-        public static void LogVerbose(string messageFormat, params object[] args)
+        internal static void LogVerbose(string messageFormat, params object[] args)
         {
             current?.LogVerbose(messageFormat, args);
         }
 
-        public static void Log(string messageFormat, params object[] args)
+        internal static void Log(string messageFormat, params object[] args)
         {
             current?.Log(messageFormat, args);
-        }
-
-        public static void LogError(Exception exception, string messageFormat, params object[] args)
-        {
-            current?.LogError(exception, messageFormat, args);
-        }
-
-        public static void LogError(string messageFormat, params object[] args)
-        {
-            current?.LogError(messageFormat, args);
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the maker's ElteLix.AssetManagement library: an SNMP protocol configuration
-// holding either a community (v1/v2c) or SNMPv3 credentials.
+// Stand-in for the maker's ElteLix.AssetManagement library: an SNMP protocol configuration for
+// either a community (v1/v2c) or SNMPv3 credentials, known by its name only (no SNMP is sent).
 namespace ElteLix.AssetManagement.Library.Snmp
 {
     public class SnmpProtocolConfiguration : ISnmpProtocolConfiguration
@@ -9,13 +9,11 @@ namespace ElteLix.AssetManagement.Library.Snmp
         /// </summary>
         public SnmpProtocolConfiguration(V3SnmpProtocolConfiguration v3Configuration)
         {
-            V3Configuration = v3Configuration;
             Name = v3Configuration?.Name;
         }
 
         private SnmpProtocolConfiguration(string community)
         {
-            Community = community;
             Name = community;
         }
 
@@ -28,9 +26,5 @@ namespace ElteLix.AssetManagement.Library.Snmp
         }
 
         public string Name { get; private set; }
-
-        public string Community { get; private set; }
-
-        public V3SnmpProtocolConfiguration V3Configuration { get; private set; }
     }
 }

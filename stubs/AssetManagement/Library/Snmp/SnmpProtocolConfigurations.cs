@@ -6,7 +6,7 @@ namespace ElteLix.AssetManagement.Library.Snmp
 {
     public class SnmpProtocolConfigurations : List<ISnmpProtocolConfiguration>
     {
-        public SnmpProtocolConfigurations()
+        internal SnmpProtocolConfigurations()
         {
         }
 

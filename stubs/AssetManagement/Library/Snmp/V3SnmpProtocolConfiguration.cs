@@ -1,4 +1,5 @@
-// Stand-in for the maker's ElteLix.AssetManagement library: SNMPv3 credentials.
+// Stand-in for the maker's ElteLix.AssetManagement library: SNMPv3 credentials, known by their
+// name (the stand-in sends no SNMP requests, so it keeps nothing else of them).
 namespace ElteLix.AssetManagement.Library.Snmp
 {
     public class V3SnmpProtocolConfiguration
@@ -7,26 +8,8 @@ namespace ElteLix.AssetManagement.Library.Snmp
             string authenticationPassword, string privacyProtocol, string privacyPassword)
         {
             Name = name;
-            ContextName = contextName;
-            Username = username;
-            AuthenticationProtocol = authenticationProtocol;
-            AuthenticationPassword = authenticationPassword;
-            PrivacyProtocol = privacyProtocol;
-            PrivacyPassword = privacyPassword;
         }
 
-        public string Name { get; private set; }
-
-        public string ContextName { get; private set; }
-
-        public string Username { get; private set; }
-
-        public string AuthenticationProtocol { get; private set; }
-
-        public string AuthenticationPassword { get; private set; }
-
-        public string PrivacyProtocol { get; private set; }
-
-        public string PrivacyPassword { get; private set; }
+        internal string Name { get; private set; }
     }
 }
