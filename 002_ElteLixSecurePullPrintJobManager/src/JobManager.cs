@@ -310,11 +310,13 @@ namespace ElteLix.SecurePullPrint.JobManager
 			{
 				_jobReleaseMonitor?.UpdateJobRelease(jobReleaseId, releaseRequest.JobId);
 
-				job = FetchJob(releaseRequest.JobId);
+				job = FetchJob(releaseRequest.JobId, releaseRequest.DownloadUrl);
+				// A job that knows no PDL of its own, such as one fetched from the cloud, takes the release's.
+				job.JobPdl = job.JobPdl ?? releaseRequest.JobPdl;
 				result.Job = job;
 
 				Logger.Log("[JobManager.ReleaseOneJob] Releasing job '{0}' to '{1}'.", releaseRequest.JobId, printerAddress);
-				new IppJobReleaser(printerAddress, false).ReleaseJob(job, null, releaseRequest.Options?.Finishing);
+				new IppJobReleaser(printerAddress, false).ReleaseJob(job, releaseRequest.FinalFinishing, releaseRequest.Options?.Finishing);
 				Logger.Log("[JobManager.ReleaseOneJob] Job '{0}' released.", releaseRequest.JobId);
 
 				// A released job leaves the local store unless it is to be retained.

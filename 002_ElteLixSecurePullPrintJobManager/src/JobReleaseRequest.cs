@@ -43,6 +43,16 @@ namespace ElteLix.SecurePullPrint.JobManager
 			public Guid JobId { get; set; }
 
 			public JobOptions Options { get; set; }
+
+			/// <summary>
+			/// What the cloud's release record holds for the job: the finishing chosen at the printer,
+			/// the job's PDL and where its data is downloaded from.
+			/// </summary>
+			public FinalFinishingOptions FinalFinishing { get; set; }
+
+			public string JobPdl { get; set; }
+
+			public string DownloadUrl { get; set; }
 		}
 	}
 }

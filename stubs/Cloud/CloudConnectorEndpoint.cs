@@ -40,6 +40,11 @@ namespace SecurePullPrint.Stubs.Cloud
             return true;
         }
 
+        /// <summary>
+        /// The routing keys of the clients logged in now.
+        /// </summary>
+        public string[] Clients => server.ListSessions().ToArray();
+
         public string Ping(string routingKey, string message) => (string)Call(routingKey, "Ping", message);
 
         public void DeleteJob(string routingKey, Guid jobId) => Call(routingKey, "DeleteJob", jobId);

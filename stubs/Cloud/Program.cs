@@ -24,7 +24,28 @@ namespace SecurePullPrint.Stubs.Cloud
                 connector.Start(); Console.WriteLine("PublicApis CloudConnector = ws://127.0.0.1:" + (port + 1) + "/connector");
                 using var beacon = new BeaconStandIn(port);
                 beacon.Start(); Console.WriteLine("Beacon ServerUrl          = " + beacon.ServerUri + " (InstallConfig.ini: GET installconfig)");
-                if (Console.ReadLine() == null)
+                // Each line typed is one JSON-RPC call to each logged-in service: its method, then its
+                // JSON parameters (e.g. Ping ["hi"]); the answer or the error is printed.
+                string line;
+                while (!string.IsNullOrEmpty(line = Console.ReadLine()))
+                {
+                    var call = line.Split(' ', 2);
+                    if (connector.Clients.Length == 0)
+                        Console.WriteLine("No service is logged in to the connector.");
+                    foreach (var client in connector.Clients)
+                    {
+                        try
+                        {
+                            var parameters = Newtonsoft.Json.Linq.JArray.Parse(call.Length > 1 ? call[1] : "[]");
+                            Console.WriteLine(client + ": " + connector.Call(client, call[0], parameters.ToObject<object[]>()));
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(client + ": " + e.Message);
+                        }
+                    }
+                }
+                if (line == null)
                 {
                     Thread.Sleep(Timeout.Infinite);
                 }

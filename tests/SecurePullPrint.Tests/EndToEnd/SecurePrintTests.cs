@@ -91,6 +91,54 @@ namespace SecurePullPrint.Tests.EndToEnd
             }
         }
 
+        // A line typed into a stand-in's console, and the line it answers with.
+        static string Type(Process standIn, string line)
+        {
+            standIn.StandardInput.WriteLine(line);
+            return standIn.StandardOutput.ReadLine();
+        }
+
+        static string ReleaseJobs(Process cloud, string jobId, string printerAddress) => Type(cloud, "ReleaseJobs " + JsonConvert.SerializeObject(new[] { new
+        {
+            JobReleaseId = Guid.NewGuid(),
+            Jobs = new[] { new { JobId = jobId, JobPdl = "PCL", FinalFinishing = new { Copies = 2 } } },
+            Printer = new { Address = printerAddress },
+        } }));
+
+        [Fact]
+        public void PrintedJobReleasedByTheCloudPrintsOnTheNetworkPrinterWithTheFinishingChosenThere()
+        {
+            using var cloud = StartCloud(out var cloudPort);
+            var folder = Directory.CreateTempSubdirectory("printer").FullName;
+            using var printer = Start(Path.Combine(Bin, "PrinterStandIn.dll"), $"\"{folder}\" http://127.0.0.2:631/ipp/print/");
+            Process service = null;
+            try
+            {
+                Assert.StartsWith("Printer", printer.StandardOutput.ReadLine());
+                using var http = InstallAndStartService(cloudPort, out service);
+                WaitFor(() => Run("lpstat", "-v"), v => v.Contains("EvritroSecurePrinter"));
+                var document = Regex.Match(Encoding.Latin1.GetString(Print("Released.pcl")), "[0-9a-f-]{36}").Value;
+                var id = (string)WaitFor(() => JArray.Parse(Call(http, HttpMethod.Get, $"Jobs/{Domain}/{User}")), jobs => jobs.Count > 0)[0]["Identifier"];
+                // The cloud's calls reach the service once it is logged in to the connector.
+                Assert.Contains("Hello from", WaitFor(() => Type(cloud, "Ping [\"hi\"]"), answer => answer.Contains("Hello from")));
+
+                ReleaseJobs(cloud, id, "127.0.0.2");
+
+                // The printer received the job with the copies chosen at the printer written into it.
+                var printed = WaitFor(() => Directory.GetFiles(folder).Select(f => Encoding.Latin1.GetString(File.ReadAllBytes(f))).FirstOrDefault() ?? "", text => text.Contains(document));
+                Assert.Contains(document, printed);
+                Assert.Contains("@PJL SET QTY=2\r\n", printed);
+
+                // A printer that does not answer is refused before any job is handed over.
+                Assert.Contains("Target not reachable", ReleaseJobs(cloud, id, "127.0.0.3"));
+            }
+            finally
+            {
+                Stop(service, cloud);
+                printer.Kill();
+            }
+        }
+
         [Fact]
         public void JobFromJobSenderAndOnePrintedWhileTheCloudIsDownAreKeptByTheService()
         {

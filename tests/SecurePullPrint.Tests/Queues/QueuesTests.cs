@@ -226,10 +226,6 @@ namespace SecurePullPrint.Tests.Queues
                         new Printer { Address = "127.0.0.1" });
                     var result = Wait<JobReleaseResultEventArgs>(h => manager.JobReleased += h, () => cloud.ReleaseJobs("cust#scout-group#m1", request));
                     Assert.Equal((request.JobReleaseId, released.Identifier), (result.JobReleaseId, result.Job.Identifier));
-
-                    // A printer that does not answer is refused before any job is handed over.
-                    request.Printer.Address = "127.0.0.2";
-                    Assert.Contains("not reachable", Assert.Throws<InvalidOperationException>(() => cloud.ReleaseJobs("cust#scout-group#m1", request)).Message);
                 }
                 finally
                 {
