@@ -3,13 +3,15 @@
 // If-Modified-Since, agent reports, job posts, enrolment, public APIs),
 // GET printagent/jobs, a plain read of the jobs it was sent, for a person or a test to see what the
 // Beacon server received,
-// and installconfig, which issues a customer key and answers the InstallConfig.ini an installer
-// would write for it. It keeps what it is sent in memory and answers from it.
+// installconfig, which issues a customer key and answers the InstallConfig.ini an installer
+// would write for it, and printdriverstoken?customerId=, the drivers portal's cloud print drivers
+// token for an enrolled machine of that customer. It keeps what it is sent in memory and answers from it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,6 +27,7 @@ namespace SecurePullPrint.Stubs.Cloud
     public sealed class BeaconStandIn : IDisposable
     {
         private readonly ConcurrentDictionary<string, CustomerKey> _issued = new ConcurrentDictionary<string, CustomerKey>();
+        private readonly ConcurrentDictionary<string, string> _rsaKeys = new ConcurrentDictionary<string, string>();
         private HttpListener _listener;
 
         public BeaconStandIn(int port)
@@ -108,7 +111,7 @@ namespace SecurePullPrint.Stubs.Cloud
             string rsaKey;
             using (var rsa = RSA.Create(2048))
             {
-                rsaKey = rsa.ToXmlString(true);
+                rsaKey = _rsaKeys[key.Customer] = rsa.ToXmlString(true);
             }
 
             var ini = new StringBuilder();
@@ -144,6 +147,16 @@ namespace SecurePullPrint.Stubs.Cloud
             {
                 case "GET installconfig":
                     Write(response, IssueInstallConfig(), "text/plain");
+                    return;
+                case "GET printdriverstoken":
+                    // Encrypted with the key of the customer's install config, as the local UI passes it on.
+                    var customer = request.QueryString["customerId"] ?? "";
+                    if (!Registered.Contains(customer) || !_rsaKeys.TryGetValue(customer, out var rsaKey))
+                    {
+                        Close(response, 404);
+                        return;
+                    }
+                    Write(response, SecurePrintCloud.IssueCloudPrintDriversToken(rsaKey), "text/plain");
                     return;
                 case "POST printagent/registrations":
                     var key = JsonConvert.DeserializeObject<CustomerKey>(body);

@@ -1,4 +1,7 @@
-// Stand-in for the print cloud: starts CloudStandIn on 127.0.0.1 at the port given on the command line.
+// Stand-in for the cloud servers the programs talk to: on 127.0.0.1 at the port given on the command line
+// it starts the print cloud (CloudStandIn: REST API, cloud health, identity token endpoint) and the Beacon
+// server (BeaconStandIn, with the drivers portal's tokens), and at the next port the cloud connector's
+// JSON-RPC peer (CloudConnectorEndpoint).
 using System;
 using System.Threading;
 

@@ -1,13 +1,16 @@
-// Stand-in for the print cloud: the REST API (ISecurePrintCloudService) the service calls. It keeps
-// what it is sent in memory (jobs and their data, users, releases, devices, reports) and answers
-// from that, or from what a fresh customer has (default settings a test can change).
+// Stand-in for the print cloud: the REST API (ISecurePrintCloudService) the service calls, and the
+// drivers portal's cloud print drivers tokens. It keeps what it is sent in memory (jobs and their
+// data, users, releases, drivers, devices, reports) and answers from that, or from what a fresh
+// customer has (default settings a test can change).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Text;
 using ElteLix.ManagedPrintServices.Client.Agent.Contracts.DeviceInformation;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Core.Interfaces;
@@ -66,6 +69,7 @@ namespace SecurePullPrint.Stubs.Cloud
         public ConcurrentDictionary<string, List<ReleaseActivity>> ReleaseActivities { get; } = new ConcurrentDictionary<string, List<ReleaseActivity>>();
         public ConcurrentDictionary<string, object> UserValues { get; } = new ConcurrentDictionary<string, object>();
         public ConcurrentDictionary<string, byte[]> Uploads { get; } = new ConcurrentDictionary<string, byte[]>();
+        public ConcurrentDictionary<Guid, DriverInfo> Drivers { get; } = new ConcurrentDictionary<Guid, DriverInfo>();
 
         #region IAuthenticationProvider
         public string GetAuthenticateHeaderValue(Uri requestUri) => ChannelProxy.AuthorizationScheme;
@@ -95,7 +99,28 @@ namespace SecurePullPrint.Stubs.Cloud
             return Jobs[job.Identifier] = job;
         }
 
-        public void UpdateJobRelease(Guid jobReleaseId, Guid jobId, JobReleaseStatusUpdate status) => ReleaseStatusUpdates.Enqueue(status);
+        /// <summary>
+        /// Keeps the update and, on a release this cloud initiated, completes the job with it
+        /// (Released a success, Error and Failed an error); the release completes with its last job.
+        /// </summary>
+        public void UpdateJobRelease(Guid jobReleaseId, Guid jobId, JobReleaseStatusUpdate status)
+        {
+            ReleaseStatusUpdates.Enqueue(status);
+            if (!Releases.TryGetValue(jobReleaseId, out var release))
+                return;
+
+            var job = release.Jobs?.FirstOrDefault(x => x.JobId == jobId) ?? throw new ArgumentException("No job " + jobId + " in release " + jobReleaseId);
+            job.Status = new JobRelease.Job.JobStatus(JobRelease.Job.JobState.Complete,
+                status.JobReleaseStatus == JobReleaseStatus.Released ? JobRelease.Job.JobOutcome.Success : JobRelease.Job.JobOutcome.Error);
+            job.StatusMessage = JsonConvert.DeserializeObject<JobRelease.JobReleaseStatusMessage>(JsonConvert.SerializeObject(status.LocalizedMessage));
+            release.Updated = DateTime.UtcNow;
+            if (release.Jobs.All(x => x.Status?.State == JobRelease.Job.JobState.Complete))
+                release.Status = new JobRelease.JobReleaseStatus
+                {
+                    State = JobRelease.JobReleaseState.Complete,
+                    Outcome = release.Jobs.All(x => x.Status.Outcome == JobRelease.Job.JobOutcome.Success) ? JobRelease.JobReleaseOutcome.Success : JobRelease.JobReleaseOutcome.Error
+                };
+        }
 
         public MobileRegistrationCodeResponse GetMobileRegistrationCode(string encryptedTokenDetails) =>
             new MobileRegistrationCodeResponse { MobileRegistrationCode = Math.Abs(encryptedTokenDetails.GetHashCode() % 1000000).ToString("D6") };
@@ -158,7 +183,21 @@ namespace SecurePullPrint.Stubs.Cloud
         public void PostUserReleaseActivity(string userId, ReleaseActivity releaseActivity) =>
             ReleaseActivities.GetOrAdd(userId, _ => new List<ReleaseActivity>()).Add(releaseActivity);
 
-        public ReleaseTarget[] DownloadUserReleaseTargets(string userId) => new ReleaseTarget[0];
+        /// <summary>
+        /// The printers of the user's release activities, the one used last first.
+        /// </summary>
+        public ReleaseTarget[] DownloadUserReleaseTargets(string userId) =>
+            (ReleaseActivities.TryGetValue(userId, out var activities) ? activities.ToArray() : new ReleaseActivity[0])
+            .GroupBy(x => x.PrinterAddress, (address, uses) =>
+            {
+                var last = uses.OrderBy(x => x.UtcTime).Last();
+                return new ReleaseTarget
+                {
+                    PrinterAddress = address, AssetId = last.PrinterAssetId, MakeAndModel = last.PrinterMakeAndModel, FriendlyName = last.PrinterFriendlyName,
+                    LastDocumentName = last.LastDocumentName, LastUseUtcTime = last.UtcTime, UseCount = uses.Count()
+                };
+            })
+            .OrderByDescending(x => x.LastUseUtcTime).ToArray();
 
         public void RegisterUserEmail(string userHash, string emailAddress, string registrationActionType) => UserValues["email:" + userHash] = emailAddress;
 
@@ -198,10 +237,14 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public DataPrivacyRegionForScout[] GetDataPrivacyRegions() => new DataPrivacyRegionForScout[0];
 
+        /// <summary>
+        /// The associated users whose network id holds the term.
+        /// </summary>
         public DelegatePrintUser[] FindDelegateUser(string term, string accessToken)
         {
             RequireUser(accessToken);
-            return new DelegatePrintUser[0];
+            return Users.Where(x => x.Value.NetworkId?.Contains(term ?? "", StringComparison.OrdinalIgnoreCase) == true)
+                .Select(x => new DelegatePrintUser { UserId = x.Key, DisplayName = x.Value.NetworkId }).ToArray();
         }
 
         public AutoDelegate GetUserAutoDelegate(string accessToken) =>
@@ -227,7 +270,10 @@ namespace SecurePullPrint.Stubs.Cloud
                 : new JobDelegate[0]
         };
 
-        public DriverInfo[] ListDriverInfo(bool includeV4Drivers) => new DriverInfo[0];
+        /// <summary>
+        /// The drivers uploaded here; V3 drivers only unless V4 drivers are included.
+        /// </summary>
+        public DriverInfo[] ListDriverInfo(bool includeV4Drivers) => Drivers.Values.Where(x => includeV4Drivers || x.Type == "V3").ToArray();
 
         public Stream DownloadDriver(Guid driverId) => Download("driver:" + driverId);
 
@@ -237,19 +283,51 @@ namespace SecurePullPrint.Stubs.Cloud
         {
             ValidateCloudPrintDriversToken(cloudPrintDriversToken);
             Upload("driver:" + driverId, stream);
+            Drivers[driverId] = new DriverInfo
+            {
+                Id = driverId, Name = name, Version = version, Manufacturer = manufacturer, Description = description, ChecksumSHA256 = checksum, Type = type,
+                Configurations = new DriverConfig[0]
+            };
         }
 
         public void UploadDriverConfiguration(Guid driverId, Guid configurationId, string name, string description, string checksum, string cloudPrintDriversToken, Stream stream)
         {
             ValidateCloudPrintDriversToken(cloudPrintDriversToken);
+            var driver = Drivers.TryGetValue(driverId, out var uploaded) ? uploaded : throw new ArgumentException("No driver " + driverId);
             Upload("configuration:" + configurationId, stream);
+            driver.Configurations = driver.Configurations.Where(x => x.Id != configurationId)
+                .Append(new DriverConfig { Id = configurationId, Name = name, Description = description, ChecksumSHA256 = checksum, IsCustomerSpecific = true }).ToArray();
         }
 
         /// <summary>
-        /// This cloud issues no driver tokens, so it refuses every one as the cloud refuses a bad token.
+        /// The cloud print drivers tokens issued in this process: the drivers portal and the cloud
+        /// (the Beacon stand-in and this one) share them.
         /// </summary>
-        public void ValidateCloudPrintDriversToken(string cloudPrintDriversToken) =>
-            throw new MpsWebException(new MpsError { ErrorCode = "InvalidCloudPrintDriversToken", DeveloperMessage = "Invalid cloud print drivers token" });
+        private static readonly ConcurrentDictionary<string, bool> DriversTokens = new ConcurrentDictionary<string, bool>();
+
+        /// <summary>
+        /// The drivers portal's part: a new cloud print drivers token as the portal hands it to the
+        /// local UI of a machine, encrypted with the machine's RSA key (XML) and in base64.
+        /// </summary>
+        public static string IssueCloudPrintDriversToken(string rsaKey)
+        {
+            var token = Guid.NewGuid().ToString("N");
+            DriversTokens[token] = true;
+            using (var rsa = RSA.Create())
+            {
+                rsa.FromXmlString(rsaKey);
+                return Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(token), RSAEncryptionPadding.Pkcs1));
+            }
+        }
+
+        /// <summary>
+        /// Accepts the tokens the drivers portal issued; refuses others as the cloud refuses a bad token.
+        /// </summary>
+        public void ValidateCloudPrintDriversToken(string cloudPrintDriversToken)
+        {
+            if (cloudPrintDriversToken == null || !DriversTokens.ContainsKey(cloudPrintDriversToken))
+                throw new MpsWebException(new MpsError { ErrorCode = "InvalidCloudPrintDriversToken", DeveloperMessage = "Invalid cloud print drivers token" });
+        }
 
         public QueryDirectPrinterQueuesResponse QueryDirectPrintQueues(QueryDirectPrinterQueuesRequest request, string accessToken) =>
             new QueryDirectPrinterQueuesResponse { Queues = new DirectPrinterQueueDto[0] };

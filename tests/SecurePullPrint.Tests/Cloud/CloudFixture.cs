@@ -21,6 +21,11 @@ namespace SecurePullPrint.Tests.Cloud
     {
         public const string CustomerId = "6f1d4c9e-0000-4000-8000-00000000c0de";
 
+        /// <summary>
+        /// The machine's RSA key, with which Identity decrypts.
+        /// </summary>
+        public static readonly System.Security.Cryptography.RSA MachineKey = System.Security.Cryptography.RSA.Create(2048);
+
         static CloudFixture()
         {
             // The service reads its host settings through ServiceLocator and its machine password
@@ -56,6 +61,7 @@ namespace SecurePullPrint.Tests.Cloud
             "get_MachineId" => "machine-1",
             "get_SiteKey" => "site-key",
             "GetAuthorization" => Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData((byte[])args[0])),
+            "RsaDecrypt" => MachineKey.Decrypt((byte[])args[0], System.Security.Cryptography.RSAEncryptionPadding.Pkcs1),
             _ => null
         });
 

@@ -188,5 +188,20 @@ namespace SecurePullPrint.Tests.WebApi
             Assert.Contains("Budget.xlsx", (string)report["JobMetaData"]);
             Assert.Contains(cloud.StandIn.Cloud.ReleaseStatusUpdates, u => u != null);
         }
+
+        [Fact]
+        public void PrintDriverRoutesTakeOnlyADriversTokenTheCloudIssued()
+        {
+            HttpStatusCode Equip(string token)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Put, baseUri + $"PrintDriver/{Domain}/{Name}/Equip/{Guid.NewGuid()}/{Guid.NewGuid()}/127.0.0.2");
+                request.Headers.Add("Token", token);
+                return http.Send(request).StatusCode;
+            }
+
+            var unissued = Convert.ToBase64String(CloudFixture.MachineKey.Encrypt(Encoding.UTF8.GetBytes("unissued"), System.Security.Cryptography.RSAEncryptionPadding.Pkcs1));
+            Assert.Equal(HttpStatusCode.Forbidden, Equip(unissued));
+            Assert.Equal(HttpStatusCode.OK, Equip(SecurePullPrint.Stubs.Cloud.SecurePrintCloud.IssueCloudPrintDriversToken(CloudFixture.MachineKey.ToXmlString(true))));
+        }
     }
 }
