@@ -28,11 +28,14 @@ namespace SecurePullPrint.Stubs.Cloud
     {
         private readonly ConcurrentDictionary<string, CustomerKey> _issued = new ConcurrentDictionary<string, CustomerKey>();
         private readonly ConcurrentDictionary<string, string> _rsaKeys = new ConcurrentDictionary<string, string>();
+        private readonly SecurePrintCloud _cloud;
         private HttpListener _listener;
 
-        public BeaconStandIn(int port)
+        /// <param name="cloud">The cloud whose drivers portal issues the drivers tokens; none without it.</param>
+        public BeaconStandIn(int port, SecurePrintCloud cloud = null)
         {
             Port = port;
+            _cloud = cloud;
             Settings = new Settings
             {
                 SchemaVersion = "1.0",
@@ -151,12 +154,12 @@ namespace SecurePullPrint.Stubs.Cloud
                 case "GET printdriverstoken":
                     // Encrypted with the key of the customer's install config, as the local UI passes it on.
                     var customer = request.QueryString["customerId"] ?? "";
-                    if (!Registered.Contains(customer) || !_rsaKeys.TryGetValue(customer, out var rsaKey))
+                    if (_cloud == null || !Registered.Contains(customer) || !_rsaKeys.TryGetValue(customer, out var rsaKey))
                     {
                         Close(response, 404);
                         return;
                     }
-                    Write(response, SecurePrintCloud.IssueCloudPrintDriversToken(rsaKey), "text/plain");
+                    Write(response, _cloud.IssueCloudPrintDriversToken(rsaKey), "text/plain");
                     return;
                 case "POST printagent/registrations":
                     var key = JsonConvert.DeserializeObject<CustomerKey>(body);

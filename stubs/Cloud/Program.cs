@@ -25,7 +25,7 @@ namespace SecurePullPrint.Stubs.Cloud
                 Console.WriteLine("PublicApis identity-sts   = " + cloud.IdentityUri);
                 using var connector = new CloudConnectorEndpoint($"ws://127.0.0.1:{port + 1}/connector");
                 connector.Start(); Console.WriteLine("PublicApis CloudConnector = ws://127.0.0.1:" + (port + 1) + "/connector");
-                using var beacon = new BeaconStandIn(port);
+                using var beacon = new BeaconStandIn(port, cloud.Cloud);
                 beacon.Start(); Console.WriteLine("Beacon ServerUrl          = " + beacon.ServerUri + " (InstallConfig.ini: GET installconfig)");
                 // Each line typed is one JSON-RPC call to each logged-in service: its method, then its
                 // JSON parameters (e.g. Ping ["hi"]); the answer or the error is printed.

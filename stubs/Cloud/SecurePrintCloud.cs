@@ -300,19 +300,18 @@ namespace SecurePullPrint.Stubs.Cloud
         }
 
         /// <summary>
-        /// The cloud print drivers tokens issued in this process: the drivers portal and the cloud
-        /// (the Beacon stand-in and this one) share them.
+        /// The cloud print drivers tokens the drivers portal issued for this cloud.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, bool> DriversTokens = new ConcurrentDictionary<string, bool>();
+        private readonly ConcurrentDictionary<string, bool> _driversTokens = new ConcurrentDictionary<string, bool>();
 
         /// <summary>
         /// The drivers portal's part: a new cloud print drivers token as the portal hands it to the
         /// local UI of a machine, encrypted with the machine's RSA key (XML) and in base64.
         /// </summary>
-        public static string IssueCloudPrintDriversToken(string rsaKey)
+        public string IssueCloudPrintDriversToken(string rsaKey)
         {
             var token = Guid.NewGuid().ToString("N");
-            DriversTokens[token] = true;
+            _driversTokens[token] = true;
             using (var rsa = RSA.Create())
             {
                 rsa.FromXmlString(rsaKey);
@@ -325,7 +324,7 @@ namespace SecurePullPrint.Stubs.Cloud
         /// </summary>
         public void ValidateCloudPrintDriversToken(string cloudPrintDriversToken)
         {
-            if (cloudPrintDriversToken == null || !DriversTokens.ContainsKey(cloudPrintDriversToken))
+            if (cloudPrintDriversToken == null || !_driversTokens.ContainsKey(cloudPrintDriversToken))
                 throw new MpsWebException(new MpsError { ErrorCode = "InvalidCloudPrintDriversToken", DeveloperMessage = "Invalid cloud print drivers token" });
         }
 

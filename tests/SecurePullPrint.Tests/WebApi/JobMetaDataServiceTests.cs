@@ -201,7 +201,7 @@ namespace SecurePullPrint.Tests.WebApi
 
             var unissued = Convert.ToBase64String(CloudFixture.MachineKey.Encrypt(Encoding.UTF8.GetBytes("unissued"), System.Security.Cryptography.RSAEncryptionPadding.Pkcs1));
             Assert.Equal(HttpStatusCode.Forbidden, Equip(unissued));
-            Assert.Equal(HttpStatusCode.OK, Equip(SecurePullPrint.Stubs.Cloud.SecurePrintCloud.IssueCloudPrintDriversToken(CloudFixture.MachineKey.ToXmlString(true))));
+            Assert.Equal(HttpStatusCode.OK, Equip(cloud.StandIn.Cloud.IssueCloudPrintDriversToken(CloudFixture.MachineKey.ToXmlString(true))));
         }
     }
 }
