@@ -41,7 +41,8 @@ namespace SecurePullPrint.Stubs.Cloud
             PublicApis = new[]
             {
                 new PublicApi { Name = "PrintScoutSrApi", Endpoint = $"http://127.0.0.1:{port}/api/" },
-                new PublicApi { Name = "identity-sts", Endpoint = $"http://127.0.0.1:{port}/identity/" },
+                new PublicApi { Name = "identity-sts", Endpoint = $"http://127.0.0.1:{port}/identity" },
+                new PublicApi { Name = "sso-helper", Endpoint = $"http://127.0.0.1:{port}/identity/sso-helper" },
                 new PublicApi { Name = "CloudHealthApi", Endpoint = $"http://127.0.0.1:{port}/health/" },
                 new PublicApi { Name = "CloudConnector", Endpoint = $"ws://127.0.0.1:{port + 1}/connector" },
             };

@@ -4,7 +4,8 @@
 //              hosted with the service's own WebServiceHostSlim; /api/locations answers
 //              If-Modified-Since with 304 as the cloud does;
 //   /health/   cloud health (state/useSecurePrintFailover?customerId=);
-//   /identity/ the identity server's token endpoint (PublicApis "identity-sts").
+//   /identity/ the identity server's token endpoint (PublicApis "identity-sts"), its login page
+//              ({customerId}/login) and the sso-helper (identity/sso-helper, PublicApis "sso-helper").
 // It keeps what it is sent in memory and answers from it.
 using System;
 using System.Net;

@@ -12,10 +12,15 @@ namespace SecurePullPrint.Stubs.Cloud
         public static int Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 8780;
-            using (var cloud = new CloudStandIn(port, args.Length > 1 ? args[1] : null))
+            using (var cloud = new CloudStandIn(port, args.Length > 1 && args[1] != "" ? args[1] : null))
             {
                 // The customer this process serves allows direct release of the jobs its machines keep (failover).
                 cloud.Cloud.Settings.SecureReleaseSettings.SecurePrintFailoverAllowed = true;
+                // A third argument, email or openid (after a customerId, "" for any), makes its users sign in by e-mail
+                // and PIN, or on the identity server's login page, instead of by their directory account.
+                cloud.Cloud.Settings.SecureReleaseSettings.EmailAuthenticationEnabled = args.Length > 2 && args[2] == "email";
+                if (args.Length > 2 && args[2] == "openid")
+                    cloud.Cloud.Settings.SecureReleaseSettings.AuthenticationProvider = ElteLix.SecurePullPrint.Core.AuthenticationProvider.OpenIdCustom;
                 cloud.Start();
                 Console.WriteLine("PublicApis PrintScoutSrApi = " + cloud.ApiUri);
                 Console.WriteLine("Cloud health              = " + cloud.HealthUri);

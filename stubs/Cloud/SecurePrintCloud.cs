@@ -49,7 +49,8 @@ namespace SecurePullPrint.Stubs.Cloud
                 JobStorageLocations = JobStorageLocations.Cloud,
                 AuthenticationProvider = AuthenticationProvider.Internal,
                 JobLifetime = "P1D",
-                JobReleasePulseIntervalSeconds = 30
+                JobReleasePulseIntervalSeconds = 30,
+                MobileRegistrationQrCodeVersion = "4"
             }
         };
 
@@ -98,7 +99,7 @@ namespace SecurePullPrint.Stubs.Cloud
         public void UpdateJobRelease(Guid jobReleaseId, Guid jobId, JobReleaseStatusUpdate status) => ReleaseStatusUpdates.Enqueue(status);
 
         public MobileRegistrationCodeResponse GetMobileRegistrationCode(string encryptedTokenDetails) =>
-            new MobileRegistrationCodeResponse { MobileRegistrationCode = Math.Abs(encryptedTokenDetails.GetHashCode() % 1000000).ToString("D6") };
+            new MobileRegistrationCodeResponse { MobileRegistrationCode = (string)UserValues.GetOrAdd("mobile:" + encryptedTokenDetails, _ => System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000000).ToString("D6")) };
 
         public AccessTokenResponse AssociateUser(string userHash, UserClaims claims)
         {
@@ -184,7 +185,7 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public AccessTokenResponse EmailLogin(SppCredentials credentials) =>
             UserValues.TryGetValue("login:" + credentials.Username, out var hash) && (string)hash == credentials.CredentialsHash
-                ? _identity.IssueTokens(credentials.Username, credentials.Username)
+                ? _identity.IssueTokens(null, credentials.Username)
                 : throw new UnauthorizedAccessException("Wrong email or PIN");
 
         public Stream GetUserPolicyInformation(PolicyPrintUser user) => new MemoryStream(new byte[0]);

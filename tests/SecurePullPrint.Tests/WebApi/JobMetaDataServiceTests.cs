@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -21,6 +22,7 @@ using ElteLix.SecurePullPrint.Service.Utils;
 using ElteLix.SecurePullPrint.Service.WebHostSlim;
 using Evritro.Mps.SecurePullPrint.Interfaces;
 using Newtonsoft.Json;
+using SecurePullPrint.Stubs.Cloud;
 using SecurePullPrint.Tests.Cloud;
 using Xunit;
 using JM = ElteLix.SecurePullPrint.JobManager.JobManager;
@@ -38,14 +40,22 @@ namespace SecurePullPrint.Tests.WebApi
         readonly CloudFixture cloud = new CloudFixture();
         readonly JM jobs;
         readonly UserIdentityManager identities;
+        readonly SettingsManager settings;
         readonly JobMetaDataServiceHost host;
         readonly HttpClient http = new HttpClient();
         readonly string baseUri;
 
         public JobMetaDataServiceTests()
         {
-            ServiceLocator.Register(Fake<IRegistry>.Of((name, args) => name == "get_PrintScoutAppDataPath" ? cloud.Folder : null),
+            // The host settings as the installer and JobSender write them: the PublicApis are those the Beacon server publishes.
+            ServiceLocator.Register(Fake<IRegistry>.Of((name, args) => name switch
+                {
+                    "get_PrintScoutAppDataPath" => cloud.Folder,
+                    "get_PublicApis" => new BeaconStandIn(cloud.StandIn.Port).PublicApis.ToDictionary(x => x.Name, x => x.Endpoint),
+                    _ => null
+                }),
                 Fake<IServices>.Of(), Fake<IUsers>.Of(), Fake<IPrinters>.Of(), Fake<IRenderer>.Of(), Fake<IUserScopeStorage>.Of());
+            ElteLix.PrintAgent.LocalConfigImpl.KeyValueStorageFactory ??= () => new ElteLix.PrintAgent.KeyValueStorage();
             Directory.CreateDirectory(Path.Combine(cloud.Folder, "Registration"));
             using (var customerKey = new MemoryStream())
             {
@@ -57,7 +67,7 @@ namespace SecurePullPrint.Tests.WebApi
             var coder = new JobCoder(customer, key, null, null);
             var channel = new ChannelManager<ISecurePrintCloudService>(cloud.StandIn.ApiUri, cloud.Identity, null, false, TimeSpan.FromSeconds(10)).GetChannel();
             var gateway = new CloudApiGateway(channel, channel, cloud.Identity, Fake<IRegistry>.Of(), coder, () => { });
-            var settings = cloud.NewSettingsManager(gateway);
+            settings = cloud.NewSettingsManager(gateway);
             Assert.NotNull(settings.Settings); // fetched once, as the service's start does
             var offline = Fake<IOfflineModeDetector>.Of();
             identities = new UserIdentityManager(cloud.Folder, settings, gateway, CloudFixture.NewUserScopeStorage(), cloud.Identity);
@@ -77,7 +87,7 @@ namespace SecurePullPrint.Tests.WebApi
                 new DeviceManager(CancellationToken.None, gateway, new SnmpV3ConfigurationsProvider(false, Path.Combine(cloud.Folder, "snmp"))), settings, userFactory,
                 associations, identities, tokens, coder, oauth, releaseActivity, offline, cloud.Identity, new RemoteUserValidator(), policyPrint,
                 Fake<IDataPrivacyManager>.Of(), delegates, Fake<IQueueManager>.Of(), Fake<ILocationManager>.Of(), Fake<IOperationManager>.Of(),
-                billing, Fake<ITelemetry>.Of(), Fake<ISsoHelperClient>.Of());
+                billing, Fake<ITelemetry>.Of(), new SsoHelperClient(cloud.Identity, null, false));
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -119,6 +129,16 @@ namespace SecurePullPrint.Tests.WebApi
             var association = new LocalUserAssociation { UserName = Name, DomainName = Domain, ReportedUserName = Name, ReportedDomainName = Domain };
             Call(HttpMethod.Post, "AssociateUser", JsonConvert.SerializeObject(association));
             return identities.GetUserInfo(new User { Name = Name, Domain = Domain })?.Id;
+        }
+
+        /// <summary>
+        /// Makes the customer one whose users sign in that way, and has the service fetch its settings again.
+        /// </summary>
+        void SignInBy(AuthenticationProvider provider, bool email = false)
+        {
+            cloud.StandIn.Cloud.Settings.SecureReleaseSettings.AuthenticationProvider = provider;
+            cloud.StandIn.Cloud.Settings.SecureReleaseSettings.EmailAuthenticationEnabled = email;
+            settings.Invalidate(true);
         }
 
         Guid PostJob(string userId)
@@ -165,6 +185,45 @@ namespace SecurePullPrint.Tests.WebApi
             Call(HttpMethod.Delete, $"Jobs/{Domain}/{Name}/{id}", session: true);
             Assert.Equal(0, JsonConvert.DeserializeObject<int>(Get("JobCount")));
             Assert.Empty(JsonConvert.DeserializeObject<JobForLocalUi[]>(Get($"Jobs/{Domain}/{Name}", session: true)));
+        }
+
+        /// <summary>
+        /// As the job UI signs a new user in with e-mail and PIN: register, verify, set the PIN, log in.
+        /// </summary>
+        [Fact]
+        public void EmailUserVerifiedWithAPinLogsInWithThatPinOnly()
+        {
+            const string email = "alice@example.com";
+            SignInBy(AuthenticationProvider.Internal, email: true);
+            string Post(string route, object body) => Call(HttpMethod.Post, $"Users/{Domain}/{Name}/{route}", JsonConvert.SerializeObject(body), session: true);
+            Assert.True(JsonConvert.DeserializeObject<RegisterUserEmailResponse>(Post("Email/Register/", new { Email = email })).Success);
+            var verified = JsonConvert.DeserializeObject<VerifyUserEmailResponse>(Post("Email/Verify", new { Email = email, Code = "123456" }));
+            Assert.True(verified.Success);
+            Post("Pin", new { Email = email, Pin = "4711", verified.Token });
+
+            var wrongPin = Send(HttpMethod.Post, $"Users/{Domain}/{Name}/EmailLogin", JsonConvert.SerializeObject(new { Username = email, Password = "0000" }), session: true);
+            Assert.False(wrongPin.IsSuccessStatusCode, wrongPin.Content.ReadAsStringAsync().Result);
+            var user = JsonConvert.DeserializeObject<ElteLix.SecurePullPrint.Core.Common.UserInfo>(Post("EmailLogin", new { Username = email, Password = "4711" }));
+            Assert.Equal((email, cloud.StandIn.Identity.UserIdOf(verified.Token)), (user.Email, user.Id));
+        }
+
+        /// <summary>
+        /// The OpenID sign-in: the browser signs in on the login page of OpenIdSettings, the service
+        /// gets the code from the sso-helper and exchanges it with the identity server.
+        /// </summary>
+        [Fact]
+        public void OpenIdUserSignedInOnTheLoginPageIsLoggedIn()
+        {
+            SignInBy(AuthenticationProvider.OpenIdCustom);
+            Settings.Reload();
+            var openId = JsonConvert.DeserializeObject<OpenIdSettings>(Get("OpenIdSettings"));
+            var state = Guid.NewGuid().ToString("N");
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "alice@example.com" });
+            http.PostAsync($"{openId.LoginBaseUrl}?state={state}", form).Result.EnsureSuccessStatusCode();
+
+            var loginData = new Dictionary<string, string> { ["state"] = state, ["authcode_url"] = openId.CallBackBaseUrl, ["code_verifier"] = "verifier", ["redirect_uri"] = openId.CallBackBaseUrl };
+            Assert.True(JsonConvert.DeserializeObject<bool>(Call(HttpMethod.Post, $"Users/{Domain}/{Name}/OpenIdLogin", JsonConvert.SerializeObject(JsonConvert.SerializeObject(loginData)), session: true)));
+            Assert.Equal("alice@example.com", JsonConvert.DeserializeObject<string>(Get($"Users/{Domain}/{Name}/OpenIdLoginEmail")));
         }
 
         [Fact]

@@ -13,8 +13,15 @@ namespace ElteLix.SecurePullPrint.Core
         ActiveDirectory,
         OpenId,
         Sso,
-        Open,
         Kerberos,
-        Cloud
+        /// <summary>
+        /// The name e-mail users are saved and checked under: the Email authentication.
+        /// </summary>
+        Open = Email,
+        /// <summary>
+        /// The name users signed in on the identity server's login page are saved under: the
+        /// OpenId authentication.
+        /// </summary>
+        Cloud = OpenId
     }
 }
