@@ -202,7 +202,7 @@ namespace SecurePullPrint.Tests.WebApi
             Post("Pin", new { Email = email, Pin = "4711", verified.Token });
 
             var wrongPin = Send(HttpMethod.Post, $"Users/{Domain}/{Name}/EmailLogin", JsonConvert.SerializeObject(new { Username = email, Password = "0000" }), session: true);
-            Assert.False(wrongPin.IsSuccessStatusCode, wrongPin.Content.ReadAsStringAsync().Result);
+            Assert.False(wrongPin.IsSuccessStatusCode);
             var user = JsonConvert.DeserializeObject<ElteLix.SecurePullPrint.Core.Common.UserInfo>(Post("EmailLogin", new { Username = email, Password = "4711" }));
             Assert.Equal((email, cloud.StandIn.Identity.UserIdOf(verified.Token)), (user.Email, user.Id));
         }
@@ -219,7 +219,7 @@ namespace SecurePullPrint.Tests.WebApi
             var openId = JsonConvert.DeserializeObject<OpenIdSettings>(Get("OpenIdSettings"));
             var state = Guid.NewGuid().ToString("N");
             var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "alice@example.com" });
-            http.PostAsync($"{openId.LoginBaseUrl}?state={state}", form).Result.EnsureSuccessStatusCode();
+            http.Send(new HttpRequestMessage(HttpMethod.Post, $"{openId.LoginBaseUrl}?state={state}") { Content = form }).EnsureSuccessStatusCode();
 
             var loginData = new Dictionary<string, string> { ["state"] = state, ["authcode_url"] = openId.CallBackBaseUrl, ["code_verifier"] = "verifier", ["redirect_uri"] = openId.CallBackBaseUrl };
             Assert.True(JsonConvert.DeserializeObject<bool>(Call(HttpMethod.Post, $"Users/{Domain}/{Name}/OpenIdLogin", JsonConvert.SerializeObject(JsonConvert.SerializeObject(loginData)), session: true)));
