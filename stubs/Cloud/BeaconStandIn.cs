@@ -150,7 +150,7 @@ namespace SecurePullPrint.Stubs.Cloud
             switch (route)
             {
                 case "GET installconfig":
-                    Write(response, IssueInstallConfig(), "text/plain");
+                    CloudStandIn.Write(response, IssueInstallConfig(), "text/plain");
                     return;
                 case "GET printdriverstoken":
                     // Encrypted with the key of the customer's install config, as the local UI passes it on.
@@ -160,7 +160,7 @@ namespace SecurePullPrint.Stubs.Cloud
                         Close(response, 404);
                         return;
                     }
-                    Write(response, _cloud.IssueCloudPrintDriversToken(rsaKey), "text/plain");
+                    CloudStandIn.Write(response, _cloud.IssueCloudPrintDriversToken(rsaKey), "text/plain");
                     return;
                 case "POST printagent/registrations":
                     var key = JsonConvert.DeserializeObject<CustomerKey>(body);
@@ -173,7 +173,7 @@ namespace SecurePullPrint.Stubs.Cloud
                     Registered.Enqueue(issued.Customer);
                     key.IsRegistered = true;
                     key.DisplayName = issued.DisplayName;
-                    Write(response, JsonConvert.SerializeObject(key));
+                    CloudStandIn.Write(response, JsonConvert.SerializeObject(key));
                     return;
                 case "GET printagent/settings":
                     var settings = Settings;
@@ -184,11 +184,11 @@ namespace SecurePullPrint.Stubs.Cloud
                         Close(response, 304);
                         return;
                     }
-                    Write(response, JsonConvert.SerializeObject(settings));
+                    CloudStandIn.Write(response, JsonConvert.SerializeObject(settings));
                     return;
                 case "POST printagent/agents":
                     Agents.Enqueue(JsonConvert.DeserializeObject<Agent>(body));
-                    Write(response, JsonConvert.SerializeObject(new ReportAgentResponse()));
+                    CloudStandIn.Write(response, JsonConvert.SerializeObject(new ReportAgentResponse()));
                     return;
                 case "POST printagent/jobs":
                 case "POST printagent/jobs/batch":
@@ -200,24 +200,15 @@ namespace SecurePullPrint.Stubs.Cloud
                     Close(response, 200);
                     return;
                 case "GET printagent/jobs":
-                    Write(response, JsonConvert.SerializeObject(Jobs));
+                    CloudStandIn.Write(response, JsonConvert.SerializeObject(Jobs));
                     return;
                 case "GET printagent/publicapis":
-                    Write(response, JsonConvert.SerializeObject(PublicApis));
+                    CloudStandIn.Write(response, JsonConvert.SerializeObject(PublicApis));
                     return;
                 default:
                     Close(response, 404);
                     return;
             }
-        }
-
-        private static void Write(HttpListenerResponse response, string text, string contentType = "application/json")
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            response.ContentType = contentType + "; charset=utf-8";
-            response.ContentLength64 = bytes.Length;
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
         }
 
         private static void Close(HttpListenerResponse response, int statusCode)

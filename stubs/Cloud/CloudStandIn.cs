@@ -132,12 +132,22 @@ namespace SecurePullPrint.Stubs.Cloud
             }
             else
             {
-                var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(resource));
-                response.ContentType = "application/json; charset=utf-8";
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
+                Write(response, JsonConvert.SerializeObject(resource));
+                return;
             }
 
+            response.Close();
+        }
+
+        /// <summary>
+        /// Answers the text in UTF-8 and closes the response.
+        /// </summary>
+        internal static void Write(HttpListenerResponse response, string text, string contentType = "application/json")
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            response.ContentType = contentType + "; charset=utf-8";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
             response.Close();
         }
     }
