@@ -2,7 +2,8 @@
 // port it serves:
 //   /api/      the print cloud REST API (ISecurePrintCloudService; PublicApis "PrintScoutSrApi"),
 //              hosted with the service's own WebServiceHostSlim; /api/locations answers
-//              If-Modified-Since with 304 as the cloud does;
+//              If-Modified-Since with 304 as the cloud does, /api/login/email a wrong e-mail or
+//              PIN with 401;
 //   /health/   cloud health (state/useSecurePrintFailover?customerId=);
 //   /identity/ the identity server's token endpoint (PublicApis "identity-sts"), its login page
 //              ({customerId}/login) and the sso-helper (identity/sso-helper, PublicApis "sso-helper").
@@ -48,6 +49,7 @@ namespace SecurePullPrint.Stubs.Cloud
             var listener = new HttpListener();
             listener.Prefixes.Add(IdentityUri.ToString());
             listener.Prefixes.Add(new Uri(ApiUri, "locations/").ToString());
+            listener.Prefixes.Add(new Uri(ApiUri, "login/email/").ToString());
             listener.Start();
             _rawListener = listener;
             Task.Run(() => Serve(listener));
@@ -75,6 +77,8 @@ namespace SecurePullPrint.Stubs.Cloud
             var path = context.Request.Url.AbsolutePath;
             if (path.StartsWith(IdentityUri.AbsolutePath))
                 Identity.Handle(context, path.Substring(IdentityUri.AbsolutePath.Length));
+            else if (path.TrimEnd('/').EndsWith("/login/email"))
+                ServeEmailLogin(context);
             else
                 ServeLocations(context, path.Substring(ApiUri.AbsolutePath.Length).TrimEnd('/'));
         });
@@ -134,6 +138,33 @@ namespace SecurePullPrint.Stubs.Cloud
             {
                 Write(response, JsonConvert.SerializeObject(resource));
                 return;
+            }
+
+            response.Close();
+        }
+
+        /// <summary>
+        /// login/email: the tokens for the e-mail and PIN hash, 401 when they don't match.
+        /// </summary>
+        private void ServeEmailLogin(HttpListenerContext context)
+        {
+            var response = context.Response;
+            response.StatusCode = 401;
+            if (context.Request.HttpMethod == "POST" && Cloud.Authenticate(context.Request.Url, context.Request.Headers) != null)
+            {
+                using (var reader = new System.IO.StreamReader(context.Request.InputStream))
+                {
+                    try
+                    {
+                        var tokens = Cloud.EmailLogin(JsonConvert.DeserializeObject<ElteLix.SecurePullPrint.Service.Contracts.SppCredentials>(reader.ReadToEnd()));
+                        response.StatusCode = 200;
+                        Write(response, JsonConvert.SerializeObject(tokens));
+                        return;
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                    }
+                }
             }
 
             response.Close();

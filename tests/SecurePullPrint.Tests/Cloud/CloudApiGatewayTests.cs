@@ -70,6 +70,41 @@ namespace SecurePullPrint.Tests.Cloud
             }
         }
 
+        /// <summary>
+        /// A job post answered with a proxy's 503 page is sent again; an answer with the cloud's
+        /// own error is not.
+        /// </summary>
+        [Fact]
+        public void JobPostIsRetriedAfterAProxysServiceUnavailableButNotAfterTheCloudsError()
+        {
+            using (var cloud = new CloudFixture())
+            using (var proxy = new System.Net.HttpListener())
+            {
+                var answers = new[] { (503, "<html>busy</html>"), (200, "{}"), (500, "{\"ErrorCode\":\"InsufficientFund\"}") };
+                var requests = 0;
+                var apiUri = new Uri(cloud.StandIn.ApiUri, "../proxy/");
+                proxy.Prefixes.Add(apiUri.ToString());
+                proxy.Start();
+                Task.Run(() =>
+                {
+                    while (proxy.IsListening)
+                    {
+                        var response = proxy.GetContext().Response;
+                        var (status, body) = answers[Math.Min(requests++, answers.Length - 1)];
+                        response.StatusCode = status;
+                        response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body));
+                        response.Close();
+                    }
+                });
+                var gateway = cloud.NewGateway(() => { }, apiUri);
+                var job = new Job { Identifier = Guid.NewGuid(), User = new User { Id = "user-1", Name = "bob", Domain = "CORP" }, DocumentName = "report.pdf" };
+
+                gateway.AddUserJob(job, "token");
+                Assert.Equal("InsufficientFund", Assert.Throws<MpsWebException>(() => gateway.AddUserJob(job, "token")).Error.ErrorCode);
+                Assert.Equal(3, requests);
+            }
+        }
+
         [Fact]
         public void NotModifiedAnswerKeepsTheCachedCopy()
         {

@@ -67,9 +67,9 @@ namespace SecurePullPrint.Tests.Cloud
 
         public IJobNameCoder JobNameCoder { get; } = Fake<IJobNameCoder>.Of((name, args) => name == "EncryptDocumentName" ? "enc:" + args[0] : null);
 
-        public ICloudApiGateway NewGateway(Action reportOffline)
+        public ICloudApiGateway NewGateway(Action reportOffline, Uri apiUri = null)
         {
-            var channel = new ChannelManager<ISecurePrintCloudService>(StandIn.ApiUri, Identity, null, false, TimeSpan.FromSeconds(10)).GetChannel();
+            var channel = new ChannelManager<ISecurePrintCloudService>(apiUri ?? StandIn.ApiUri, Identity, null, false, TimeSpan.FromSeconds(10)).GetChannel();
             return new CloudApiGateway(channel, channel, Identity, Fake<IRegistry>.Of(), JobNameCoder, reportOffline);
         }
 

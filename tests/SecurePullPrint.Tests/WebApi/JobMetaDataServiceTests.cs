@@ -201,8 +201,8 @@ namespace SecurePullPrint.Tests.WebApi
             Assert.True(verified.Success);
             Post("Pin", new { Email = email, Pin = "4711", verified.Token });
 
-            var wrongPin = Send(HttpMethod.Post, $"Users/{Domain}/{Name}/EmailLogin", JsonConvert.SerializeObject(new { Username = email, Password = "0000" }), session: true);
-            Assert.False(wrongPin.IsSuccessStatusCode);
+            var wrongPin = JsonConvert.DeserializeObject<ElteLix.SecurePullPrint.Core.Common.UserInfo>(Post("EmailLogin", new { Username = email, Password = "0000" }));
+            Assert.Equal((null, null), (wrongPin.Email, wrongPin.Id));
             var user = JsonConvert.DeserializeObject<ElteLix.SecurePullPrint.Core.Common.UserInfo>(Post("EmailLogin", new { Username = email, Password = "4711" }));
             Assert.Equal((email, cloud.StandIn.Identity.UserIdOf(verified.Token)), (user.Email, user.Id));
         }

@@ -61,22 +61,11 @@ namespace ElteLix.SecurePullPrint.Service.Communication
             BeforeSendingRequest?.Invoke(request);
         }
 
-        internal void ResponseReceived(HttpResponseMessage response)
+        internal void ResponseReceived(HttpWebResponse response)
         {
-            var headers = new WebHeaderCollection();
-            foreach (var header in response.Headers)
-            {
-                headers[header.Key] = string.Join(",", header.Value);
-            }
-
-            foreach (var header in response.Content.Headers)
-            {
-                headers[header.Key] = string.Join(",", header.Value);
-            }
-
             StatusCode = response.StatusCode;
-            ResponseHeaders = headers;
-            AfterReceivingResponse?.Invoke(new ChannelResponse(response.StatusCode, headers));
+            ResponseHeaders = response.Headers;
+            AfterReceivingResponse?.Invoke(new ChannelResponse(response.StatusCode, response.Headers));
         }
 
         public void Dispose()

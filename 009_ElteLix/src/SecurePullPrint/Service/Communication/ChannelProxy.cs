@@ -6,9 +6,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using ElteLix.SecurePullPrint.Core;
 using ElteLix.SecurePullPrint.Core.Interfaces;
 using ElteLix.SecurePullPrint.Service.WebHostSlim;
@@ -21,7 +21,10 @@ namespace ElteLix.SecurePullPrint.Service.Communication
     /// The client side of a channel made by ChannelManager. Path and query variables come from the
     /// arguments of the same name ({customerId} / {machineId} without such an argument from the
     /// identity); the one remaining argument is the body (a Stream as is, anything else as JSON).
-    /// An HTTP error answer throws MpsWebException, a connection failure or timeout WebException.
+    /// An HTTP error answer that carries the cloud's error (a JSON body or an error code header)
+    /// throws MpsWebException with the WebException that holds the HttpWebResponse as its inner
+    /// exception; any other error answer (e.g. a proxy's 503 page), a connection failure or a
+    /// timeout throws that WebException.
     /// </summary>
     public class ChannelProxy : DispatchProxy
     {
@@ -30,14 +33,14 @@ namespace ElteLix.SecurePullPrint.Service.Communication
         private Type _contract;
         private Uri _serviceUri;
         private ISecurePullPrintIdentity _sppIdentity;
-        private HttpClient _httpClient;
+        private Action<HttpWebRequest> _configureRequest;
 
-        internal void Initialize(Type contract, Uri serviceUri, ISecurePullPrintIdentity sppIdentity, HttpClient httpClient)
+        internal void Initialize(Type contract, Uri serviceUri, ISecurePullPrintIdentity sppIdentity, Action<HttpWebRequest> configureRequest)
         {
             _contract = contract;
             _serviceUri = serviceUri;
             _sppIdentity = sppIdentity;
-            _httpClient = httpClient;
+            _configureRequest = configureRequest;
         }
 
         protected override object Invoke(MethodInfo targetMethod, object[] args)
@@ -84,30 +87,48 @@ namespace ElteLix.SecurePullPrint.Service.Communication
             var context = ChannelOperationContext.Current;
             context?.PrepareRequest(request);
 
-            HttpResponseMessage response;
+            var webRequest = WebRequest.CreateHttp(request.RequestUri);
+            webRequest.Method = request.Method.Method;
+            _configureRequest?.Invoke(webRequest);
+            foreach (var header in request.Headers)
+            {
+                webRequest.Headers[header.Key] = string.Join(",", header.Value);
+            }
+
+            HttpWebResponse response;
             try
             {
-                response = _httpClient.Send(request, HttpCompletionOption.ResponseHeadersRead);
+                if (content != null)
+                {
+                    webRequest.ContentType = content.Headers.ContentType.ToString();
+                    using (var requestStream = webRequest.GetRequestStream())
+                    {
+                        content.CopyTo(requestStream, null, CancellationToken.None);
+                    }
+                }
+
+                response = (HttpWebResponse)webRequest.GetResponse();
             }
-            catch (OperationCanceledException e)
+            catch (WebException e) when (e.Response is HttpWebResponse errorResponse)
             {
-                throw new WebException($"Request to {request.RequestUri} timed out.", e, WebExceptionStatus.Timeout, null);
-            }
-            catch (HttpRequestException e)
-            {
-                var status = e.InnerException is SocketException ? WebExceptionStatus.ConnectFailure : WebExceptionStatus.SendFailure;
-                throw new WebException($"Request to {request.RequestUri} failed: {e.Message}", e, status, null);
+                context?.ResponseReceived(errorResponse);
+                string body;
+                using (var reader = new StreamReader(errorResponse.GetResponseStream()))
+                {
+                    body = reader.ReadToEnd();
+                }
+
+                Logger.LogVerbose("[ChannelProxy.Invoke] {0} {1} answered {2}", request.Method, request.RequestUri, (int)errorResponse.StatusCode);
+                var error = ToError(errorResponse, body);
+                if (error == null)
+                {
+                    throw;
+                }
+
+                throw new MpsWebException(error, e);
             }
 
             context?.ResponseReceived(response);
-
-            if (!response.IsSuccessStatusCode)
-            {
-                var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                response.Dispose();
-                Logger.LogVerbose("[ChannelProxy.Invoke] {0} {1} answered {2}", request.Method, request.RequestUri, (int)response.StatusCode);
-                throw new MpsWebException(ToError(response, body));
-            }
 
             var returnType = targetMethod.ReturnType;
             if (returnType == typeof(void))
@@ -118,12 +139,13 @@ namespace ElteLix.SecurePullPrint.Service.Communication
 
             if (returnType == typeof(Stream))
             {
-                return response.Content.ReadAsStream();
+                return response.GetResponseStream();
             }
 
             using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
             {
-                var json = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                var json = reader.ReadToEnd();
                 if (string.IsNullOrEmpty(json))
                 {
                     return returnType.IsValueType ? Activator.CreateInstance(returnType) : null;
@@ -133,7 +155,10 @@ namespace ElteLix.SecurePullPrint.Service.Communication
             }
         }
 
-        private static MpsError ToError(HttpResponseMessage response, string body)
+        /// <summary>
+        /// The cloud's error in the answer; null when it carries none.
+        /// </summary>
+        private static MpsError ToError(HttpWebResponse response, string body)
         {
             MpsError error = null;
             try
@@ -152,12 +177,15 @@ namespace ElteLix.SecurePullPrint.Service.Communication
             {
             }
 
+            var code = response.Headers["x-scout-error-code"];
+            if (error == null && code == null)
+            {
+                return null;
+            }
+
             error = error ?? new MpsError { DeveloperMessage = string.IsNullOrWhiteSpace(body) ? null : body };
             error.Status = response.StatusCode;
-            if (error.ErrorCode == null && response.Headers.TryGetValues("x-scout-error-code", out var codes))
-            {
-                error.ErrorCode = codes.FirstOrDefault();
-            }
+            error.ErrorCode = error.ErrorCode ?? code;
 
             return error;
         }
