@@ -72,10 +72,10 @@ namespace SecurePullPrint.Tests.Cloud
 
         /// <summary>
         /// A job post answered with a proxy's 503 page is sent again; an answer with the cloud's
-        /// own error is not.
+        /// own error is not; a refused connection reports the cloud offline.
         /// </summary>
         [Fact]
-        public void JobPostIsRetriedAfterAProxysServiceUnavailableButNotAfterTheCloudsError()
+        public void ProxysServiceUnavailableIsRetriedTheCloudsErrorIsNotAndARefusedConnectionReportsOffline()
         {
             using (var cloud = new CloudFixture())
             using (var proxy = new System.Net.HttpListener())
@@ -96,12 +96,18 @@ namespace SecurePullPrint.Tests.Cloud
                         response.Close();
                     }
                 });
-                var gateway = cloud.NewGateway(() => { }, apiUri);
+                var offline = 0;
+                var gateway = cloud.NewGateway(() => offline++, apiUri);
                 var job = new Job { Identifier = Guid.NewGuid(), User = new User { Id = "user-1", Name = "bob", Domain = "CORP" }, DocumentName = "report.pdf" };
 
                 gateway.AddUserJob(job, "token");
                 Assert.Equal("InsufficientFund", Assert.Throws<MpsWebException>(() => gateway.AddUserJob(job, "token")).Error.ErrorCode);
                 Assert.Equal(3, requests);
+
+                proxy.Stop();
+                cloud.StandIn.Stop();
+                Assert.Equal(System.Net.WebExceptionStatus.ConnectFailure, Assert.Throws<System.Net.WebException>(() => gateway.GetUserJobs(job.User, "token")).Status);
+                Assert.Equal(1, offline);
             }
         }
 

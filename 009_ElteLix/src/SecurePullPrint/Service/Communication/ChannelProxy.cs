@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -126,6 +127,12 @@ namespace ElteLix.SecurePullPrint.Service.Communication
                 }
 
                 throw new MpsWebException(error, e);
+            }
+            catch (WebException e) when (e.Status == WebExceptionStatus.UnknownError && e.InnerException is HttpRequestException inner)
+            {
+                // HttpWebRequest gives no status for a refused or broken connection.
+                var status = inner.InnerException is SocketException ? WebExceptionStatus.ConnectFailure : WebExceptionStatus.SendFailure;
+                throw new WebException($"Request to {request.RequestUri} failed: {inner.Message}", inner, status, null);
             }
 
             context?.ResponseReceived(response);
