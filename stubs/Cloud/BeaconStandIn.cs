@@ -5,7 +5,8 @@
 // Beacon server received,
 // installconfig, which issues a customer key and answers the InstallConfig.ini an installer
 // would write for it, and printdriverstoken?customerId=, the drivers portal's cloud print drivers
-// token for an enrolled machine of that customer. It keeps what it is sent in memory and answers from it.
+// token for an enrolled machine of that customer. It keeps what it is sent in memory and answers from it;
+// the report of a direct release takes the job out of the cloud's lists.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,7 +32,8 @@ namespace SecurePullPrint.Stubs.Cloud
         private readonly SecurePrintCloud _cloud;
         private HttpListener _listener;
 
-        /// <param name="cloud">The cloud whose drivers portal issues the drivers tokens; none without it.</param>
+        /// <param name="cloud">The cloud whose drivers portal issues the drivers tokens, and which the reports of
+        /// direct releases update; none without it.</param>
         public BeaconStandIn(int port, SecurePrintCloud cloud = null)
         {
             Port = port;
@@ -195,6 +197,9 @@ namespace SecurePullPrint.Stubs.Cloud
                     foreach (var job in path.EndsWith("batch") ? JsonConvert.DeserializeObject<Job[]>(body) : new[] { JsonConvert.DeserializeObject<Job>(body) })
                     {
                         Jobs.Enqueue(job);
+                        // The service tells the cloud nothing of a direct release but this report: the job leaves the cloud's lists.
+                        if (job.Transaction?.Type == TransactionType.DirectReleaseComplete)
+                            _cloud?.DeleteUserJobs(null, job.Identifier);
                     }
                     response.Headers["X-EVRITRO-SETTINGS-LAST-MODIFIED"] = Settings.DateSettingsUpdated.ToUniversalTime().ToString("R", CultureInfo.InvariantCulture);
                     Close(response, 200);

@@ -17,8 +17,10 @@ namespace SecurePullPrint.Stubs.Cloud
             var port = args.Length > 0 ? int.Parse(args[0]) : 8780;
             using (var cloud = new CloudStandIn(port, args.Length > 1 && args[1] != "" ? args[1] : null))
             {
-                // The customer this process serves allows direct release of the jobs its machines keep (failover).
+                // The customer this process serves allows direct release of the jobs its machines keep (failover),
+                // and its users to delegate their jobs to others.
                 cloud.Cloud.Settings.SecureReleaseSettings.SecurePrintFailoverAllowed = true;
+                cloud.Cloud.Settings.SecureReleaseSettings.DelegatePrintEnabled = true;
                 // A third argument, email or openid (after a customerId, "" for any), makes its users sign in by e-mail
                 // and PIN, or on the identity server's login page, instead of by their directory account.
                 cloud.Cloud.Settings.SecureReleaseSettings.EmailAuthenticationEnabled = args.Length > 2 && args[2] == "email";

@@ -93,20 +93,27 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public string Ping() => "OK";
 
+        /// <summary>
+        /// Keeps the job as the job of the user its access token belongs to (for a user signed in by
+        /// OpenID, not the id hash the job carries).
+        /// </summary>
         public Job AddJob(Job job, string accessToken)
         {
-            RequireUser(accessToken);
+            (job.User ??= new User()).Id = RequireUser(accessToken);
             job.Customer = job.Customer ?? (Guid.TryParse(CustomerId, out var customer) ? customer : (Guid?)null);
             return Jobs[job.Identifier] = job;
         }
 
         /// <summary>
-        /// Keeps the update and, on a release this cloud initiated, completes the job with it
-        /// (Released a success, Error and Failed an error); the release completes with its last job.
+        /// Keeps the update; a Released job leaves its owner's and delegates' lists, whoever initiated
+        /// the release. On a release this cloud initiated, completes the job with it (Released a success,
+        /// Error and Failed an error); the release completes with its last job.
         /// </summary>
         public void UpdateJobRelease(Guid jobReleaseId, Guid jobId, JobReleaseStatusUpdate status)
         {
             ReleaseStatusUpdates.Enqueue(status);
+            if (status.JobReleaseStatus == JobReleaseStatus.Released)
+                DeleteUserJobs(null, jobId);
             if (!Releases.TryGetValue(jobReleaseId, out var release))
                 return;
 
@@ -169,10 +176,22 @@ namespace SecurePullPrint.Stubs.Cloud
         public Stream GetPrintTemplates(string existingVersion, bool overwriteExisting) =>
             Uploads.TryGetValue("templates", out var data) ? new MemoryStream(data) : throw new ArgumentException("No print templates");
 
+        /// <summary>
+        /// The jobs of the user of the access token, and those delegated to that user, each a copy
+        /// with its owner's display name.
+        /// </summary>
         public Job[] GetUserJobs(string userId, string accessToken)
         {
-            RequireUser(accessToken);
-            return Jobs.Values.Where(x => x.User?.Id == userId).ToArray();
+            var user = RequireUser(accessToken);
+            var owners = UserValues.Where(x => x.Key.StartsWith("jobdelegates:")).SelectMany(x => ((SetJobDelegatesRequest)x.Value).Delegates)
+                .Where(x => x.DelegateTo?.Any(y => y.UserId == user) == true).ToDictionary(x => x.JobId, x => x.OwnerDisplayName);
+            return Jobs.Values.Where(x => x.User?.Id == user)
+                .Concat(Jobs.Values.Where(x => owners.ContainsKey(x.Identifier)).Select(x =>
+                {
+                    var job = JsonConvert.DeserializeObject<Job>(JsonConvert.SerializeObject(x));
+                    job.DelegatePrint = new DelegatePrint { OwnerDisplayName = owners[x.Identifier] };
+                    return job;
+                })).ToArray();
         }
 
         public void DeleteUserJobs(string userId, Guid jobId)

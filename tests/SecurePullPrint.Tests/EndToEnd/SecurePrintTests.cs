@@ -84,6 +84,8 @@ namespace SecurePullPrint.Tests.EndToEnd
                 var posted = Assert.Single(beaconJobs, j => (Guid)j["Identifier"] == Guid.Parse(id));
                 Assert.Equal("Quarterly.pcl", (string)posted["DocumentName"]);
                 Assert.Equal(TransactionType.DirectReleaseComplete, posted["Transaction"]["Type"].ToObject<TransactionType>());
+                // That report tells the cloud of the direct release: the job is no longer listed.
+                Assert.Empty(JArray.Parse(Call(http, HttpMethod.Get, $"Jobs/{Domain}/{User}")));
             }
             finally
             {

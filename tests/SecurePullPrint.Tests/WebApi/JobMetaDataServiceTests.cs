@@ -103,19 +103,19 @@ namespace SecurePullPrint.Tests.WebApi
             cloud.Dispose();
         }
 
-        HttpResponseMessage Send(HttpMethod method, string path, string body = null, bool session = false)
+        HttpResponseMessage Send(HttpMethod method, string path, string body = null, bool session = false, string user = Name)
         {
             var request = new HttpRequestMessage(method, baseUri + path);
             if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-            if (session) request.Headers.TryAddWithoutValidation("Authorization", SppSessionPrincipal.CachePrincipal(Name, Domain).ToAuthorization());
+            if (session) request.Headers.TryAddWithoutValidation("Authorization", SppSessionPrincipal.CachePrincipal(user, Domain).ToAuthorization());
             return http.Send(request);
         }
 
-        string Get(string path, bool session = false) => Call(HttpMethod.Get, path, null, session);
+        string Get(string path, bool session = false, string user = Name) => Call(HttpMethod.Get, path, null, session, user);
 
-        string Call(HttpMethod method, string path, string body = null, bool session = false)
+        string Call(HttpMethod method, string path, string body = null, bool session = false, string user = Name)
         {
-            var response = Send(method, path, body, session);
+            var response = Send(method, path, body, session, user);
             var text = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
             return text;
@@ -124,11 +124,11 @@ namespace SecurePullPrint.Tests.WebApi
         /// <summary>
         /// The agent's association (POST AssociateUser) registers the directory user with the cloud.
         /// </summary>
-        string AssociateUser()
+        string AssociateUser(string name = Name)
         {
-            var association = new LocalUserAssociation { UserName = Name, DomainName = Domain, ReportedUserName = Name, ReportedDomainName = Domain };
+            var association = new LocalUserAssociation { UserName = name, DomainName = Domain, ReportedUserName = name, ReportedDomainName = Domain };
             Call(HttpMethod.Post, "AssociateUser", JsonConvert.SerializeObject(association));
-            return identities.GetUserInfo(new User { Name = Name, Domain = Domain })?.Id;
+            return identities.GetUserInfo(new User { Name = name, Domain = Domain })?.Id;
         }
 
         /// <summary>
@@ -141,16 +141,16 @@ namespace SecurePullPrint.Tests.WebApi
             settings.Invalidate(true);
         }
 
-        Guid PostJob(string userId)
+        Guid PostJob(string userId, string name = Name)
         {
             var id = Guid.NewGuid();
-            var meta = JsonConvert.SerializeObject(new { Identifier = id, DocumentName = "Budget.xlsx", SubmittedTime = DateTime.UtcNow, User = new { Id = userId, Name, Domain } });
+            var meta = JsonConvert.SerializeObject(new { Identifier = id, DocumentName = "Budget.xlsx", SubmittedTime = DateTime.UtcNow, User = new { Id = userId, Name = name, Domain } });
             Call(HttpMethod.Post, $"JobMetaData/{id}", meta);
             var raw = Path.Combine(cloud.Folder, id + ".raw");
             File.WriteAllText(raw, "\x1B%-12345X@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "E" + id + "\f\x1B" + "E\x1B%-12345X", Encoding.Latin1);
             var added = new ManualResetEventSlim();
             jobs.JobAdded += (s, e) => { if (e.Job.Identifier == id) added.Set(); };
-            Call(HttpMethod.Post, $"JobRawData/{id}", JsonConvert.SerializeObject(new { Owner = Name, DocumentName = "Budget.xlsx", RawDataFilename = raw }));
+            Call(HttpMethod.Post, $"JobRawData/{id}", JsonConvert.SerializeObject(new { Owner = name, DocumentName = "Budget.xlsx", RawDataFilename = raw }));
             Assert.True(added.Wait(TimeSpan.FromSeconds(30)));
             return id;
         }
@@ -209,10 +209,11 @@ namespace SecurePullPrint.Tests.WebApi
 
         /// <summary>
         /// The OpenID sign-in: the browser signs in on the login page of OpenIdSettings, the service
-        /// gets the code from the sso-helper and exchanges it with the identity server.
+        /// gets the code from the sso-helper and exchanges it with the identity server; the user's
+        /// printed job is then listed to the user.
         /// </summary>
         [Fact]
-        public void OpenIdUserSignedInOnTheLoginPageIsLoggedIn()
+        public void OpenIdUserSignedInOnTheLoginPageIsLoggedInAndSeesTheJobPrinted()
         {
             SignInBy(AuthenticationProvider.OpenIdCustom);
             Settings.Reload();
@@ -224,6 +225,31 @@ namespace SecurePullPrint.Tests.WebApi
             var loginData = new Dictionary<string, string> { ["state"] = state, ["authcode_url"] = openId.CallBackBaseUrl, ["code_verifier"] = "verifier", ["redirect_uri"] = openId.CallBackBaseUrl };
             Assert.True(JsonConvert.DeserializeObject<bool>(Call(HttpMethod.Post, $"Users/{Domain}/{Name}/OpenIdLogin", JsonConvert.SerializeObject(JsonConvert.SerializeObject(loginData)), session: true)));
             Assert.Equal("alice@example.com", JsonConvert.DeserializeObject<string>(Get($"Users/{Domain}/{Name}/OpenIdLoginEmail")));
+
+            var id = PostJob(null);
+            Assert.Equal(id, Assert.Single(JsonConvert.DeserializeObject<JobForLocalUi[]>(Get($"Jobs/{Domain}/{Name}", session: true))).Identifier);
+        }
+
+        /// <summary>
+        /// A job nobody delegates to alice is listed to her with nobody as its owner; released (as the
+        /// cloud releases it), it leaves both lists.
+        /// </summary>
+        [Fact]
+        public void DelegatedJobIsListedToTheDelegateWithItsOwnerUntilReleased()
+        {
+            cloud.StandIn.Cloud.Settings.SecureReleaseSettings.DelegatePrintEnabled = true;
+            settings.Invalidate(true);
+            AssociateUser();
+            var id = PostJob(AssociateUser("nobody"), "nobody");
+            var alice = Get($"DelegatePrint/{Domain}/nobody/Search?term=ali", session: true, user: "nobody");
+            Call(HttpMethod.Post, $"DelegatePrint/{Domain}/nobody/Jobs/{id}", $"[{alice}]", session: true, user: "nobody");
+            JobForLocalUi[] List(string user) => JsonConvert.DeserializeObject<JobForLocalUi[]>(Get($"Jobs/{Domain}/{user}", session: true, user: user));
+            var delegated = Assert.Single(List(Name));
+            Assert.Equal((id, $"nobody@{Domain}"), (delegated.Identifier, delegated.DelegatePrint.OwnerDisplayName));
+
+            jobs.ReleaseJob(Guid.NewGuid(), new ElteLix.SecurePullPrint.JobManager.JobReleaseRequest.Job { JobId = id }, "ipp://127.0.0.1:631/printers/TestPrinter", true);
+            Assert.Empty(List(Name));
+            Assert.Empty(List("nobody"));
         }
 
         [Fact]
