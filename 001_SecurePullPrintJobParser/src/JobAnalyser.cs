@@ -82,7 +82,7 @@ namespace SecurePullPrint.JobParser
         {
             // Peeking reads bytes out of the source, so the caller must keep using the returned
             // stream, which replays them first.
-            using (var peekStream = new PreviewStream(s, true)) 
+            var peekStream = new PreviewStream(s, true);
             {
                 byte[] byteArrayToPeek = Encoding.UTF8.GetBytes("%PDF");
                 // The marker is compared against the first four bytes of the stream only; a PDF
