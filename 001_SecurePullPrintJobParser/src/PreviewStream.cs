@@ -41,15 +41,20 @@ namespace SecurePullPrint.JobParser
         }
 
         /// <summary>
-        /// Reads enough to fill the buffer together with what is already queued, then copies the
-        /// whole queue out. The bytes stay queued and are returned by the next Read.
+        /// Reads enough to fill the buffer together with what is already queued, then copies as
+        /// much of the queue as fits out. The bytes stay queued and are returned by the next Read.
         /// </summary>
         public int Peek(byte[] buffer)
         {
-            var n = this.stream.Read(buffer, 0, buffer.Length - this.peekQueue.Count);
+            var n = this.stream.Read(buffer, 0, Math.Max(0, buffer.Length - this.peekQueue.Count));
             for (var i = 0; i < n; i++)
                 this.peekQueue.Enqueue(buffer[i]);
-            return this.peekQueue.CopyTo(buffer);
+            if (this.peekQueue.Count <= buffer.Length)
+                return this.peekQueue.CopyTo(buffer);
+            var queued = new byte[this.peekQueue.Count];
+            this.peekQueue.CopyTo(queued);
+            Array.Copy(queued, buffer, buffer.Length);
+            return buffer.Length;
         }
 
         /// <summary>
