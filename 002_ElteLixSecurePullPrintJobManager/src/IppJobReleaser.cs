@@ -610,6 +610,7 @@ namespace ElteLix.SecurePullPrint.JobManager
             public bool HasValueToApply =>
                 Copies != null ||
                 Duplex != null ||
+                DuplexMode != null ||
                 Mono != null ||
                 (AdvancedOptions?.Count ?? 0) > 0 ||
                 (AdditionalOptions?.Count ?? 0) > 0;

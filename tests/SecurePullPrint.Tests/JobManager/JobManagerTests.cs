@@ -154,6 +154,29 @@ namespace SecurePullPrint.Tests.JobManager
         }
 
         [Fact]
+        public void PclJobIsReleasedToCupsWithRequestedDuplexModeOnly()
+        {
+            var manager = CreateManager();
+            var marker = Guid.NewGuid().ToString();
+            var job = NewJob(Uel + "@PJL SET DUPLEX=OFF\r\n@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "E" + marker + "\f\x1B" + "E" + Uel, "PCL");
+            manager.BackupJob(job);
+
+            var request = new JobReleaseRequest.Job
+            {
+                JobId = job.Identifier,
+                Options = new JobOptions { Finishing = new FinishingOptions { DuplexMode = DuplexMode.LongEdge } }
+            };
+            var e = Wait<JobReleaseResultEventArgs>(h => manager.JobReleased += h,
+                () => manager.ReleaseJob(Guid.NewGuid(), request, CupsQueue, true));
+
+            Assert.False(e.HasError, e.LocalizedReleaseError?.DeveloperMessage);
+            var received = Directory.GetFiles("/var/spool/cups", "d*")
+                .Select(f => Encoding.Latin1.GetString(File.ReadAllBytes(f)))
+                .Single(d => d.Contains(marker));
+            Assert.Contains("@PJL SET DUPLEX=ON", received);
+        }
+
+        [Fact]
         public void ReleaseToMissingPrinterRaisesJobFailed()
         {
             var manager = CreateManager();
