@@ -99,12 +99,14 @@ namespace ElteLix.SecurePullPrint.JobManager.JobStore
 				throw new InvalidOperationException("Job already exists: " + job.Identifier.ToString());
 			}
 
+			bool created = false;
 			try
 			{
 				// FileMode.CreateNew fails if the file appeared after the Exists check, so a
 				// concurrent add cannot overwrite an existing job.
 				using (FileStream file = new FileStream(filename, FileMode.CreateNew, FileAccess.Write))
 				{
+					created = true;
 					JobPacker.SaveToPersistStore(job, new JobCoder(_customerId, _encryptionKey, new CodingFlags(), null), file);
 				}
 				// SetJobExpiry logs and swallows its own failures. The job file then stays without
@@ -115,13 +117,16 @@ namespace ElteLix.SecurePullPrint.JobManager.JobStore
 			{
 				// A partly written file is removed before rethrowing, so a retry of AddJob does
 				// not hit "already exists".
-				try
+				if (created)
 				{
-					File.Delete(filename);
-				}
-				catch (Exception e)
-				{
-					Logger.LogVerbose("Failed to delete " + filename + ", exception was " + e.Message);
+					try
+					{
+						File.Delete(filename);
+					}
+					catch (Exception e)
+					{
+						Logger.LogVerbose("Failed to delete " + filename + ", exception was " + e.Message);
+					}
 				}
 				throw;
 			}
@@ -152,20 +157,20 @@ namespace ElteLix.SecurePullPrint.JobManager.JobStore
 					JobPacker.SaveToPersistStore(job, new JobCoder(_customerId, _encryptionKey, new CodingFlags(), null), file);
 				}
 
-				// File.Move does not overwrite an existing target, hence the delete before the
-				// move.
-				File.Delete(filename);
-				File.Move(tempFile, filename);
+				// File.Replace swaps the temp file in for the stored one, so the stored job is
+				// never left missing.
+				File.Replace(tempFile, filename, null);
 			}
 			catch (Exception e)
 			{
 				Logger.LogError(e, "[LocalJobStore.SaveJob] Exception");
+				throw;
 			}
 			finally
 			{
 				try
 				{
-					// After a successful move the temp file is gone, and File.Delete on a missing
+					// After a successful replace the temp file is gone, and File.Delete on a missing
 					// file does not throw.
 					File.Delete(tempFile);
 				}
