@@ -140,8 +140,10 @@ namespace ElteLix.PrintAgent
                     {
                         return new ExecuteCmdResult( false, 0, null, null, null);
                     }
-                    // Output is read only after exit. A process that fills the redirected pipe
-                    // buffer can block and hit the timeout. A timeout of -1 waits forever.
+                    // Output is read concurrently while waiting for exit, so a full redirected pipe
+                    // buffer does not block the process. A timeout of -1 waits forever.
+                    var stdOutTask = process.StandardOutput.ReadToEndAsync();
+                    var stdErrTask = process.StandardError.ReadToEndAsync();
                     if (!process.WaitForExit(timeoutMs))
                     {
                         timedOut = true;
@@ -151,8 +153,8 @@ namespace ElteLix.PrintAgent
                     else
                     {
                         exitCode = process.ExitCode;
-                        stdOut = process.StandardOutput.ReadToEnd();
-                        stdErr = process.StandardError.ReadToEnd();
+                        stdOut = stdOutTask.Result;
+                        stdErr = stdErrTask.Result;
                     }
                 }
             }
