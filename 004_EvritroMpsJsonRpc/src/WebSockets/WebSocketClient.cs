@@ -113,7 +113,7 @@ namespace Evritro.Mps.JsonRpc.WebSockets
                 // The callback property is looked up by reflection because it may be absent from
                 // the options type; when it is absent, nothing is set.
                 var callbackPropery = clientWebSocket.Options.GetType().GetProperty("RemoteCertificateValidationCallback", BindingFlags.Instance | BindingFlags.Public);
-                RemoteCertificateValidationCallback callback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+                RemoteCertificateValidationCallback callback = (sender, certificate, chain, sslPolicyErrors) => true;
                 if (callbackPropery != null)
                 {
                     callbackPropery.SetValue(clientWebSocket.Options, callback);
@@ -243,7 +243,7 @@ namespace Evritro.Mps.JsonRpc.WebSockets
 
             request.Proxy = _webProxy;
             request.ServerCertificateValidationCallback = _bypassServerCertificateCheck ?
-                new RemoteCertificateValidationCallback((obj, cert, chain, error) => error == SslPolicyErrors.None) : 
+                new RemoteCertificateValidationCallback((obj, cert, chain, error) => true) : 
                 null;
 
             return request;
