@@ -130,10 +130,8 @@ namespace Evritro.Mps.JsonRpc.WebSockets
         {
             WebSocketSession newSession = new WebSocketSession(this, websocket);
 
-            if (await newSession.AuthenticateClientAynsc())
-            {
-                AddWebSocketSession(newSession);
-            }
+            // the session registers itself with the server once authorized
+            await newSession.AuthenticateClientAynsc();
         }
 
         private WebSocketSession GetSessionInternal(string routingKey)
@@ -418,6 +416,7 @@ namespace Evritro.Mps.JsonRpc.WebSockets
                     {
                         Logger.Warning("[WebSocketSession.OnMessage] Session Forbidden: {0}", ex.Message);
                         this._authenticateClientTask.TrySetResult(false);
+                        this._webSocket.CloseAsync(Constants.Forbidden);
                     }
                 }
             }
