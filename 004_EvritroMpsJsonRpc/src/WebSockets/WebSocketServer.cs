@@ -63,13 +63,18 @@ namespace Evritro.Mps.JsonRpc.WebSockets
                                 var outBuffer = Encoding.UTF8.GetBytes(errorMessage);
                                 ctx.Response.ContentLength64 = outBuffer.Length;
                                 await ctx.Response.OutputStream.WriteAsync(outBuffer, 0, outBuffer.Length);
-                                ctx.Response.Close();
-                                continue;//skip, close the connection           
                             }
+                            ctx.Response.Close();
+                            continue;//skip, close the connection           
                         }
 
                         HttpListenerWebSocketContext wsContext = await ctx.AcceptWebSocketAsync(null, TimeSpan.FromMinutes(1));
                         this._websocketSessionManager.HandOverAsync(new WebSocketWrapper(wsContext.WebSocket));
+                    }
+                    else
+                    {
+                        ctx.Response.StatusCode = (int)HttpStatusCode.BadRequest;
+                        ctx.Response.Close();
                     }
                 }
                 catch (HttpListenerException lsEx)
