@@ -308,7 +308,7 @@ namespace ElteLix.PrintAgent.AgentStatus
             Logger.Log($"[AgentStatus.GetComponents] hasSppSecureKeys = {hasSppSecureKeys}");
 
             // site password
-            var hasSitePassword = AgentIdentity.Current.HasSitePassword;
+            var hasSitePassword = AgentIdentity.Current?.HasSitePassword == true;
             if (hasSitePassword)
             {
                 components.Add(new Component() { Name = "SitePassword", Version = "1" });
