@@ -66,7 +66,10 @@ namespace ElteLix.PrintAgent.Communication
                 var family = Socket.OSSupportsIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
                 using (var client = new TcpClient(family))
                 {
-                    client.Client.DualMode = Socket.OSSupportsIPv6;   // let Windows do A/AAAA dance if possible
+                    if (Socket.OSSupportsIPv6)
+                    {
+                        client.Client.DualMode = true;   // let Windows do A/AAAA dance if possible
+                    }
 
                     var task = client.ConnectAsync(host, port);
                     // False means the connect did not finish within the timeout. A refused
