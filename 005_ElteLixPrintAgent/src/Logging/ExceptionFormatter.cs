@@ -17,7 +17,7 @@ namespace ElteLix.PrintAgent.Logging
         {
             if (arg == null)
             {
-                throw new ArgumentNullException("arg");
+                return null;
             }
 
             var exception = arg as Exception;
