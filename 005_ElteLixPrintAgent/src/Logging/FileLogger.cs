@@ -65,6 +65,10 @@ namespace ElteLix.PrintAgent.Logging
             lock (this.archiveLockObj)
             {
                 var logArchiveFolder = new DirectoryInfo(LogArchiveFolder);
+                if (!logArchiveFolder.Exists)
+                {
+                    return Enumerable.Empty<string>();
+                }
                 // Newest first. The pattern matches archived names, which start with the log's
                 // base name.
                 return logArchiveFolder.GetFileSystemInfos(baseName + "*.*").OfType<FileInfo>().OrderByDescending(f=>f.LastWriteTimeUtc).Select(fi=>fi.FullName).Take(maxCount);
@@ -232,7 +236,11 @@ namespace ElteLix.PrintAgent.Logging
             string archiveDate = DateTime.Now.ToString("s").Replace(":", "-");
             string archiveFile = Path.Combine(LogArchiveFolder, string.Format("{0}_{1}.log", baseName, archiveDate));
 
-            fileStream.Close();
+            if (fileStream != null)
+            {
+                fileStream.Close();
+                fileStream = null;
+            }
 
             try
             {
@@ -260,7 +268,10 @@ namespace ElteLix.PrintAgent.Logging
                 LogLogError("Failed to rotate log file to {0} with errors: {1}", archiveFile, ex.Message);
             }
 
-            PrepareLogStream(false);
+            if (!IsDisposed)
+            {
+                PrepareLogStream(false);
+            }
         }
 
         /// <summary>
