@@ -603,7 +603,8 @@ namespace ElteLix.PrintAgent
                         if (prop.CanRead && prop.CanWrite)
                         {
                             object overrideValue = prop.GetValue(overrides, null);
-                            if (overrideValue != null)
+                            if (overrideValue != null
+                                && !(prop.PropertyType.IsValueType && overrideValue.Equals(Activator.CreateInstance(prop.PropertyType))))
                             {
                                 prop.SetValue(settings, overrideValue, null);
                                 Logger.Log("[SettingCache.ApplyLocalOverrides] Local overrides applied to {0}.", prop.Name);
