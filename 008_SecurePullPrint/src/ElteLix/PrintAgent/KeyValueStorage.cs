@@ -76,7 +76,7 @@ namespace ElteLix.PrintAgent
 			{
 				// plist-cil's Add throws on an existing key, so a changed value replaces the old one.
 				settings.Remove(key);
-				settings.Add(key, value);
+				settings[key] = new NSString(value);
 				Save(settings, settingsPath);
 			}
 			if (storageType == StorageType.Roamed)
