@@ -136,6 +136,15 @@ namespace SecurePullPrint.Tests.Service
             Assert.Contains(appender.Lines, l => l.level == ElteLix.Library.LogLevel.Error && l.message.EndsWith("[Test] library 2"));
         }
 
+        [Fact]
+        public void MacHelper_CommandWithMoreOutputThanAPipeHoldsFinishes()
+        {
+            var result = MacHelper.ExecuteCmd("/usr/bin/seq", "100000", 10000, dontThrow: true);
+
+            Assert.False(result.TimedOut);
+            Assert.EndsWith("100000\n", result.StdOut);
+        }
+
         private sealed class ListAppender : ElteLix.Library.ILogAppender
         {
             public readonly List<(ElteLix.Library.LogLevel level, string message)> Lines = new List<(ElteLix.Library.LogLevel, string)>();

@@ -75,7 +75,9 @@ namespace ElteLix.PrintAgent
 					{
 						return new ExecuteCmdResult(false, 0, null, null, null); ;
 					}
-					else if (!proc.WaitForExit(timeoutMs))
+					var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+					var stderrTask = proc.StandardError.ReadToEndAsync();
+					if (!proc.WaitForExit(timeoutMs))
 					{
 						timedOut = true;
 						proc.Kill();
@@ -83,8 +85,8 @@ namespace ElteLix.PrintAgent
 					else
 					{
 						exitCode = proc.ExitCode;
-						stdout = proc.StandardOutput.ReadToEnd();
-						stderr = proc.StandardError.ReadToEnd();
+						stdout = stdoutTask.Result;
+						stderr = stderrTask.Result;
 					}
 				}
 			}
