@@ -22,7 +22,7 @@ namespace ElteLix.PrintAgent
 					var machineGuid = LocalConfig.Current.PrepareMachineGuid();
 					var bytes = machineGuid.ToByteArray();
 					_encryptionKey = bytes.Concat(bytes).ToArray();
-					Logger.Log($"[MachinePasswordManager.EncryptionKey] Generated from machineGuid {machineGuid}");
+					Logger.Log("[MachinePasswordManager.EncryptionKey] Generated from machineGuid");
 				}
 				return _encryptionKey;
 			}
