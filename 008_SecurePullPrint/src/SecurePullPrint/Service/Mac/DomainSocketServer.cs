@@ -52,10 +52,17 @@ namespace SecurePullPrint.Service.Mac
 			if (!Directory.Exists(directory))
 			{
 				Directory.CreateDirectory(directory);
-				// Set directory permissions to 755 (rwxr-xr-x)
-				Syscall.chmod(directory, FilePermissions.S_IRWXU | FilePermissions.S_IRGRP | FilePermissions.S_IXGRP |
-							   FilePermissions.S_IROTH | FilePermissions.S_IXOTH);
 			}
+			Stat dirStat;
+			if (Syscall.lstat(directory, out dirStat) != 0 || (dirStat.st_mode & FilePermissions.S_IFMT) != FilePermissions.S_IFDIR || dirStat.st_uid != Syscall.geteuid())
+			{
+				Interlocked.Exchange(ref this._socket, null);
+				socket.Dispose();
+				throw new InvalidOperationException("Socket directory " + directory + " is not a directory owned by the service user.");
+			}
+			// Set directory permissions to 755 (rwxr-xr-x)
+			Syscall.chmod(directory, FilePermissions.S_IRWXU | FilePermissions.S_IRGRP | FilePermissions.S_IXGRP |
+						   FilePermissions.S_IROTH | FilePermissions.S_IXOTH);
 			File.Delete(_serverSocketPath);
 
 			// Bind the socket to the local endpoint and listen for incoming connections.
@@ -143,6 +150,11 @@ namespace SecurePullPrint.Service.Mac
 					{
 						case "GetUserToken:":
 							var args = ParseArguments(reader);
+							if (uid_t != 0 && !string.Equals(callerName, args["user"], StringComparison.Ordinal))
+							{
+								result = "error access denied\n";
+								break;
+							}
 							result = await HandlerGetUserTokenAsync(callerName, args["user"], args["force"] == "true");
 							break;
 						case "NotifyJobStatus:":
