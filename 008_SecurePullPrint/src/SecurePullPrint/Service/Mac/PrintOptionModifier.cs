@@ -53,6 +53,7 @@ namespace SecurePullPrint.Service.Mac
 			// Print sides
 			{ "sides.two-sided-long-edge", "DuplexNoTumble"},
 			{ "sides.two-sided-short-edge", "DuplexTumble"},
+			{ "sides.one-sided", "None"},
 			{ "sides.not-specified", "None"}, // convert not-specified to "None"
 
 			// Media Sources
