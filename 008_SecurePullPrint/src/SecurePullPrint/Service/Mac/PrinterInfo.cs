@@ -67,7 +67,13 @@ namespace SecurePullPrint.Service.Mac
 
 		private static DirectPrinter CreateFromTagFile(string tagStore, string tagFile)
 		{
-			return JsonConvert.DeserializeObject<DirectPrinter>(System.IO.File.ReadAllText(System.IO.Path.Combine(tagStore, tagFile)));
+			var root = System.IO.Path.GetFullPath(tagStore).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+			var path = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, tagFile));
+			if (!path.StartsWith(root, StringComparison.Ordinal))
+			{
+				return null;
+			}
+			return JsonConvert.DeserializeObject<DirectPrinter>(System.IO.File.ReadAllText(path));
 		}
 	}
 }
