@@ -263,7 +263,10 @@ namespace ElteLix.SecurePullPrint.Service
 
         private static CustomerKey GetCustomerKey()
         {
-            var protectedData = File.ReadAllBytes(Path.Combine(ServiceLocator.Registry.PrintScoutAppDataPath, "Registration", "CustomerKey.bin"));
+            var customerKeyPath = Path.Combine(ServiceLocator.Registry.PrintScoutAppDataPath, "Registration", "CustomerKey.bin");
+            if (!File.Exists(customerKeyPath))
+                return null;
+            var protectedData = File.ReadAllBytes(customerKeyPath);
             var data = SecurityUtil.Unprotect(protectedData);
             using (var stream = new MemoryStream(data))
             {
