@@ -275,6 +275,14 @@ namespace SecurePullPrint.Tests.WebApi
         }
 
         [Fact]
+        public void FinishingIsNotAppliedForADeviceThatReportsNoFinishing()
+        {
+            var job = new Job { SupportedOptions = new SupportedOptions(), Contents = new Contents { Duplex = false, Counts = new Counts { Copies = 1, Pages = 2, PagesBW = 2, PagesColor = 0, Sheets = 2 } } };
+            JobReporter.ApplyFinishingOptionsToJobContents(job, new FinishingOptions { Copies = 2 });
+            Assert.Equal(2, job.Contents.Counts.Pages);
+        }
+
+        [Fact]
         public void PrintDriverRoutesTakeOnlyADriversTokenTheCloudIssued()
         {
             HttpStatusCode Equip(string token)

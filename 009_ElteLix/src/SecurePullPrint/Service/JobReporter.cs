@@ -131,6 +131,7 @@ namespace ElteLix.SecurePullPrint.Service
 			// These checks run in order and stop at the first match. The null checks on Contents
 			// and Counts come before the checks that dereference them.
 			conditions.Add(new Tuple<Func<bool>, string>(() => job.SupportedOptions == null, "job.SupportedOptions is null"));
+			conditions.Add(new Tuple<Func<bool>, string>(() => job.SupportedOptions.Finishing == null, "job.SupportedOptions.Finishing is null"));
 			conditions.Add(new Tuple<Func<bool>, string>(() => job.Contents == null, "job.Contents is null"));
 			conditions.Add(new Tuple<Func<bool>, string>(() => job.Contents.Counts == null, "job.Contents.Counts is null"));
 			conditions.Add(new Tuple<Func<bool>, string>(() => job.Contents.Duplex == null, "job.Contents.Duplex is null"));
@@ -251,7 +252,7 @@ namespace ElteLix.SecurePullPrint.Service
 			// Contents is merged only when the metadata already holds a Contents object, so the
 			// adjusted counts win on overlapping keys. When it is absent, no Contents key is
 			// added.
-			if (analyticsMetaData["Contents"] is JObject contentsJToken)
+			if (analyticsMetaData["Contents"] is JObject contentsJToken && job.Contents != null)
 			{
 				// Merge based on overlapping (ours takes precedence)
 				contentsJToken.Merge(JToken.FromObject(job.Contents));
