@@ -137,6 +137,14 @@ namespace SecurePullPrint.Tests.Service
         }
 
         [Fact]
+        public void Obfuscation_ReadsTheUserIdFromABase64UrlIdentityToken()
+        {
+            // {"urn:mps:claim:user-reference-id":"???"} in base64url: a '_' and no padding, as identity servers send it.
+            var token = "eyJhbGciOiJub25lIn0.eyJ1cm46bXBzOmNsYWltOnVzZXItcmVmZXJlbmNlLWlkIjoiPz8_In0.";
+            Assert.Equal("???", ElteLix.SecurePullPrint.Service.Obfuscation.TryGetUserReferenceIdFromToken(token));
+        }
+
+        [Fact]
         public void MacHelper_CommandWithMoreOutputThanAPipeHoldsFinishes()
         {
             var result = MacHelper.ExecuteCmd("/usr/bin/seq", "100000", 10000, dontThrow: true);

@@ -55,7 +55,7 @@ namespace ElteLix.SecurePullPrint.Service
 
         private static string GetJwtBodyString(string jwtTokenStr)
         {
-            string encodedStr = jwtTokenStr.Split('.')[1];// Payload is the middle part.
+            string encodedStr = jwtTokenStr.Split('.')[1].Replace('-', '+').Replace('_', '/');// Payload is the middle part.
             var strLenModFour = encodedStr.Length % 4;
             // Need padding with '=' to make the length of base64 string to be multiply of 4. 
             if (strLenModFour > 0)
