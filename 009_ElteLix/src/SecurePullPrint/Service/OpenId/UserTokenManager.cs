@@ -185,9 +185,9 @@ namespace ElteLix.SecurePullPrint.Service.OpenId
     public UserInfo UserLogin(IUser user, string username, string password)
     {
       var userInfo = _userIdentityManager.GetUserInfo(user);
-      // GetUserInfo returning null throws NullReferenceException here; the email comparison is
+      // A user with no stored identity, or with another email, gets null; the email comparison is
       // ordinal and case-sensitive.
-      if (userInfo.Email != username)
+      if (userInfo?.Email != username)
       {
         // This is an invalid username, because the logged-in user is not allowed to switch to another.
         return null;
@@ -233,8 +233,8 @@ namespace ElteLix.SecurePullPrint.Service.OpenId
     private async Task<Token> GetAccessToken(string refreshToken)
     {
       // OIDC refreshes through the OAuth2 client, whose exceptions propagate; every other provider
-      // goes through the cloud gateway, where any failure is logged and treated as revocation
-      // (null).
+      // goes through the cloud gateway, where an HTTP client error is logged and treated as revocation
+      // (null), while network and server errors propagate.
       if (_settingsManager.Settings.SecureReleaseSettings.AuthenticationProvider == AuthenticationProvider.OIDC)
       {
         return await _oAuth2Client.GenerateAccessTokenAsync(refreshToken);
@@ -250,6 +250,12 @@ namespace ElteLix.SecurePullPrint.Service.OpenId
       catch (Exception ex)
       {
         Logger.LogError("[UserTokenManager.GetEmailAuthAccessToken] Error:{0}",ex.StackTrace);
+        var webException = ex as WebException ?? ex.InnerException as WebException;
+        var response = webException?.Response as HttpWebResponse;
+        if (response == null || (int)response.StatusCode >= 500)
+        {
+          throw;
+        }
         return null;
       }
     }
