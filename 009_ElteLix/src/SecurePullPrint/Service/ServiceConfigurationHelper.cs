@@ -90,7 +90,7 @@ namespace ElteLix.SecurePullPrint.Service
             {
                 // A missing or unreadable file starts from empty defaults. Writing then drops
                 // whatever was in the unreadable file.
-                serviceConfiguration = ReadServiceConfig();
+                serviceConfiguration = ReadServiceConfig() ?? new ServiceConfiguration();
             }
             catch (Exception)
             {
