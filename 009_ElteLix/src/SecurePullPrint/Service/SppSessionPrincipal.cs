@@ -20,6 +20,7 @@ namespace ElteLix.SecurePullPrint.Service
 
         private const string SppSessionScheme = "X-Spp-Session";
         private static readonly ConcurrentQueue<SppSessionPrincipal> Sessions = new ConcurrentQueue<SppSessionPrincipal>();
+        private static readonly object PruneLock = new object();
 
         private SppSessionPrincipal(string username, string domain)
         {
@@ -96,9 +97,12 @@ namespace ElteLix.SecurePullPrint.Service
         {
             // Pruning stops at the first unexpired head; this works because entries are enqueued
             // in timestamp order, so everything behind the head is newer.
-            while (Sessions.TryPeek(out SppSessionPrincipal principal) && Environment.TickCount - principal.Timestamp > Ttl)
+            lock (PruneLock)
             {
-                Sessions.TryDequeue(out _);
+                while (Sessions.TryPeek(out SppSessionPrincipal principal) && Environment.TickCount - principal.Timestamp > Ttl)
+                {
+                    Sessions.TryDequeue(out _);
+                }
             }
         }
 
