@@ -125,16 +125,20 @@ namespace ElteLix.SecurePullPrint.Service
 
         public void StopListening()
         {
+            Socket oldListener;
             lock (lockObject)
             {
-                if (listener != null)
+                oldListener = listener;
+                listener = null;
+            }
+
+            if (oldListener != null)
+            {
+                oldListener.Close();
+                stopListeningEvent.WaitOne();
+
+                lock (lockObject)
                 {
-                    Socket oldListener = listener;
-                    listener = null;
-
-                    oldListener.Close();
-                    stopListeningEvent.WaitOne();
-
                     for (int i = senders.Count - 1; 0 <= i; i--)
                     {
                         senders[i].Close();
@@ -147,16 +151,24 @@ namespace ElteLix.SecurePullPrint.Service
 
         private void OnAccept(IAsyncResult iar)
         {
-            if (listener != null)
+            Socket currentListener = listener;
+            if (currentListener != null)
             {
-                Socket acceptedListener = listener.EndAccept(iar);
-                var sender = new Sender(acceptedListener, parser, this);
-                lock (lockObject)
+                try
                 {
-                    senders.Add(sender);
-                }
+                    Socket acceptedListener = currentListener.EndAccept(iar);
+                    var sender = new Sender(acceptedListener, parser, this);
+                    lock (lockObject)
+                    {
+                        senders.Add(sender);
+                    }
 
-                listener.BeginAccept(OnAccept, null);
+                    currentListener.BeginAccept(OnAccept, null);
+                }
+                catch (ObjectDisposedException)
+                {
+                    stopListeningEvent.Set();
+                }
             }
             else
             {
