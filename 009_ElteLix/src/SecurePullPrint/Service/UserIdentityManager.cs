@@ -462,7 +462,7 @@ namespace ElteLix.SecurePullPrint.Service
 
             // Only a change of provider or of email enablement drops identities; other secure
             // release changes keep them.
-            if (oldSr.AuthenticationProvider == newSr.AuthenticationProvider && oldSr.EmailAuthenticationEnabled == newSr.EmailAuthenticationEnabled)
+            if (oldSr?.AuthenticationProvider == newSr?.AuthenticationProvider && oldSr?.EmailAuthenticationEnabled == newSr?.EmailAuthenticationEnabled)
             {
                 // no change
                 return;
