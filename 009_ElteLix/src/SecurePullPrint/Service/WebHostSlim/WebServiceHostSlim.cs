@@ -138,12 +138,11 @@ namespace ElteLix.SecurePullPrint.Service.WebHostSlim {
         /// a slow operation never blocks further accepts.
         /// </summary>
         void GetContextCallback(IAsyncResult ar) {
-            // After Close, _listener is null and the callback must not post another
-            // BeginGetContext on the stopped listener.
-            if (_listener == null)
-                return;
-
+            // After Close, the listener is stopped and the callback must not post another
+            // BeginGetContext on it.
             var listener = (HttpListener)ar.AsyncState;
+            if (!listener.IsListening)
+                return;
 
             try {
                 HttpListenerContext context = listener.EndGetContext(ar);
@@ -157,8 +156,18 @@ namespace ElteLix.SecurePullPrint.Service.WebHostSlim {
             catch (Exception e) {
                 var innerMessage = e.InnerException?.Message ?? e.Message;
                 Logger.LogError($"[{nameof(WebServiceHostSlim)}.{nameof(GetContextCallback)}] Exception occurred: {innerMessage}");
-                if (_listener == null) {
+                if (!listener.IsListening) {
                     Logger.Log("HttpListener stopped.");
+                }
+                else {
+                    try {
+                        #pragma warning disable CS4014
+                        listener.BeginGetContext(GetContextCallback, listener);
+                        #pragma warning restore CS4014
+                    }
+                    catch (Exception ex) {
+                        Logger.LogError(ex, $"[{nameof(WebServiceHostSlim)}.{nameof(GetContextCallback)}] BeginGetContext failed.");
+                    }
                 }
             }
         }
@@ -508,7 +517,10 @@ namespace ElteLix.SecurePullPrint.Service.WebHostSlim {
                         else if (pi.ParameterType == typeof(Uri))
                             args[i] = new Uri(val, UriKind.RelativeOrAbsolute);
                         else
-                            args[i] = Convert.ChangeType(val, pi.ParameterType);
+                        {
+                            var targetType = Nullable.GetUnderlyingType(pi.ParameterType) ?? pi.ParameterType;
+                            args[i] = targetType.IsEnum ? Enum.Parse(targetType, val) : Convert.ChangeType(val, targetType);
+                        }
                     }
                     else {
                         if (match.Template.QueryValueVariableNames.Any(x => EqualsIgnoreCase(x, pi.Name))) {
