@@ -143,11 +143,14 @@ namespace System.ServiceModel.Web
             catch (Exception ex)
             {
                 // Stop makes the pending EndGetContext throw; listener being null tells a normal
-                // shutdown apart from a real failure, and either way the accept loop ends.
+                // shutdown, which ends the accept loop, apart from a real failure, after which it goes on.
                 if (listener == null)
                     Console.WriteLine("HttpListener stopped.");
                 else
+                {
                     Console.WriteLine("HttpListener unknown exception {0}", ex);
+                    try { if (hl.IsListening) hl.BeginGetContext(GetContextCallback, hl); } catch { }
+                }
             }
         }
 
@@ -481,7 +484,7 @@ namespace System.ServiceModel.Web
                             // Other types go through Convert.ChangeType, so only IConvertible
                             // targets such as int and bool work; parse errors become 400 in
                             // Invoke.
-                            parameters[i] = Convert.ChangeType(s, pi.ParameterType);
+                            parameters[i] = Convert.ChangeType(s, pi.ParameterType, CultureInfo.InvariantCulture);
                         }
                     }
                     else if (match.Template.QueryValueVariableNames.Any(x => EqualsIgnoreCase(x, pi.Name)))
