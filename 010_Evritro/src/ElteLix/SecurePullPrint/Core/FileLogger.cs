@@ -70,6 +70,8 @@ namespace ElteLix.SecurePullPrint.Core
             lock (_archiveLockObj)
             {
                 var di = new DirectoryInfo(LogArchiveFolder);
+                if (!di.Exists)
+                    return Enumerable.Empty<string>();
                 return di.GetFileSystemInfos(rotateFilename + "*.*")
                     .OfType<FileInfo>()
                     .OrderByDescending(f => f.LastWriteTimeUtc)
