@@ -506,6 +506,7 @@ namespace ElteLix.IppCore.Server
                     Logger.LogError("Stack trace:");
                     foreach (var i in e.StackTrace.Split('\n'))
                         Logger.LogError(i);
+                    httpListener = null;
                     throw;
                 }
 
