@@ -209,10 +209,8 @@ namespace ElteLix.IppCore
         {
             try
             {
-                IppAttribute head = this;
-
                 // Returns default(T) for any failure, including a wrong cast or truncated bytes.
-                return (T)GetSingleValue(ref head);
+                return GetValue<T>();
             }
             catch
             {
