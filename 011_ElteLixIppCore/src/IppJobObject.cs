@@ -13,6 +13,15 @@ namespace ElteLix.IppCore
         private readonly IppPrinterObject printer;
         private static int runningNumber;
 
+        private static readonly string[] readOnlyAttributeNames =
+        {
+            "job-uri", "job-id", "job-printer-uri", "job-originating-user-name",
+            "job-state", "job-state-reasons", "job-uuid", "job-printer-up-time",
+            "time-at-creation", "time-at-processing", "time-at-completed",
+            "date-time-at-creation", "date-time-at-processing", "date-time-at-completed",
+            "number-of-documents"
+        };
+
         public IppJobObject()
         { }
 
@@ -503,6 +512,12 @@ namespace ElteLix.IppCore
 
                     break;
                 case IppOperation.SetJobAttributes:
+
+                    if (request.JobAttributes.Any(x => readOnlyAttributeNames.Contains(x.Name)))
+                    {
+                        response.StatusCode = IppStatusCode.ClientErrorAttributesNotSettable;
+                        return;
+                    }
 
                     foreach (IppAttribute attr in request.JobAttributes)
                     {
