@@ -168,7 +168,10 @@ namespace ElteLix.SecurePullPrint.Core
                 using (var socket = new Socket(sockFamily, SocketType.Stream, ProtocolType.Tcp))
                 {
                     // A dual-mode IPv6 socket can connect to both IPv4 and IPv6 addresses.
-                    socket.DualMode = Socket.OSSupportsIPv6;
+                    if (Socket.OSSupportsIPv6)
+                    {
+                        socket.DualMode = true;
+                    }
                     // This actually connects the socket - if the host name lookup fails, it throws an exception
                     // If the destination isn't reachable i.e. if the firewall rejects or drops the packets, it can take quite a while before it fails... 
                     await socket.ConnectAsync(host, port); // returns a Task to await ...
