@@ -136,7 +136,7 @@ namespace ElteLix.PrintAgent
                 }
 
                 Storage.WriteString(StorageType.Main, "MachineGuid", result.ToString());
-                Logger.Log("[LocalConfig.PrepareMachineGuid] MachineGuid {0} saved", result);
+                Logger.Log("[LocalConfig.PrepareMachineGuid] MachineGuid saved");
                 return result;
             }
         }
