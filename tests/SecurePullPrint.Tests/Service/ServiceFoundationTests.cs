@@ -136,6 +136,23 @@ namespace SecurePullPrint.Tests.Service
             Assert.Contains(appender.Lines, l => l.level == ElteLix.Library.LogLevel.Error && l.message.EndsWith("[Test] library 2"));
         }
 
+        [Fact]
+        public void Obfuscation_ReadsTheUserIdFromABase64UrlIdentityToken()
+        {
+            // {"urn:mps:claim:user-reference-id":"???"} in base64url: a '_' and no padding, as identity servers send it.
+            var token = "eyJhbGciOiJub25lIn0.eyJ1cm46bXBzOmNsYWltOnVzZXItcmVmZXJlbmNlLWlkIjoiPz8_In0.";
+            Assert.Equal("???", ElteLix.SecurePullPrint.Service.Obfuscation.TryGetUserReferenceIdFromToken(token));
+        }
+
+        [Fact]
+        public void MacHelper_CommandWithMoreOutputThanAPipeHoldsFinishes()
+        {
+            var result = MacHelper.ExecuteCmd("/usr/bin/seq", "100000", 10000, dontThrow: true);
+
+            Assert.False(result.TimedOut);
+            Assert.EndsWith("100000\n", result.StdOut);
+        }
+
         private sealed class ListAppender : ElteLix.Library.ILogAppender
         {
             public readonly List<(ElteLix.Library.LogLevel level, string message)> Lines = new List<(ElteLix.Library.LogLevel, string)>();
