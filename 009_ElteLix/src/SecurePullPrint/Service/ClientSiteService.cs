@@ -33,7 +33,7 @@ namespace ElteLix.SecurePullPrint.Service
         public int Percentage { get; }
     }
     
-    internal class ClientSiteService : IClientSiteService, ISeverNotifyBackoffEvent
+    internal class ClientSiteService : IClientSiteService, IServerNotifyBackoffEvent
     {
         private readonly IJobManager _jobManager;
         private readonly INotificationServer _notificationServer;

@@ -530,7 +530,7 @@ namespace ElteLix.SecurePullPrint.Service
     {
         private readonly WebSocketExchangeClient webSocketExchangeClient;
         private readonly IClientSiteService jobServiceImpl;
-        private readonly ISeverNotifyBackoffEvent serverNotifyBackoffEvent;
+        private readonly IServerNotifyBackoffEvent serverNotifyBackoffEvent;
         private readonly ISettingsManager settingsManager;
         private readonly IJobManager jobManager;
 
@@ -547,7 +547,7 @@ namespace ElteLix.SecurePullPrint.Service
             ISettingsManager settingsManager,
             IJobManager jobManager,
             IClientSiteService jobServiceImpl,
-            ISeverNotifyBackoffEvent serverNotifyBackoffEvent,
+            IServerNotifyBackoffEvent serverNotifyBackoffEvent,
             ISecurePullPrintIdentity sppIdentity)
         {
             if (string.IsNullOrEmpty(webSocketUri))

@@ -5,7 +5,7 @@ namespace ElteLix.SecurePullPrint.Service
     /// <summary>
     /// Raised when the server asks clients to back off.
     /// </summary>
-    public interface ISeverNotifyBackoffEvent
+    public interface IServerNotifyBackoffEvent
     {
         event EventHandler<NotifyBackoffEvent> NotifyBackoffEvent;
     }
