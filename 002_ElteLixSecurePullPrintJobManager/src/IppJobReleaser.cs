@@ -84,17 +84,17 @@ namespace ElteLix.SecurePullPrint.JobManager
                 }));
 
             Logger.Log("[QueryPrinterAttributes] Requesting the supported formats of the printer '" + printerUri + "'.");
-            var m2 = DoPost(m, printerUri);
-            if (m2.StatusCode >= IppStatusCode.ClientErrorBadRequest)
+            var response = DoPost(m, printerUri);
+            if (response.StatusCode >= IppStatusCode.ClientErrorBadRequest)
             {
-                Logger.Log($"[{nameof(QueryPrinterAttributes)}] Failed to query attributes, statusCode:{m2.StatusCode}.");
+                Logger.Log($"[{nameof(QueryPrinterAttributes)}] Failed to query attributes, statusCode:{response.StatusCode}.");
                 return null;
             }
 
             return new PrinterAttributes()
             {
-                Info = m2.PrinterAttributes.FirstOrDefault(a => a.Name == "printer-info")?.GetValue<string>(),
-                DocumentSupportedFormats = m2.PrinterAttributes.FirstOrDefault(a => a.Name == "document-format-supported")?.GetValue<string[]>()
+                Info = response.PrinterAttributes.FirstOrDefault(a => a.Name == "printer-info")?.GetValue<string>(),
+                DocumentSupportedFormats = response.PrinterAttributes.FirstOrDefault(a => a.Name == "document-format-supported")?.GetValue<string[]>()
             };
         }
         private string GetPrinterIppUrl()

@@ -260,9 +260,9 @@ namespace ElteLix.IppCore.Client
             else
                 Log("[IppClient.CheckPrinter] Target printer supports " + String.Join(",", DocumentFormatSupported));
             
-            var q1 = response.GetPrinterAttr("uri-security-supported")?.GetValue<UriSecuritySupportedKeyword[]>();
-            var q2 = response.GetPrinterAttr("printer-uri-supported")?.GetValue<Uri[]>();
-            if ( q1 == null || q2 == null)
+            var uriSecuritySupported = response.GetPrinterAttr("uri-security-supported")?.GetValue<UriSecuritySupportedKeyword[]>();
+            var printerUriSupported = response.GetPrinterAttr("printer-uri-supported")?.GetValue<Uri[]>();
+            if ( uriSecuritySupported == null || printerUriSupported == null)
             {
                 Log("[IppClient.CheckPrinter] Target printer did not return proper uri-security-supported and printer-uri-supported");
                 return;
@@ -271,19 +271,19 @@ namespace ElteLix.IppCore.Client
             // uri-security-supported and printer-uri-supported are parallel lists. Index i of one
             // pairs with index i of the other, so the bounds check guards against a shorter URI
             // list.
-            var i = Array.IndexOf(q1, UriSecuritySupportedKeyword.None);
-            if (i >= 0 && i < q2.Length)
+            var i = Array.IndexOf(uriSecuritySupported, UriSecuritySupportedKeyword.None);
+            if (i >= 0 && i < printerUriSupported.Length)
             {
                 // This overwrites the caller's URI with the printer's advertised plain address,
                 // which later requests use.
-                PrinterUri = q2[i];
+                PrinterUri = printerUriSupported[i];
                 Log(String.Format("[IppClient.CheckPrinter] uriSecuritySupported None at uri: {0}", PrinterUri));
             }
 
-            i = Array.IndexOf(q1, UriSecuritySupportedKeyword.Tls);
-            if (i >= 0 && i < q2.Length)
+            i = Array.IndexOf(uriSecuritySupported, UriSecuritySupportedKeyword.Tls);
+            if (i >= 0 && i < printerUriSupported.Length)
             {
-                SecuredPrinterUri = q2[i];
+                SecuredPrinterUri = printerUriSupported[i];
                 Log(String.Format("[IppClient.CheckPrinter] Ipps supported at uri: {0}", SecuredPrinterUri));
             }
         }
@@ -536,17 +536,17 @@ namespace ElteLix.IppCore.Client
         /// Busy gets its own code so callers can retry. Any status at or above 0x0400 counts as a
         /// failure; the 0x00xx success codes pass.
         /// </summary>
-        private void CheckIppResponse(IppMessage vjResponse, IppClientErrorCode codeForUnclassifiedError)
+        private void CheckIppResponse(IppMessage response, IppClientErrorCode codeForUnclassifiedError)
         {
-            var msg = "Ipp response gives error: " + vjResponse.StatusCode;
-            if (vjResponse.StatusCode == IppStatusCode.ServerErrorBusy)
+            var msg = "Ipp response gives error: " + response.StatusCode;
+            if (response.StatusCode == IppStatusCode.ServerErrorBusy)
             {
                 throw new IppClientException(msg)
                 {
                     ErrorCode = IppClientErrorCode.ServerBusy,
                 };
             }
-            if (vjResponse.StatusCode >= IppStatusCode.ClientErrorBadRequest)
+            if (response.StatusCode >= IppStatusCode.ClientErrorBadRequest)
             {
                 throw new IppClientException(msg)
                 {

@@ -385,8 +385,8 @@ namespace Evritro.Mps.PpdParser
 
         private void SetColorDevice(bool? value)
         {
-            var value2 = value.HasValue ? value.Value ? "True" : "False" : null;
-            SetRootStatement(PpdKeyword.ColorDevice, value2, PreferToInsertBefore((PpdKeyword)"*cupsVersion"));
+            var valueText = value.HasValue ? value.Value ? "True" : "False" : null;
+            SetRootStatement(PpdKeyword.ColorDevice, valueText, PreferToInsertBefore((PpdKeyword)"*cupsVersion"));
         }
 
         private int? GetMaxCopies()

@@ -31,8 +31,8 @@ namespace SecurePullPrint.Service.Mac
 			IRenderer render = new Renderer();
 			IUserScopeStorage userProfile = new UserScopeStorage();
 
-			var materializeQueue = args.Any(x => x == "-removequeues");
-			var logId = "SecurePrintService" + (materializeQueue ? "-removequeues" : "");
+			var removeQueues = args.Any(x => x == "-removequeues");
+			var logId = "SecurePrintService" + (removeQueues ? "-removequeues" : "");
 
 			ElteLix.SecurePullPrint.Service.SecurityUtil.ProtectDataPasswordProvider = MachinePasswordManager.GetOrCreatePrintScoutMachinePassword;
 			LocalConfigImpl.KeyValueStorageFactory = () => new KeyValueStorage();
