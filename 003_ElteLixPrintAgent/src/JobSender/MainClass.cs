@@ -38,7 +38,7 @@ namespace ElteLix.PrintAgent.JobSender
             try
             {
                 JobSender.LoadSettingsCache();
-                JobSender.CheckRegistration();;
+                JobSender.CheckRegistration();
                 // Uninstalled status is exclusive. Every other requested action is skipped.
                 if (usage.SendUninstalledStatus)
                 {

@@ -37,7 +37,6 @@ namespace ElteLix.PrintAgent.Registration
         /// </summary>
         private static void WriteIniEntry(TextWriter writer, string name, object value)
         {
-            var valueString = Convert.ToString(value);
             writer.WriteLine("{0}={1}", name, value);
         }
 
