@@ -369,7 +369,7 @@ namespace ElteLix.IppCore
             this.OutputBinSupported = new string[] { OutputBinKeyword_Name.Top.CamelCaseToDashSeparated(), OutputBinKeyword_Name.Middle.CamelCaseToDashSeparated(), OutputBinKeyword_Name.Bottom.CamelCaseToDashSeparated() };
             this.PrintQualityDefault = PrintQuality.High;
             this.PrintQualitySupported = new PrintQuality[] { PrintQuality.Draft, PrintQuality.Normal, PrintQuality.High };
-            this.PrinterResolutionDefault = new Resolution(600, 600, 3);
+            this.PrinterResolutionDefault = new Resolution(600, 600, Resolution.DPI);
             this.PrinterResolutionSupported = new Resolution[] { PrinterResolutionDefault };
             this.SidesDefault = SidesKeyword.OneSided;
             this.SidesSupported = new SidesKeyword[] { SidesKeyword.OneSided, SidesKeyword.TwoSidedLongEdge, SidesKeyword.TwoSidedShortEdge };
@@ -485,7 +485,7 @@ namespace ElteLix.IppCore
 
                 new IppAttribute(IppAttributeTag.Keyword, "print-rendering-intent-default", "auto"),
                 new IppAttribute(IppAttributeTag.Keyword, "print-rendering-intent-supported", new string[] { "auto", "absolute", "perceptual", "relative", "relative-bpc", "saturation" }),
-                new IppAttribute(IppAttributeTag.Resolution, "pwg-raster-document-resolution-supported", new Resolution[] { new Resolution(600, 600, 3), new Resolution(300, 300, 3) }),
+                new IppAttribute(IppAttributeTag.Resolution, "pwg-raster-document-resolution-supported", new Resolution[] { new Resolution(600, 600, Resolution.DPI), new Resolution(300, 300, Resolution.DPI) }),
                 new IppAttribute(IppAttributeTag.Keyword, "pwg-raster-document-sheet-back", "normal"),
                 new IppAttribute(IppAttributeTag.Keyword, "pwg-raster-document-type-supported", PwgTypes_ForColor),
                 new IppAttribute(IppAttributeTag.Keyword, "which-jobs-supported", new string[] { "completed", "not-completed" }),
@@ -1020,7 +1020,7 @@ namespace ElteLix.IppCore
                     break;
             }
 
-            if (reply.UnsupportedAttributes.Count > 0 && (int)reply.StatusCode < 0x0100) //successful status codes only
+            if (reply.UnsupportedAttributes.Count > 0 && (int)reply.StatusCode < IppStatusCodeCategory.ErrorInfomational) //successful status codes only
             {
                 reply.StatusCode = IppStatusCode.StatusOkIgnoredOrSubstituedAttributes;
             }

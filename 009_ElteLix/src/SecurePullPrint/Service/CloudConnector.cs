@@ -187,7 +187,7 @@ namespace ElteLix.SecurePullPrint.Service
             {
                 Logger.Log("Received start of job message for job '{0}'.", guid);
 
-                int offset = 24;  // 4 bytes packet type, 4 bytes packet length, 16 bytes jobId
+                int offset = TcpParser.PacketHeaderLength;  // 4 bytes packet type, 4 bytes packet length, 16 bytes jobId
                 string docName;
                 string printerName;
                 string owner;
@@ -256,7 +256,7 @@ namespace ElteLix.SecurePullPrint.Service
                 {
                     return false;
                 }
-                bool success = BitConverter.ToInt32(packet, 24) != 0;
+                bool success = BitConverter.ToInt32(packet, TcpParser.PacketHeaderLength) != 0;
                 bool result = false;
                 try
                 {
@@ -273,7 +273,7 @@ namespace ElteLix.SecurePullPrint.Service
 
             private static bool ParseReplyPacket(byte[] packet)
             {
-                return packet.Length >= 28 && BitConverter.ToInt32(packet, 24) != 0;
+                return packet.Length >= 28 && BitConverter.ToInt32(packet, TcpParser.PacketHeaderLength) != 0;
             }
 
             private bool ParseWritePortPacket(byte[] packet, Guid guid)
@@ -291,7 +291,7 @@ namespace ElteLix.SecurePullPrint.Service
                     return false;
                 }
 
-                int byteCount = BitConverter.ToInt32(packet, 24);  // 4 bytes packet type, 4 bytes packet length, 16 bytes jobId
+                int byteCount = BitConverter.ToInt32(packet, TcpParser.PacketHeaderLength);  // 4 bytes packet type, 4 bytes packet length, 16 bytes jobId
                 if (byteCount < 0 || byteCount > packet.Length - 28)
                 {
                     return false;

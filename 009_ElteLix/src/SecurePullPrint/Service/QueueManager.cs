@@ -830,9 +830,9 @@ namespace ElteLix.SecurePullPrint.Service
                 QueueRecovery.DeleteBrokenQueues();
 
                 var stopwatch = Stopwatch.StartNew();
-                // Location is taken with a limit of 43200 as passed to GetLocation; without one,
+                // Location is taken with the services' cache limit as passed to GetLocation; without one,
                 // the all-F GUID asks for queues not tied to a location.
-                var location = _locationManager.GetLocation(43200);
+                var location = _locationManager.GetLocation(LocationManager.LocationDataCacheTimeoutForServices);
                 Logger.Log($"[QueueManager.SyncDeployedQueues] Current location: {location}");
 
                 var beaconQueues = GetOsSpecificDeploymentQueues(location?.Id ?? NoLocationGuid)?.ToList() ?? new List<DirectPrinter>();
