@@ -428,7 +428,7 @@ namespace SecurePullPrint.JobParser
                     // "&l2S" with duplex 1 becomes "&l1S"; a multi-digit value would repeat the
                     // digit.
                     var rawData = cmd.GetBytes()
-                        .Select(x => (char.IsDigit((char)x)) ? ((byte)((int)('0') + this.duplex.Value)) : x)
+                        .Select(x => (char.IsDigit((char)x)) ? ((byte)('0' + this.duplex.Value)) : x)
                         .ToList();
 
                     YieldData(rawData);

@@ -53,7 +53,7 @@ namespace ElteLix.IppCore
             TimeAtCreation = GetSecondsElapsed();
             TimeAtProcessing = null;
             TimeAtCompleted = null;
-            JobPrinterUpTime = (int)printer.PrinterUpTime;
+            JobPrinterUpTime = printer.PrinterUpTime;
             DateTimeAtCreation = DateTimeOffset.Now;
             AttributeCharset = "utf-8";
             AttributeNaturalLanguage = "en";

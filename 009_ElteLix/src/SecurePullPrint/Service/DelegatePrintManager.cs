@@ -162,7 +162,7 @@ namespace ElteLix.SecurePullPrint.Service
 
         private string GetUserId(IUser user)
         {
-            var userId = ((IUserIdentityReader)_userIdentityManager).GetUserInfo(user)?.Id;
+            var userId = _userIdentityManager.GetUserInfo(user)?.Id;
             if (string.IsNullOrEmpty(userId))
             {
                 throw new InvalidOperationException($"User '{user.Name}@{user.Domain}' has no Beacon Id");
@@ -172,7 +172,7 @@ namespace ElteLix.SecurePullPrint.Service
 
         private string GetUserEmail(IUser user, bool noThrow = false)
         {
-            var email = ((IUserIdentityReader) _userIdentityManager).GetUserInfo(user)?.Email;
+            var email = _userIdentityManager.GetUserInfo(user)?.Email;
             if (string.IsNullOrEmpty(email) && !noThrow)
             {
                 throw new InvalidOperationException($"User '{user.Name}@{user.Domain}' has no email set");
@@ -205,7 +205,7 @@ namespace ElteLix.SecurePullPrint.Service
                 return;
             }
 
-            if (((IUserIdentityReader)_userIdentityManager).CurrentAuthenticationType != AuthenticationType.Kerberos)
+            if (_userIdentityManager.CurrentAuthenticationType != AuthenticationType.Kerberos)
             {
                 return;
             }
@@ -234,7 +234,7 @@ namespace ElteLix.SecurePullPrint.Service
             // same time.
             lock (lastAction.Lock)
             {
-                var userInfo = ((IUserIdentityReader)_userIdentityManager).GetUserInfo(user);
+                var userInfo = _userIdentityManager.GetUserInfo(user);
                 if (userInfo == null) return;
                 if (!string.IsNullOrEmpty(userInfo.Email)) return;
 

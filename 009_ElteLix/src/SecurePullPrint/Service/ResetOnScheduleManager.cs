@@ -23,7 +23,7 @@ namespace ElteLix.SecurePullPrint.Service
 
         internal ResetOnScheduleManager(IPrinters printersSupport,
             Func<Evritro.Mps.SecurePullPrint.Interfaces.DirectPrinter, bool> resetQueueConfiguration,
-            int intervalMiliseconds = (int) (5 * 60 * 1000))
+            int intervalMiliseconds = 5 * 60 * 1000)
         {
             this._printersSupport = printersSupport;
             this._resetQueueConfiguration = resetQueueConfiguration;
