@@ -129,26 +129,32 @@ namespace SecurePullPrint.Tests.JobManager
             Assert.Equal(("Secret report.docx", "{\"PDL\":\"PCL\"}", "raw bytes"), (job.DocumentName, job.MetaData, ReadData(job)));
         }
 
-        [Fact]
-        public void PclJobIsReleasedToCupsWithRequestedCopies()
+        /// <summary>Releases a PCL job with the given PJL line and finishing to CUPS; returns the data CUPS spooled.</summary>
+        string ReleasePclToCups(string pjl, FinishingOptions finishing)
         {
             var manager = CreateManager();
             var marker = Guid.NewGuid().ToString();
-            var job = NewJob(Uel + "@PJL SET QTY=1\r\n@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "E" + marker + "\f\x1B" + "E" + Uel, "PCL");
+            var job = NewJob(Uel + pjl + "\r\n@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "E" + marker + "\f\x1B" + "E" + Uel, "PCL");
             manager.BackupJob(job);
 
             var request = new JobReleaseRequest.Job
             {
                 JobId = job.Identifier,
-                Options = new JobOptions { Finishing = new FinishingOptions { Copies = 3 } }
+                Options = new JobOptions { Finishing = finishing }
             };
             var e = Wait<JobReleaseResultEventArgs>(h => manager.JobReleased += h,
                 () => manager.ReleaseJob(Guid.NewGuid(), request, CupsQueue, true));
 
             Assert.False(e.HasError, e.LocalizedReleaseError?.DeveloperMessage);
-            var received = Directory.GetFiles("/var/spool/cups", "d*")
+            return Directory.GetFiles("/var/spool/cups", "d*")
                 .Select(f => Encoding.Latin1.GetString(File.ReadAllBytes(f)))
                 .Single(d => d.Contains(marker));
+        }
+
+        [Fact]
+        public void PclJobIsReleasedToCupsWithRequestedCopies()
+        {
+            var received = ReleasePclToCups("@PJL SET QTY=1", new FinishingOptions { Copies = 3 });
             Assert.Contains("@PJL SET QTY=3", received);
             Assert.DoesNotContain("QTY=1", received);
         }
@@ -156,23 +162,7 @@ namespace SecurePullPrint.Tests.JobManager
         [Fact]
         public void PclJobIsReleasedToCupsWithRequestedDuplexModeOnly()
         {
-            var manager = CreateManager();
-            var marker = Guid.NewGuid().ToString();
-            var job = NewJob(Uel + "@PJL SET DUPLEX=OFF\r\n@PJL ENTER LANGUAGE=PCL\r\n\x1B" + "E" + marker + "\f\x1B" + "E" + Uel, "PCL");
-            manager.BackupJob(job);
-
-            var request = new JobReleaseRequest.Job
-            {
-                JobId = job.Identifier,
-                Options = new JobOptions { Finishing = new FinishingOptions { DuplexMode = DuplexMode.LongEdge } }
-            };
-            var e = Wait<JobReleaseResultEventArgs>(h => manager.JobReleased += h,
-                () => manager.ReleaseJob(Guid.NewGuid(), request, CupsQueue, true));
-
-            Assert.False(e.HasError, e.LocalizedReleaseError?.DeveloperMessage);
-            var received = Directory.GetFiles("/var/spool/cups", "d*")
-                .Select(f => Encoding.Latin1.GetString(File.ReadAllBytes(f)))
-                .Single(d => d.Contains(marker));
+            var received = ReleasePclToCups("@PJL SET DUPLEX=OFF", new FinishingOptions { DuplexMode = DuplexMode.LongEdge });
             Assert.Contains("@PJL SET DUPLEX=ON", received);
         }
 
