@@ -83,15 +83,13 @@ namespace SecurePullPrint.JobParser
             // Peeking reads bytes out of the source, so the caller must keep using the returned
             // stream, which replays them first.
             var peekStream = new PreviewStream(s, true);
-            {
-                byte[] byteArrayToPeek = Encoding.UTF8.GetBytes("%PDF");
-                // The marker is compared against the first four bytes of the stream only; a PDF
-                // wrapped in PJL is not detected.
-                bool isPDF = peekStream.Peek(byteArrayToPeek.Length).SequenceEqual(byteArrayToPeek);
-                // PreviewStream reads bytes into buffer -> modifiedStream has to start from buffer
-                modifiedStream = peekStream;
-                return isPDF;
-            }
+            byte[] byteArrayToPeek = Encoding.UTF8.GetBytes("%PDF");
+            // The marker is compared against the first four bytes of the stream only; a PDF
+            // wrapped in PJL is not detected.
+            bool isPDF = peekStream.Peek(byteArrayToPeek.Length).SequenceEqual(byteArrayToPeek);
+            // PreviewStream reads bytes into buffer -> modifiedStream has to start from buffer
+            modifiedStream = peekStream;
+            return isPDF;
         }
 
         // This analyses a PCL print job stream, parses all known commands of interest. 

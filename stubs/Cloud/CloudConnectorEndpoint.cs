@@ -22,7 +22,16 @@ namespace SecurePullPrint.Stubs.Cloud
 
         public void Start() => server.Start();
 
-        public void Dispose() => server.Stop();
+        public void Dispose()
+        {
+            try
+            {
+                server.Stop();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
 
         public bool ValidateAuthorization(string auth, string tag) => !string.IsNullOrEmpty(auth);
 
