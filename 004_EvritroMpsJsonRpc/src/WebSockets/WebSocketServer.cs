@@ -86,14 +86,17 @@ namespace Evritro.Mps.JsonRpc.WebSockets
                     }
                     else
                     {
-                        Logger.Error("[WebSocketSessionManager.ListenerRoutine] HttpListenerException exit. {0}", lsEx.Message);
-                        break;
+                        Logger.Error("[WebSocketSessionManager.ListenerRoutine] HttpListenerException. {0}", lsEx.Message);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error("[WebSocketSessionManager.ListenerRoutine] exception exit. {0}", ex.Message);
-                    break;
+                    if (_listenerStopRequested)
+                    {
+                        Logger.Info("[WebSocketSessionManager.ListenerRoutine] Stopped");
+                        break;
+                    }
+                    Logger.Error("[WebSocketSessionManager.ListenerRoutine] exception. {0}", ex.Message);
                 }
             }
         }

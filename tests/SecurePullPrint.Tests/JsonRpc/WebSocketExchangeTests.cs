@@ -112,6 +112,33 @@ namespace SecurePullPrint.Tests.JsonRpc
         }
 
         [Fact]
+        public void UpgradeRequestWithoutAKeyLeavesTheServerServing()
+        {
+            Run("secret", (server, auth) =>
+            {
+                Assert.True(WaitFor(() => server.ContainsSession("cust#scout-group#m1#1")));
+                using (var tcp = new TcpClient("127.0.0.1", server.ListeningPort))
+                {
+                    var request = System.Text.Encoding.ASCII.GetBytes($"GET {server.ListeningPath}/ HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: Upgrade\r\nUpgrade: websocket\r\n\r\n");
+                    tcp.GetStream().Write(request, 0, request.Length);
+                    tcp.GetStream().ReadTimeout = 2000;
+                    try { tcp.GetStream().Read(new byte[256], 0, 256); } catch (System.IO.IOException) { }
+                }
+
+                var second = new WebSocketExchangeClient(server.ListeningUri.ToString(), "cust#scout-group#m2", () => null, false, 1) { AuthorizationProvider = auth };
+                try
+                {
+                    second.Start();
+                    Assert.True(WaitFor(() => server.ContainsSession("cust#scout-group#m2#1")));
+                }
+                finally
+                {
+                    second.Stop();
+                }
+            });
+        }
+
+        [Fact]
         public void ServiceHostRejectsParamsThatDoNotFit()
         {
             var host = new JsonRpcServiceHost<IPingService>(new PingService());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Claunia.PropertyList;
@@ -151,6 +152,26 @@ namespace SecurePullPrint.Tests.Service
 
             Assert.False(result.TimedOut);
             Assert.EndsWith("100000\n", result.StdOut);
+        }
+
+        [Fact]
+        public void DesktopUserManager_RefreshThatFailsKeepsTheUsersItHad()
+        {
+            var sessions = new List<ElteLix.SecurePullPrint.Service.OsSpecific.DesktopUserSession>
+            {
+                new ElteLix.SecurePullPrint.Service.OsSpecific.DesktopUserSession { Name = "anna", Domain = "corp", SessionId = 1 }
+            };
+            var users = Cloud.Fake<ElteLix.SecurePullPrint.Service.OsSpecific.IUsers>.Of((name, args) => name == "ListDesktopUsers" ? sessions : null);
+            var factory = Cloud.Fake<ElteLix.SecurePullPrint.Service.IUserFactory>.Of((name, args) => (string)args[0] == "broken"
+                ? throw new InvalidOperationException("no identity")
+                : new Evritro.Mps.SecurePullPrint.Interfaces.User { Name = (string)args[0] });
+            var manager = new ElteLix.SecurePullPrint.Service.DesktopUserManager(users, factory, Cloud.Fake<ElteLix.SecurePullPrint.Service.IUserIdentityReader>.Of());
+            manager.Refresh(false);
+
+            sessions.Insert(0, new ElteLix.SecurePullPrint.Service.OsSpecific.DesktopUserSession { Name = "broken", SessionId = 2 });
+            manager.Refresh(true);
+
+            Assert.Equal(new[] { "anna" }, manager.ListLoggedOnUsers().Select(u => ((Evritro.Mps.SecurePullPrint.Interfaces.User)u).Name));
         }
 
         private sealed class ListAppender : ElteLix.Library.ILogAppender

@@ -81,10 +81,9 @@ namespace ElteLix.SecurePullPrint.Service
 
             try
             {
-                // The query is lazy: UserFrom runs while the loop below enumerates, after _users
-                // is cleared, so a failure there leaves the map partly rebuilt.
+                // Users are all made before _users is cleared, so a failure there leaves the map as it was.
                 var users = _usersSupport.ListDesktopUsers()
-                    .Select(x => new { user = _userFactory.UserFrom(x.Name, x.Domain, _userIdentityReader), sessionId = x.SessionId }); ;
+                    .Select(x => new { user = _userFactory.UserFrom(x.Name, x.Domain, _userIdentityReader), sessionId = x.SessionId }).ToList(); ;
 
                 // Copy taken before clearing so sessions no longer present can be reported below.
                 var pending = new Dictionary<int, IUser>(_users);
